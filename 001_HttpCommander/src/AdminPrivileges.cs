@@ -1,0 +1,12 @@
+namespace HttpCommander {
+    public enum AdminPrivileges {
+        ModifySettings,
+        ModifyFolders,
+        ModifyAnonymFolders,
+        ModifyAccounts,
+        ViewLog,
+        ViewErrorsLog,
+        ModifyLocalizations,
+        ViewDiagnostics
+    }
+}

@@ -1,0 +1,7 @@
+namespace HttpCommander
+{
+    public enum AnonymousUserIdentity
+    {
+        Anonymous
+    }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace HttpCommander
+{
+    [Flags]
+    public enum AntivirusScannerStartPossibleEvents
+    {
+        Upload = 1,
+        Modify = 2,
+    }
+}

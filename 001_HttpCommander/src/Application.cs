@@ -1,0 +1,20 @@
+using System;
+using System.Web;
+using System.Web.Routing;
+using Sphorium.WebDAV.Server.Framework;
+using System.Timers;
+using HttpCommander;
+
+namespace HttpCommander 
+{
+    public class Application 
+    {
+    
+        public static readonly DateTime ApplicationStartDateTime = DateTime.UtcNow;
+        
+        static public void OnApplicationStart() 
+        {
+        }
+
+    }
+}

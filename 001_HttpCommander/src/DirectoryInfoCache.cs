@@ -1,0 +1,4 @@
+namespace HttpCommander
+{
+    internal delegate void UserCallBack(string data);
+}

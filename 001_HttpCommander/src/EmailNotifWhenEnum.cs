@@ -1,0 +1,3 @@
+namespace HttpCommander {
+    public enum EmailNotifWhenEnum { OnSessionEnd, Immediate };
+}

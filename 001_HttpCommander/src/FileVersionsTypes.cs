@@ -1,0 +1,9 @@
+namespace HttpCommander
+{
+    public enum FileVersionsTypes
+    {
+        None = 0,
+        CheckOut = 1,
+        Standard = 2
+    }
+}

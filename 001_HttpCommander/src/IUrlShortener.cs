@@ -1,0 +1,7 @@
+namespace HttpCommander
+{
+    interface IUrlShortener
+    {
+        string GetShortUrl(string longUrl);
+    }
+}

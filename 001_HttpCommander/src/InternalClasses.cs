@@ -1,0 +1,4 @@
+namespace HttpCommander
+{
+    internal delegate void DataReceivedEventHandler(object sender, DataReceivedEvent e);
+}

@@ -1,0 +1,3 @@
+namespace HttpCommander {
+    public enum MobileInterface { Auto, Yes, No }
+}

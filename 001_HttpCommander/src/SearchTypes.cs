@@ -1,0 +1,9 @@
+namespace HttpCommander
+{
+    internal enum SearchTypes
+    {
+        OnlyFiles,
+        OnlyFolders,
+        BothFilesAndFolders
+    }
+}

@@ -1,0 +1,9 @@
+namespace HttpCommander {
+    public enum ToolbarButtonsOnlyMobile {
+        AddToFav,
+        MultiSelect,
+        ZipMenu,
+        UploadMenu,
+        UploadFromUrl
+    };
+}

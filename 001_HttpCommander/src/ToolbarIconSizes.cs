@@ -1,0 +1,8 @@
+namespace HttpCommander
+{
+    public enum ToolbarIconSizes
+    {
+        Large,
+        Small
+    }
+}

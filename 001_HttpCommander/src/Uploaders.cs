@@ -1,0 +1,27 @@
+using System.Data.SqlClient;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Web;
+using System.Web.Configuration;
+using HttpCommander.Async.Dialog;
+using HttpCommander.MembershipProviders;
+using HttpCommander.ModelBinders;
+using HttpCommander.Users;
+
+namespace HttpCommander
+{
+    public enum Uploaders : int
+    {
+        Simple,
+        DragNDrop,
+        Java,
+        Flash,
+        Silverlight,
+        GoogleDocsDrive,
+        Dropbox,
+        SkyDrive,
+        FromUrl,
+        iOS,
+        Box
+    }
+}

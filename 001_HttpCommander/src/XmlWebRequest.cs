@@ -1,0 +1,11 @@
+using System.IOSimpleExtension;
+
+namespace HttpCommander
+{
+    public class XmlWebRequest
+    {
+        public XmlWebRequest()
+        {
+        }
+    }
+}

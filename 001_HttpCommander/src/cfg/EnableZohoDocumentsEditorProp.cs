@@ -1,0 +1,5 @@
+namespace HttpCommander.cfg
+{
+	[Comment("The key defines if Zoho online Editor may edit some kinds of files.")]
+	public class EnableZohoDocumentsEditorProp : BoolDefaultFalseProp { }
+}

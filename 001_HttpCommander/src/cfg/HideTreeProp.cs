@@ -1,0 +1,5 @@
+namespace HttpCommander.cfg
+{
+	[Comment("Set true to make the state of folder tree panel collapsed when a user logons.")]
+	public class HideTreeProp : BoolDefaultFalseProp { }
+}

@@ -1,0 +1,7 @@
+namespace HttpCommander.cfg
+{
+    public interface IDeepCopy
+    {
+        void DeepCopy(IDeepCopy other);
+    }
+}

@@ -1,0 +1,5 @@
+namespace HttpCommander.cfg
+{
+	[HiddenAttribute]
+	public class IsDemoModeProp : BoolDefaultFalseProp{}
+}

@@ -1,0 +1,5 @@
+namespace HttpCommander.cfg
+{
+	[Comment("Set true if HTTP Commander is placed to IFRAME.")]
+	public class IsEmbeddedtoIFRAMEProp : BoolDefaultFalseProp { }
+}

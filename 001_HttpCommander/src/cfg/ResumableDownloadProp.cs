@@ -1,0 +1,7 @@
+namespace HttpCommander.cfg
+{
+	[Comment("Enable resumable download of files.")]
+	[HiddenAttribute]
+	public class ResumableDownloadProp : BoolDefaultTrueProp
+	{}
+}

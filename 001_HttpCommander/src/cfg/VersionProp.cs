@@ -1,0 +1,4 @@
+namespace HttpCommander.cfg
+{
+	public class VersionProp : StringProp {}
+}

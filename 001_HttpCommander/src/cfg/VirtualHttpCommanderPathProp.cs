@@ -1,0 +1,6 @@
+namespace HttpCommander.cfg
+{
+	[HiddenAttribute]
+	[Comment("The virtual folder path with HttpCommander.")]
+	public class VirtualHttpCommanderPathProp : StringProp { }
+}

@@ -1,0 +1,5 @@
+namespace HttpCommander.cfg
+{
+	[Comment("Enable write file modifications to alternate NTFS stream.")]
+	public class WriteFileModificationsMetadataProps : BoolDefaultTrueProp {}
+}

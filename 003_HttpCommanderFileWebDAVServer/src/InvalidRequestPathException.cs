@@ -1,0 +1,11 @@
+using System;
+
+namespace HttpCommander.FileWebDAVServer
+{
+    class InvalidRequestPathException : ApplicationException
+    {
+        public InvalidRequestPathException(string uri)
+        {
+        }
+    }
+}
