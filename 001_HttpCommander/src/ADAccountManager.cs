@@ -516,6 +516,44 @@ namespace HttpCommander
 
 
 
+		public enum GroupNameSearchType { Name, SamAccountName }
+
+		/// <summary>Finds a group of a domain (or of this machine) by its name or its pre-Windows 2000 name.</summary>
+		public static System.DirectoryServices.AccountManagement.GroupPrincipal GetGroup(string groupName, GroupNameSearchType searchType,
+			AccountRealm realm, string ldapContainer, System.Net.NetworkCredential credential)
+		{
+			var contextType = realm == null || realm.Type == AccountRealmType.LocalMachine ?
+				System.DirectoryServices.AccountManagement.ContextType.Machine : System.DirectoryServices.AccountManagement.ContextType.Domain;
+			var context = credential == null ?
+				new System.DirectoryServices.AccountManagement.PrincipalContext(contextType, realm != null ? realm.DnsName : null) :
+				new System.DirectoryServices.AccountManagement.PrincipalContext(contextType, realm != null ? realm.DnsName : null, credential.UserName, credential.Password);
+			return System.DirectoryServices.AccountManagement.GroupPrincipal.FindByIdentity(context,
+				searchType == GroupNameSearchType.Name ? System.DirectoryServices.AccountManagement.IdentityType.Name :
+				System.DirectoryServices.AccountManagement.IdentityType.SamAccountName, groupName);
+		}
+
+		/// <summary>The LDAP container to use: an empty, "auto" or "root" container stands for the domain of the realm.</summary>
+		public static string ParseLdapContainer(AccountRealm realm, string ldapContainer)
+		{
+			if ((string.IsNullOrEmpty(ldapContainer) || string.Equals(ldapContainer, "auto", StringComparison.OrdinalIgnoreCase) ||
+				string.Equals(ldapContainer, "root", StringComparison.OrdinalIgnoreCase)) && realm != null && !string.IsNullOrEmpty(realm.DnsName))
+				return "LDAP://" + realm.DnsName;
+			return ldapContainer;
+		}
+
+		/// <summary>The shared folders of the domain as root folders of the user.</summary>
+		public static List<Folder> GetSharedFoldersForUser(string userName, string domainName, string ldapContainer, bool useUniversalWayToReadGroups)
+		{
+			var folders = new List<Folder>();
+			foreach (string share in GetSharedFolders(domainName, ldapContainer))
+			{
+				var folder = new Folder(share.TrimEnd('\\').Substring(share.TrimEnd('\\').LastIndexOf('\\') + 1), share);
+				folder.UserPermissions.Add(new Permission(userName));
+				folders.Add(folder);
+			}
+			return folders;
+		}
+
 		public static bool ChangeUserPassword(string userName, string domainName, string ldapContainer, string oldPassword, string newPassword)
 		{
 			var entry = GetUserEntry(userName, domainName, ldapContainer);

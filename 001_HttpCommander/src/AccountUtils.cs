@@ -158,7 +158,7 @@ namespace HttpCommander
 			if (string.IsNullOrEmpty(domain) || string.IsNullOrEmpty(dns))
 				return null;
 
-			return new AccountRealm { NetBiosName = domain, DnsName = dns, Type = AccountRealm.RealmType.Domain };
+			return new AccountRealm { NetBiosName = domain, DnsName = dns, Type = AccountRealmType.Domain };
 		}
 
 		public static string GetUserDomain(WindowsUserIdentity identity)

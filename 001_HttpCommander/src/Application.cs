@@ -1,7 +1,6 @@
 using System;
 using System.Web;
 using System.Web.Routing;
-using Sphorium.WebDAV.Server.Framework;
 using System.Timers;
 using HttpCommander;
 
@@ -14,6 +13,14 @@ namespace HttpCommander
         
         static public void OnApplicationStart() 
         {
+            HttpCommanderSettings settings = HCSettings.Instance;
+            settings.Runtime.Initialize(settings);
+
+            Utils.AccountsManager = Utils.CreateAccountsManager();
+            Utils.FoldersManager = Utils.CreateFoldersManager();
+
+            GlobalCache.Instance.ToString();
+            TemporaryFiles.Instance.ToString();
         }
 
     }

@@ -79,7 +79,7 @@ namespace HttpCommander
 						Utils.UserSettings.ShowMetaDataInGrid.ToString().ToLower(),
 						metaDataTitles,
 						availableMetaDataTitles,
-						Utils.UserSettings.IsEditingMetadataTitles.ToString().ToLower(),
+						Utils.UserSettings.Runtime.IsEditingMetadataTitles.ToString().ToLower(),
 						Utils.UserSettings.EnableZohoDocumentsEditor.ToString().ToLower(),
 						zohoFormats,
 						dataFileds,

@@ -110,7 +110,7 @@ namespace HttpCommander
 
         public static Dictionary<string, UserProcessedFilesDict> GetSessEndEmailsWithProcessedFiles(HttpSessionState session, IUserIdentity userIdentity)
         {
-            var cacheItem = GlobalCache.Instance.GetCacheItem(session, userIdentity);
+            var cacheItem = GlobalCache.Instance.GetCacheItem(session, userIdentity != null ? userIdentity.Name : null);
             if (cacheItem == null)
             {
                 return null;
@@ -209,7 +209,7 @@ namespace HttpCommander
                             continue;
                         }
                         Dictionary<string, UserProcessedFilesDict> dict = null;
-                        if (group.When.Value == HttpCommander.cfg.EmailNotifGroup.WhenEnumType.SessionEnded)
+                        if (group.When.Value == EmailNotifWhenEnum.OnSessionEnd)
                         {
                             dict = EmailNotifs.GetSessEndEmailsWithProcessedFiles(session, userIdentity);
                             if (dict == null) continue;
@@ -239,7 +239,7 @@ namespace HttpCommander
                             if (pathfilterMatches)
                             {
                                 var eventUserPair = new EventUserPair(type, userIdentity);
-                                if (group.When.Value == HttpCommander.cfg.EmailNotifGroup.WhenEnumType.SessionEnded)
+                                if (group.When.Value == EmailNotifWhenEnum.OnSessionEnd)
                                 {
                                     lock (dict)
                                     {

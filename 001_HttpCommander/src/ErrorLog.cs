@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Web;
 using System.IO;
 using System.Xml.Linq;
-using Utils;
+using static HttpCommander.Utils;
 using System.Security.Principal;
 using System.Linq;
 
@@ -67,7 +67,7 @@ namespace HttpCommander
                        (ua.IndexOf("WebDAVFS", StringComparison.OrdinalIgnoreCase) >= 0 && ua.IndexOf("Darwin", StringComparison.OrdinalIgnoreCase) >= 0))
                     {
                         string path = (ex as RootFolderForPathNotFoundException).Path;
-                        if (path != null && path.IndexOfAny(Utils.Utils.PhysicalPathSeparatorChars) < 0) //do not log errors for request like: //url:80/share/Users
+                        if (path != null && path.IndexOfAny(Utils.PhysicalPathSeparatorChars) < 0) //do not log errors for request like: //url:80/share/Users
                             return;
                     }
                 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Web;
-using HttpCommander.AD;
 using System.Web.Hosting;
 
 namespace HttpCommander
@@ -11,7 +10,7 @@ namespace HttpCommander
     public enum SendEmailMode { Disable, LinksOnly, Any }
 
     [Flags]
-    public enum GoogleDocsTypes { Unknown = 0, Document = 1, Spreadsheet = 2, Presentation = 4, PDF = 8, Drawing = 16, All = 31 }
+    public enum GoogleDocsTypes { None = 0, Unknown = 0, Document = 1, Spreadsheet = 2, Presentation = 4, PDF = 8, Drawing = 16, All = 31 }
 
     [Flags]
     public enum ZohoServicesTypes

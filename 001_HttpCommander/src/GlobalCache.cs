@@ -2,6 +2,7 @@ using System;
 using System.Web;
 using System.Web.SessionState;
 using System.Collections.Generic;
+using System.Linq;
 using System.Timers;
 
 namespace HttpCommander
@@ -21,7 +22,7 @@ namespace HttpCommander
 		public string LogonURL = null;
 		public string HomeFolder = null;
 		public string MatchedGroup = null;
-		public List<UserProcessedFile> ProcessedFiles = new List<UserProcessedFile>();
+		public Dictionary<string, UserProcessedFilesDict> EmailsWithProcessedFiles = new Dictionary<string, UserProcessedFilesDict>(StringComparer.OrdinalIgnoreCase);
 		public PropertyManager PropertyManager = null;
 		public string GoogleAuthSubSessionToken = null;
 		public string DropboxOAuthToken = null;
@@ -29,6 +30,12 @@ namespace HttpCommander
 		public string DownloadList = null;
 		public string DownloadListPlain = null;
 		public Configuation UserConfig = null;
+		public string AndroidBasicAuth = null;
+
+		public IUserIdentity UserIdentity
+		{
+			get { return string.IsNullOrEmpty(UserName) ? null : AccountUtils.GetUserIdentity(UserName); }
+		}
 
 		public GlobalCacheItem()
 		{
@@ -231,7 +238,7 @@ namespace HttpCommander
 			{
 				foreach (string userName in removeList)
 				{
-					EmailNotif.Main.SendEmails(userName);
+					EmailNotifs.Send(AccountUtils.GetUserIdentity(userName));
 				}
 			}
 			catch { }
@@ -242,7 +249,7 @@ namespace HttpCommander
 				foreach (var userNameString in removeList)
 				{
 					userName = userNameString;
-					if (userCache.ContainsKey(userName) && userCache[userName].ProcessedFiles.Count == 0) userCache.Remove(userName);
+					if (userCache.ContainsKey(userName) && userCache[userName].EmailsWithProcessedFiles.Values.All(files => files.Count == 0)) userCache.Remove(userName);
 				}
 			}
 		}

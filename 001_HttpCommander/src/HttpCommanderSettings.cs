@@ -50,6 +50,52 @@ namespace HttpCommander
             get { return (cfg.WebFoldersSect)this["WebFolders"]; }
         }
 
+        [ConfigurationProperty("NovellEDirectory", IsRequired = false)]
+        public cfg.NovellEDirectorySect NovellEDirectory
+        {
+            get { return (cfg.NovellEDirectorySect)this["NovellEDirectory"]; }
+        }
+
+        [ConfigurationProperty("Shibboleth", IsRequired = false)]
+        public cfg.ShibbolethSect Shibboleth
+        {
+            get { return (cfg.ShibbolethSect)this["Shibboleth"]; }
+        }
+
+        [ConfigurationProperty("AntivirusScanner", IsRequired = false)]
+        public cfg.AntivirusScannerSect AntivirusScanner
+        {
+            get { return (cfg.AntivirusScannerSect)this["AntivirusScanner"]; }
+        }
+
+        [ConfigurationProperty("GPOLDrives", IsRequired = false)]
+        public cfg.GPOLDrivesSect GPOLDrives
+        {
+            get { return (cfg.GPOLDrivesSect)this["GPOLDrives"]; }
+        }
+
+        [ConfigurationProperty("EmailNotification", IsRequired = false)]
+        public cfg.EmailNotifGroupCollectionSect EmailNotification
+        {
+            get { return (cfg.EmailNotifGroupCollectionSect)this["EmailNotification"]; }
+        }
+
+        private readonly cfg.RuntimeSect runtime = new cfg.RuntimeSect();
+
+        /// <summary>Values computed from the other sections (RuntimeSect.Initialize is called at the start).</summary>
+        public cfg.RuntimeSect Runtime
+        {
+            get { return runtime; }
+        }
+
+        /// <summary>The standard columns of the file list.</summary>
+        public static readonly System.Collections.Generic.List<string> _registeredGridColumnTitles =
+            new System.Collections.Generic.List<string> { "name", "size", "type", "datemodified", "datecreated", "dateaccessed", "downloads" };
+
+        /// <summary>Names that are not custom columns: the system column "name" and the row fields of the file list.</summary>
+        public static readonly System.Collections.Generic.List<string> _forbiddenGridColumnTitles =
+            new System.Collections.Generic.List<string> { "name", "path", "icon", "rowtype" };
+
         public readonly ReaderWriterLockSlim syncRoot = new ReaderWriterLockSlim(LockRecursionPolicy.SupportsRecursion);
 
         public HttpCommanderSettings()
@@ -96,6 +142,17 @@ namespace HttpCommander
                 return config.GetSection("HttpCommanderSettings") as HttpCommanderSettings;
             }
         }
+
+       /// <summary>Writes the HttpCommanderSettings section back to web.config.</summary>
+       public static void SaveHttpCommanderSettings()
+       {
+           Instance.SectionInformation.ForceSave = true;
+       }
+
+       public static void SaveWebConfig()
+       {
+           config.Save(ConfigurationSaveMode.Modified);
+       }
 
        public static HttpCommanderSettings InstanceClone
        {

@@ -8,6 +8,7 @@ namespace HttpCommander
 	public interface IAccountManager
 	{
 		List<string> GetGroupsNames(string userName);
+		IEnumerable<IGroupIdentity> GetUserGroupIdentities(System.Security.Principal.IIdentity identity);
         List<User> GetUsers();
         List<Group> GetGroups();
 		string GetHomeFolder(string userName);

@@ -108,7 +108,7 @@ namespace HttpCommander {
             /// Creates user instance using its <see cref="SecurityIdentifier"/>.
             /// </summary>
             /// <param name="sid">Security ID (SID) of the user.</param>
-            public WindowsUserIdentity(SecurityIdentifier sid) : this(null, sid) { }
+            public WindowsUserIdentity(SecurityIdentifier sid) : this((string)null, sid) { }
 
             /// <summary>
             /// Creates user instance using its <see cref="NTAccount"/> and Security ID.
@@ -523,7 +523,7 @@ namespace HttpCommander {
             /// Creates group instance using its <see cref="SecurityIdentifier"/>.
             /// </summary>
             /// <param name="sid">Security ID (SID) of the group.</param>
-            public WindowsGroupIdentity(SecurityIdentifier sid) : this(null, sid) { }
+            public WindowsGroupIdentity(SecurityIdentifier sid) : this((string)null, sid) { }
 
             /// <summary>
             /// Creates group instance using its <see cref="NTAccount"/> and Security ID.
@@ -996,7 +996,7 @@ namespace HttpCommander {
 
                 var response = new Newtonsoft.Json.Linq.JArray();
 
-                if ( Utils.UserSettings.UI.BulkMailSendSettings.Value == BulkMailListView.DoNotShow )
+                if ( Utils.UserSettings.UI.BulkMailSendSettings.Value == BulkMailListView.Disabled )
                     return response;
 
                 List<string> checkedEmails;

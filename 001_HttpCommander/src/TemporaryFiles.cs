@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IOSimpleExtension;
 using System.Security.Principal;
 using System.Timers;
 

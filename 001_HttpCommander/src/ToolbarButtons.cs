@@ -19,6 +19,7 @@ namespace HttpCommander
     [Flags]
     public enum ToolbarButtons
     {
+        None = 0,
         Logo = 1,
         Folders = 2,
         Refresh = 4,
@@ -28,6 +29,7 @@ namespace HttpCommander
         Administration = 64,
         Settings = 128,
         Logout = 256,
-        Help = 512
+        Help = 512,
+        Separator = 1024
     }
 }

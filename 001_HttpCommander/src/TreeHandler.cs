@@ -34,7 +34,7 @@ namespace HttpCommander
                 bool fExcludeUserLicenseValidation = true;
                 try
                 {
-                    Utils.CheckOrAddUser(Utils.CurrentUserName);
+                    UniqueUsers.CheckAndAddName(Utils.CurrentUserName);
                     LicenseInfo li = Utils.GetLicenseInfo();
                     if (li != null)
                     {
@@ -42,7 +42,7 @@ namespace HttpCommander
                         fExcludeUserLicenseValidation = false;
                     }
 
-                    if (!fExcludeUserLicenseValidation && licensedUsers != -1 && Utils.UniqueUsers.Count > licensedUsers)
+                    if (!fExcludeUserLicenseValidation && licensedUsers != -1 && UniqueUsers.GetCount() > licensedUsers)
                     {
                         treeNodesArray.Add(new JObject(
                                 new JProperty("id", Guid.NewGuid().ToString()),

@@ -3,10 +3,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Web;
 using System.Web.Configuration;
-using HttpCommander.Async.Dialog;
-using HttpCommander.MembershipProviders;
-using HttpCommander.ModelBinders;
-using HttpCommander.Users;
 
 namespace HttpCommander
 {

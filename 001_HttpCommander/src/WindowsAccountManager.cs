@@ -56,6 +56,11 @@ namespace HttpCommander
             }
         }
 
+        public IEnumerable<IGroupIdentity> GetUserGroupIdentities(IIdentity identity)
+        {
+            return GetGroupsNames(identity.Name).Select(name => AccountUtils.GetGroupIdentity(name));
+        }
+
         public List<string> GetGroupsNames(string userName)
         {
             try

@@ -56,6 +56,7 @@ namespace HttpCommander
         
         public void SaveToXml()
         {
+            if (dataFile == null) return;
             using (MemoryStream ms = new MemoryStream())
             {
 	            XmlSerializerNamespaces ns = new XmlSerializerNamespaces();
@@ -130,6 +131,11 @@ namespace HttpCommander
             return ret;
         }
 
+        public IEnumerable<IGroupIdentity> GetUserGroupIdentities(System.Security.Principal.IIdentity identity)
+        {
+            return GetGroupsNames(identity.Name).Select(name => AccountUtils.GetGroupIdentity(name));
+        }
+
         /// <summary>
         /// check if user name and password pair is correct
         /// </summary>
@@ -150,7 +156,7 @@ namespace HttpCommander
 	        else
 				LoginAttempts.Instance.UnsuccessfulAttempt(name);
 
-	        return result ? ValidateUserResult.OK : ValidateUserResult.Fail;
+	        return result ? ValidateUserResult.Success : ValidateUserResult.Failure;
         }
         public bool ExistsUser(string name)
         {
@@ -220,7 +226,7 @@ namespace HttpCommander
 			else
 				LoginAttempts.Instance.UnsuccessfulAttempt(name);
 
-			return result ? ValidateUserResult.OK : ValidateUserResult.Fail;
+			return result ? ValidateUserResult.Success : ValidateUserResult.Failure;
 			
 		}
 

@@ -41,8 +41,9 @@ namespace HttpCommander
 			}
 		}
 
-		private void SaveToXml()
+		public void SaveToXml()
 		{			
+			if (dataFile == null) return;
 			using (MemoryStream ms = new MemoryStream())
 			{
 				XmlSerializerNamespaces ns = new XmlSerializerNamespaces();

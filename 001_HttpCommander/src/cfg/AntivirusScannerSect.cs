@@ -1,5 +1,4 @@
 using System.Web;
-using StorageServer;
 using System.Web.Security;
 using System.Configuration;
 using System.ComponentModel;

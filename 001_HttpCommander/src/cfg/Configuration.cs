@@ -68,8 +68,8 @@ namespace HttpCommander.cfg
                   this[prop] = dest[prop];
                else if (propType == typeof(string))
                   this[prop] = dest[prop];
-               else if (propType == typeof(CommaDelimitedStringCollection))
-                  this[prop] = ((CommaDelimitedStringCollection) dest[prop]).Clone();
+               else if (propType == typeof(List<string>))
+                  this[prop] = new List<string>((List<string>) dest[prop]);
                else if (propType == typeof(List<MetaDataField>))
                {
                   List<MetaDataField> newColl = new List<MetaDataField>();
@@ -98,6 +98,22 @@ namespace HttpCommander.cfg
 
    public class CommonElement : ConfigElementDeepCopy
    {
+      /// <summary>The value of the property, or its default value where the configuration gives none.</summary>
+      public object GetPropertySafe(string name)
+      {
+         return this[name] ?? GetDefaultValue(name);
+      }
+
+      /// <summary>The default value of the property (of "value" when no name is given), converted to its type.</summary>
+      public object GetDefaultValue(string name = "value")
+      {
+         ConfigurationProperty prop = Properties[name];
+         object value = prop.DefaultValue;
+         if (value is string && prop.Type != typeof(string) && prop.Converter != null)
+            value = prop.Converter.ConvertFromInvariantString((string)value);
+         return value;
+      }
+
       protected override bool SerializeToXmlElement(XmlWriter writer, string elementName)
       {
          if (writer != null)
@@ -120,7 +136,7 @@ namespace HttpCommander.cfg
 
    public sealed class WhiteSpaceTrimCommaDelimitedStringCollectionConverter : ConfigurationConverterBase
    {
-      internal bool ValidateType(object value, Type expected)
+      public static bool ValidateType(object value, Type expected)
       {
          bool result;
 
@@ -137,9 +153,8 @@ namespace HttpCommander.cfg
          object value,
          Type type)
       {
-         if (!ValidateType(value, typeof(CommaDelimitedStringCollection)))
-            return "";
-         return value.ToString();
+         var list = value as IEnumerable<string>;
+         return list == null ? "" : string.Join(",", list);
       }
 
       override public object ConvertFrom(
@@ -151,7 +166,7 @@ namespace HttpCommander.cfg
             return null;
 
          String[] arr = ((string) data).Split(new char[] { ',', ';', '|' });
-         var result = new CommaDelimitedStringCollection();
+         var result = new List<string>();
          for (int i = 0; i < arr.Length; i++)
          {
             arr[i] = arr[i].Trim();
@@ -172,10 +187,10 @@ namespace HttpCommander.cfg
          object value,
          Type type)
       {
-         if (!converter.ValidateType(value, typeof(TEnum)))
+         if (!WhiteSpaceTrimCommaDelimitedStringCollectionConverter.ValidateType(value, typeof(TEnum)))
             return "";
 
-         CommaDelimitedStringCollection result = new CommaDelimitedStringCollection();
+         var result = new List<string>();
          String[] names = Enum.GetNames(typeof(TEnum));
          Array values = Enum.GetValues(typeof(TEnum));
          ulong numValue = (ulong) Convert.ChangeType(value, typeof(ulong));
@@ -193,7 +208,7 @@ namespace HttpCommander.cfg
          System.Globalization.CultureInfo ci,
          object data)
       {
-         CommaDelimitedStringCollection arr = (CommaDelimitedStringCollection) converter.ConvertFrom(data);
+         var arr = (List<string>) converter.ConvertFrom(data);
          if (arr == null)
             return null;
          String[] names = Enum.GetNames(typeof(TEnum));
@@ -228,10 +243,10 @@ namespace HttpCommander.cfg
          object value,
          Type type)
       {
-         if (!converter.ValidateType(value, typeof(List<TEnum>)))
+         if (!WhiteSpaceTrimCommaDelimitedStringCollectionConverter.ValidateType(value, typeof(List<TEnum>)))
             return "";
 
-         var result = new CommaDelimitedStringCollection();
+         var result = new List<string>();
          foreach (TEnum val in (List<TEnum>) value)
          {
             result.Add(val.ToString());
@@ -245,7 +260,7 @@ namespace HttpCommander.cfg
          System.Globalization.CultureInfo ci,
          object data)
       {
-         CommaDelimitedStringCollection arr = (CommaDelimitedStringCollection) converter.ConvertFrom(data);
+         var arr = (List<string>) converter.ConvertFrom(data);
          if (arr == null)
             return null;
          var result = new List<TEnum>();
@@ -279,10 +294,10 @@ namespace HttpCommander.cfg
          object value,
          Type type)
       {
-         if (!converter.ValidateType(value, typeof(List<MetaDataField>)))
+         if (!WhiteSpaceTrimCommaDelimitedStringCollectionConverter.ValidateType(value, typeof(List<MetaDataField>)))
             return "";
 
-         var result = new CommaDelimitedStringCollection();
+         var result = new List<string>();
          foreach (MetaDataField field in (List<MetaDataField>) value)
          {
             if (field.Name == "title" || field.Name == "value" || field.Name == "userlastmodified" ||
@@ -299,7 +314,7 @@ namespace HttpCommander.cfg
          System.Globalization.CultureInfo ci,
          object data)
       {
-         CommaDelimitedStringCollection arr = (CommaDelimitedStringCollection) converter.ConvertFrom(data);
+         var arr = (List<string>) converter.ConvertFrom(data);
          if (arr == null)
             return null;
 
@@ -323,6 +338,8 @@ namespace HttpCommander.cfg
 
    public sealed class DisplayedDefaultColumnsInListConverter : ConfigurationConverterBase
    {
+      public const int MinimumColumnWidth = 20;
+
       private WhiteSpaceTrimCommaDelimitedStringCollectionConverter converter = new WhiteSpaceTrimCommaDelimitedStringCollectionConverter();
 
       override public object ConvertTo(
@@ -331,13 +348,13 @@ namespace HttpCommander.cfg
          object value,
          Type type)
       {
-         if (!converter.ValidateType(value, typeof(Dictionary<string, bool>)))
+         if (!WhiteSpaceTrimCommaDelimitedStringCollectionConverter.ValidateType(value, typeof(Dictionary<string, bool>)))
             return "";
 
-         var result = new CommaDelimitedStringCollection();
+         var result = new List<string>();
          foreach (KeyValuePair<string, bool> pair in (Dictionary<string, bool>) value)
          {
-            if (Configuation._forbiddenGridColumnTitles.Contains(pair.Key, StringComparer.InvariantCultureIgnoreCase))
+            if (HttpCommanderSettings._forbiddenGridColumnTitles.Contains(pair.Key, StringComparer.InvariantCultureIgnoreCase))
                continue;
             result.Add(pair.Key + ':' + pair.Value);
          }
@@ -352,12 +369,12 @@ namespace HttpCommander.cfg
       {
          var dict = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
 
-         foreach (var title in Configuation._registeredGridColumnTitles)
+         foreach (var title in HttpCommanderSettings._registeredGridColumnTitles)
             dict[title] = false;
 
          if (dict.Keys.Contains("name", StringComparer.InvariantCultureIgnoreCase))
             dict["name"] = true; //for compatibility
-         CommaDelimitedStringCollection arr = (CommaDelimitedStringCollection) converter.ConvertFrom(data);
+         var arr = (List<string>) converter.ConvertFrom(data);
          if (arr != null)
          {
             foreach (string inarr in arr)
@@ -371,7 +388,7 @@ namespace HttpCommander.cfg
                {
                   continue;
                }
-               if (Configuation._forbiddenGridColumnTitles.Contains(titleString, StringComparer.InvariantCultureIgnoreCase))
+               if (HttpCommanderSettings._forbiddenGridColumnTitles.Contains(titleString, StringComparer.InvariantCultureIgnoreCase))
                {
                   continue;
                }
@@ -385,20 +402,56 @@ namespace HttpCommander.cfg
       }
    }
 
+   public delegate void ValueChangedEventHandler(object sender);
+
    public abstract class ValueCollectionElementBase : CommonElement
    {
-      private string origValue;
+      private object origValue;
+      protected readonly object synchRoot = new object();
 
-      public abstract string Value { get; set; }
+      public event ValueChangedEventHandler ValueChanged;
+
+      public virtual string Value
+      {
+         get { return Convert.ToString(this["value"]); }
+         set { this["value"] = value; }
+      }
+
+      protected void OnValueChanged(object sender)
+      {
+         ValueChangedEventHandler handler = ValueChanged;
+         if (handler != null)
+            handler(sender);
+      }
+
+      public virtual bool EqualValues(object o1, object o2)
+      {
+         return Equals(o1, o2);
+      }
+
+      protected static bool EqualLists<T>(object o1, object o2)
+      {
+         var l1 = o1 as List<T>;
+         var l2 = o2 as List<T>;
+         return l1 == l2 || (l1 != null && l2 != null && l1.SequenceEqual(l2));
+      }
+
+      protected static bool EqualDictionaries<TKey, TValue>(object o1, object o2)
+      {
+         var d1 = o1 as Dictionary<TKey, TValue>;
+         var d2 = o2 as Dictionary<TKey, TValue>;
+         return d1 == d2 || (d1 != null && d2 != null && d1.Count == d2.Count &&
+            d1.All(p => d2.ContainsKey(p.Key) && Equals(d2[p.Key], p.Value)));
+      }
 
       protected override bool IsModified()
       {
-         return base.IsModified() || this.Value != origValue;
+         return base.IsModified() || !EqualValues(this["value"], origValue);
       }
 
       protected override void PostDeserialize()
       {
-         origValue = this.Value;
+         origValue = this["value"];
       }
    }
 
@@ -408,16 +461,16 @@ namespace HttpCommander.cfg
 
       [ConfigurationProperty("value", IsRequired = false, DefaultValue = "")]
       [TypeConverter(typeof(WhiteSpaceTrimCommaDelimitedStringCollectionConverter))]
-      public CommaDelimitedStringCollection Collection
+      public List<string> Collection
       {
-         get { return (CommaDelimitedStringCollection) this["value"]; }
+         get { return (List<string>) this["value"]; }
          set { this["value"] = value; }
       }
 
       public override string Value
       {
          get { return (string) collConverter.ConvertTo(Collection, typeof(string)); }
-         set { this.Collection = (CommaDelimitedStringCollection) collConverter.ConvertFrom(value); }
+         set { this.Collection = (List<string>) collConverter.ConvertFrom(value); }
       }
    }
 
@@ -433,17 +486,22 @@ namespace HttpCommander.cfg
          set { this["value"] = value; }
       }
 
-      public override string Value
+      public new List<FileAttributes> Value
       {
-         get { return (string) converter.ConvertTo(Collection, typeof(string)); }
-         set { this.Collection = (FileAttributes) converter.ConvertFrom(value); }
+         get { return Enum.GetValues(typeof(FileAttributes)).Cast<FileAttributes>().Where(a => (Collection & a) != 0).ToList(); }
+         set { this.Collection = value.Aggregate((FileAttributes)0, (all, a) => all | a); }
+      }
+
+      public FileAttributes EnumValue
+      {
+         get { return Collection; }
       }
    }
 
    public class StringProp : CommonElement
    {
       [ConfigurationProperty("value", IsRequired = false)]
-      public string Value
+      public virtual string Value
       {
          get { return (string) this["value"]; }
          set { this["value"] = value; }

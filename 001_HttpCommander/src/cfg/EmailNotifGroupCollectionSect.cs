@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Configuration;
 using System.Web;
-using StorageServer;
 
 namespace HttpCommander.cfg
 {
@@ -31,6 +30,10 @@ namespace HttpCommander.cfg
             EmailNotifGroup prop = new EmailNotifGroup();
             BaseAdd(prop);
             return prop;
+        }
+        public new System.Collections.Generic.IEnumerator<EmailNotifGroup> GetEnumerator()
+        {
+            return System.Linq.Enumerable.Cast<EmailNotifGroup>(this).GetEnumerator();
         }
         public void Add(EmailNotifGroup group)
         {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Web;
 using System.Web.Hosting;
 using System.Web.UI;
-using StorageServer;
 using System.Web.Security;
 
 namespace HttpCommander.cfg

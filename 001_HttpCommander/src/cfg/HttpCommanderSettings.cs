@@ -135,15 +135,15 @@ namespace HttpCommander.cfg
         }
 
         protected static System.Configuration.ConfigurationConverterBase converter = new DisplayedDefaultColumnsInListConverter();
-        public override string Value
+        public new Dictionary<ColumnNameWidthPair, bool> Value
         {
             get
             {
-                return (string)converter.ConvertTo(Collection, typeof(string));
+                return Collection.ToDictionary(p => new ColumnNameWidthPair(p.Key, 0), p => p.Value);
             }
             set
             {
-                this.Collection = (Dictionary<string, bool>)converter.ConvertFrom(value);
+                this.Collection = value.ToDictionary(p => p.Key.Name, p => p.Value, StringComparer.InvariantCultureIgnoreCase);
             }
         }
     }
@@ -206,9 +206,9 @@ namespace HttpCommander.cfg
 
         [System.Configuration.ConfigurationProperty("Administrators",
             IsRequired = true)]
-        public WhiteSpaceTrimCommaDelimitedValueElement Administrators
+        public AdministratorsProp Administrators
         {
-            get { return (WhiteSpaceTrimCommaDelimitedValueElement)this["Administrators"]; }
+            get { return (AdministratorsProp)this["Administrators"]; }
         }
 
         [System.Configuration.ConfigurationProperty("ShowDiagnosticsASPXOnlyForAdmins",
@@ -299,6 +299,75 @@ namespace HttpCommander.cfg
         {
             get { return (StringProp)this["Version"]; }
         }
+        [System.Configuration.ConfigurationProperty("AnonymousUserName",
+            IsRequired = false)]
+        public StringProp AnonymousUserName
+        {
+            get { return (StringProp)this["AnonymousUserName"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("ApplicationName",
+            IsRequired = false)]
+        public ApplicationNameProps ApplicationName
+        {
+            get { return (ApplicationNameProps)this["ApplicationName"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("AutoReadAssignShares",
+            IsRequired = false)]
+        public AutoReadAssignSharesProp AutoReadAssignShares
+        {
+            get { return (AutoReadAssignSharesProp)this["AutoReadAssignShares"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("BasicAuthenticationRealm",
+            IsRequired = false)]
+        public StringProp BasicAuthenticationRealm
+        {
+            get { return (StringProp)this["BasicAuthenticationRealm"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("ErrorsMaxCount",
+            IsRequired = false)]
+        public ErrorsMaxCountProp ErrorsMaxCount
+        {
+            get { return (ErrorsMaxCountProp)this["ErrorsMaxCount"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("HideFilesStartingWithDot",
+            IsRequired = false)]
+        public HideFilesStartingWithDotProp HideFilesStartingWithDot
+        {
+            get { return (HideFilesStartingWithDotProp)this["HideFilesStartingWithDot"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("IsDemoMode",
+            IsRequired = false)]
+        public IsDemoModeProp IsDemoMode
+        {
+            get { return (IsDemoModeProp)this["IsDemoMode"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("TemporaryFileLifeInterval",
+            IsRequired = false)]
+        public TemporaryFileLifeIntervalProp TemporaryFileLifeInterval
+        {
+            get { return (TemporaryFileLifeIntervalProp)this["TemporaryFileLifeInterval"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("VirtualHttpCommanderPath",
+            IsRequired = false)]
+        public VirtualHttpCommanderPathProp VirtualHttpCommanderPath
+        {
+            get { return (VirtualHttpCommanderPathProp)this["VirtualHttpCommanderPath"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("WindowsUsersWithFormAuth",
+            IsRequired = false)]
+        public WindowsUsersWithFormAuthProp WindowsUsersWithFormAuth
+        {
+            get { return (WindowsUsersWithFormAuthProp)this["WindowsUsersWithFormAuth"]; }
+        }
     }
 
     public class ActiveDirectorySect : ConfigElementDeepCopy
@@ -308,6 +377,19 @@ namespace HttpCommander.cfg
         public BoolDefaultTrueProp UseUniversalWayToReadGroups
         {
             get { return (BoolDefaultTrueProp)this["UseUniversalWayToReadGroups"]; }
+        }
+        [System.Configuration.ConfigurationProperty("DefaultDomain",
+            IsRequired = false)]
+        public StringProp DefaultDomain
+        {
+            get { return (StringProp)this["DefaultDomain"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("LDAPContainer",
+            IsRequired = false)]
+        public LDAPContainerProp LDAPContainer
+        {
+            get { return (LDAPContainerProp)this["LDAPContainer"]; }
         }
     }
 
@@ -357,9 +439,9 @@ namespace HttpCommander.cfg
 
         [System.Configuration.ConfigurationProperty("AvailableDetailsTitles",
             IsRequired = true)]
-        public WhiteSpaceTrimCommaDelimitedValueElement AvailableDetailsTitles
+        public AvailableMetaDataTitlesProp AvailableDetailsTitles
         {
-            get { return (WhiteSpaceTrimCommaDelimitedValueElement)this["AvailableDetailsTitles"]; }
+            get { return (AvailableMetaDataTitlesProp)this["AvailableDetailsTitles"]; }
         }
 
         [System.Configuration.ConfigurationProperty("DetailsFields",
@@ -428,6 +510,47 @@ namespace HttpCommander.cfg
         public BoolDefaultTrueProp EnableLinkToFile
         {
             get { return (BoolDefaultTrueProp)this["EnableLinkToFile"]; }
+        }
+        [System.Configuration.ConfigurationProperty("StyleThemeName",
+            IsRequired = false)]
+        public StringProp StyleThemeName
+        {
+            get { return (StringProp)this["StyleThemeName"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("EnableDownloadsCounting",
+            IsRequired = false)]
+        public EnableDownloadsCountingProp EnableDownloadsCounting
+        {
+            get { return (EnableDownloadsCountingProp)this["EnableDownloadsCounting"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("IconSetPath",
+            IsRequired = false)]
+        public IconSetPathProp IconSetPath
+        {
+            get { return (IconSetPathProp)this["IconSetPath"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("IconSetExt",
+            IsRequired = false)]
+        public IconSetExtProp IconSetExt
+        {
+            get { return (IconSetExtProp)this["IconSetExt"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("BulkMailSendSettings",
+            IsRequired = false)]
+        public BulkMailSendSettingsProps BulkMailSendSettings
+        {
+            get { return (BulkMailSendSettingsProps)this["BulkMailSendSettings"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("EMailFromName",
+            IsRequired = false)]
+        public EMailFromNameProps EMailFromName
+        {
+            get { return (EMailFromNameProps)this["EMailFromName"]; }
         }
     }
 
@@ -549,6 +672,13 @@ namespace HttpCommander.cfg
         public BoolDefaultFalseProp EnableOpenOfficeEdit
         {
             get { return (BoolDefaultFalseProp)this["EnableOpenOfficeEdit"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("AnonymousEditingOffice",
+            IsRequired = false)]
+        public AnonymousEditingOfficeProp AnonymousEditingOffice
+        {
+            get { return (AnonymousEditingOfficeProp)this["AnonymousEditingOffice"]; }
         }
     }
 

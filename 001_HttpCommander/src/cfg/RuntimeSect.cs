@@ -9,8 +9,6 @@ using System.Security.Principal;
 using System.Web.Configuration;
 using System.Web.Hosting;
 using System.Web.UI;
-using HttpCommander.Admin;
-using Microsoft.IdentityModel.Clients.ActiveDirectory;
 
 namespace HttpCommander.cfg
 {

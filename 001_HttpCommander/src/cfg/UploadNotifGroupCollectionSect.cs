@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Configuration;
 using System.Web;
-using StorageServer;
 
 namespace HttpCommander.cfg
 {
