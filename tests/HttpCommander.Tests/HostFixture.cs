@@ -1,0 +1,165 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading;
+using Xunit;
+
+namespace HttpCommander.Tests
+{
+    /// <summary>
+    /// Starts the back end as ./run serves it (fastcgi-mono-server4 behind nginx) on a free loopback port, on a copy of
+    /// web/ whose data folder the tests fill themselves.
+    /// </summary>
+    public sealed class HostFixture : IDisposable
+    {
+        private readonly Process run;
+
+        public string Root { get; private set; }
+        public string WebDir { get; private set; }
+        public string DataDir { get; private set; }
+        public string FilesDir { get; private set; }
+        public Uri BaseUri { get; private set; }
+
+        public HostFixture()
+        {
+            Root = FindRoot();
+            WebDir = Path.Combine(Path.GetTempPath(), "hc-tests-" + Guid.NewGuid().ToString("N"));
+            CopyDirectory(Path.Combine(Root, "web"), WebDir);
+            DataDir = Path.Combine(WebDir, "Data");
+            FilesDir = Path.Combine(DataDir, "Documents");
+            PrepareData();
+
+            int port = FreePort(), fcgiPort = FreePort();
+            BaseUri = new Uri(string.Format("http://127.0.0.1:{0}/", port));
+            var start = new ProcessStartInfo("bash", "\"" + Path.Combine(Root, "run") + "\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardError = true,
+                RedirectStandardOutput = true,
+            };
+            start.EnvironmentVariables["PORT"] = port.ToString();
+            start.EnvironmentVariables["FCGI_PORT"] = fcgiPort.ToString();
+            start.EnvironmentVariables["WEB_DIR"] = WebDir;
+            run = Process.Start(start);
+            run.BeginErrorReadLine();
+            run.BeginOutputReadLine();
+            WaitUntilServing();
+        }
+
+        /// <summary>A tree of files with different names, sizes and dates; the folder "Documents" is the users' root folder.</summary>
+        private void PrepareData()
+        {
+            File.WriteAllText(Path.Combine(DataDir, "Accounts.xml"), @"<Accounts><Users>
+  <User><Name>admin</Name><Password>admin</Password></User>
+  <User><Name>demo</Name><Password>demo</Password></User>
+  <User><Name>guest</Name><Password>guest</Password></User>
+</Users><Groups><Group><Name>Users</Name><Users><string>admin</string><string>demo</string></Users></Group></Groups></Accounts>");
+            File.WriteAllText(Path.Combine(DataDir, "Folders.xml"), @"<Folders>
+  <Folder><Name>Documents</Name><Location>%APPROOT%/Data/Documents</Location>
+    <GroupPermissions><Permission><IdentityName>Users</IdentityName></Permission></GroupPermissions></Folder>
+  <Folder><Name>Private</Name><Location>%APPROOT%/Data/Private</Location>
+    <UserPermissions><Permission><IdentityName>admin</IdentityName></Permission></UserPermissions></Folder>
+  <Folder><Name>Pictures</Name><Location>%APPROOT%/Data/Pictures</Location>
+    <GroupPermissions><Permission><IdentityName>Users</IdentityName>
+      <ListRestriction><Type>Allow</Type><Extensions><string>png</string></Extensions></ListRestriction></Permission></GroupPermissions></Folder>
+</Folders>");
+            Directory.CreateDirectory(Path.Combine(DataDir, "Private"));
+            Directory.CreateDirectory(Path.Combine(DataDir, "Pictures"));
+            WriteFile(Path.Combine(DataDir, "Pictures", "cat.png"), 10, DateTime.Now);
+            WriteFile(Path.Combine(DataDir, "Pictures", "cat.txt"), 10, DateTime.Now);
+            Directory.CreateDirectory(Path.Combine(FilesDir, "Reports", "2026"));
+            Directory.CreateDirectory(Path.Combine(FilesDir, "Archive"));
+            WriteFile(Path.Combine(FilesDir, "b-notes.txt"), 300, new DateTime(2026, 3, 1));
+            WriteFile(Path.Combine(FilesDir, "a-budget.xls"), 10, new DateTime(2026, 1, 1));
+            WriteFile(Path.Combine(FilesDir, "c-photo.png"), 2000, new DateTime(2026, 2, 1));
+            WriteFile(Path.Combine(FilesDir, "Reports", "2026", "q1-report.txt"), 50, new DateTime(2026, 4, 1));
+            WriteFile(Path.Combine(FilesDir, "Archive", "old-report.txt"), 40, new DateTime(2025, 4, 1));
+            WriteFile(Path.Combine(FilesDir, ".hidden-report.txt"), 5, new DateTime(2026, 5, 1));
+            for (int i = 0; i < 25; i++)
+                WriteFile(Path.Combine(FilesDir, "Archive", string.Format("scan-{0:00}.pdf", i)), 1, new DateTime(2024, 1, 1));
+        }
+
+        public static void WriteFile(string path, int size, DateTime modified)
+        {
+            File.WriteAllBytes(path, new byte[size]);
+            File.SetLastWriteTime(path, modified);
+        }
+
+        private void WaitUntilServing()
+        {
+            var deadline = DateTime.UtcNow.AddMinutes(3);
+            while (DateTime.UtcNow < deadline)
+            {
+                if (run.HasExited)
+                    throw new InvalidOperationException("./run stopped with exit code " + run.ExitCode);
+                try
+                {
+                    using (var client = new HttpClient())
+                    {
+                        var response = client.GetAsync(new Uri(BaseUri, "Login.aspx")).Result;
+                        if (response.StatusCode == HttpStatusCode.OK)
+                            return;
+                    }
+                }
+                catch (AggregateException)
+                {
+                }
+                Thread.Sleep(1000);
+            }
+            throw new TimeoutException("The back end did not answer on " + BaseUri);
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                if (!run.HasExited)
+                {
+                    Process.Start("kill", "-TERM " + run.Id).WaitForExit();
+                    run.WaitForExit(20000);
+                }
+            }
+            finally
+            {
+                try { Directory.Delete(WebDir, true); } catch (IOException) { }
+            }
+        }
+
+        private static string FindRoot()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (dir != null && !File.Exists(Path.Combine(dir, "HttpCommander.csproj")))
+                dir = Path.GetDirectoryName(dir.TrimEnd(Path.DirectorySeparatorChar));
+            if (dir == null)
+                throw new InvalidOperationException("The project root was not found.");
+            return dir;
+        }
+
+        private static void CopyDirectory(string from, string to)
+        {
+            Directory.CreateDirectory(to);
+            foreach (string dir in Directory.GetDirectories(from))
+                if (Path.GetFileName(dir) != "bin")
+                    CopyDirectory(dir, Path.Combine(to, Path.GetFileName(dir)));
+            foreach (string file in Directory.GetFiles(from))
+                File.Copy(file, Path.Combine(to, Path.GetFileName(file)));
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+
+    [CollectionDefinition("host")]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+}
