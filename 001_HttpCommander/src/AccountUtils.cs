@@ -490,6 +490,11 @@ namespace HttpCommander
 			return i1.EqualsWeak(i2);
 		}
 
+		public static bool EqualsWeak(string userName, IUserIdentity identity)
+		{
+			return EqualsWeak(GetUserIdentity(userName), identity);
+		}
+
 		public static bool EqualsWeak(IGroupIdentity i1, IGroupIdentity i2)
 		{
 			if (i1 == null)

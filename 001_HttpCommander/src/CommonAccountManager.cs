@@ -25,6 +25,58 @@ namespace HttpCommander
                     select x.Identity).ToArray();
         }
 
+        #region The members of IAccountManager keyed by names (the stores of directories are read-only)
+
+        public List<string> GetGroupsNames(string userName)
+        {
+            return GetUserGroupIdentities(userName).Select(g => g.Name).ToList();
+        }
+
+        public string GetHomeFolder(string userName)
+        {
+            return null;
+        }
+
+        public User GetUser(string userName)
+        {
+            return GetUser(AccountUtils.GetUserIdentity(userName));
+        }
+
+        public ValidateUserResult ValidateUser(string name, string password)
+        {
+            return ValidateUser(AccountUtils.GetUserIdentity(name), password);
+        }
+
+        public bool ExistsUser(string name)
+        {
+            return ExistsUser(AccountUtils.GetUserIdentity(name));
+        }
+
+        public bool UserHasEmail(string name)
+        {
+            User user = GetUser(name);
+            return user != null && !string.IsNullOrEmpty(user.Email);
+        }
+
+        public ValidateUserResult ValidateUserHash(string name, string passwordHash)
+        {
+            return ValidateUserHash(AccountUtils.GetUserIdentity(name), passwordHash);
+        }
+
+        public void ChangePassword(string userName, string oldPassword, string newPassword)
+        {
+            ChangePassword(AccountUtils.GetUserIdentity(userName), oldPassword, newPassword);
+        }
+
+        public bool EmailUserPassword(string name) { throw new NotSupportedException(); }
+        public void DeleteUser(string userName) { throw new NotSupportedException(); }
+        public void RenameUser(string oldUserName, string newUserName) { throw new NotSupportedException(); }
+        public void SetPassword(string userName, string password) { throw new NotSupportedException(); }
+        public void DeleteGroup(string groupName) { throw new NotSupportedException(); }
+        public void RenameGroup(string oldGroupName, string newGroupName) { throw new NotSupportedException(); }
+
+        #endregion
+
         public virtual List<User> GetUsers()
         {
             return accounts.Users;
@@ -118,18 +170,18 @@ namespace HttpCommander
         public virtual GroupWithUsersBulkMailingCollection GetMailingList()
         {
             GroupWithUsersBulkMailingCollection resultMailingCollection = new GroupWithUsersBulkMailingCollection();
-            if (Utils.UserSettings.UI.BulkMailSendSettings.Value != Utils.BulkMailSendMode.Disabled && accounts.Groups != null)
+            if (Utils.UserSettings.UI.BulkMailSendSettings.Value != BulkMailListView.Disabled && accounts.Groups != null)
             {
                 foreach (Group group in accounts.Groups)
                 {
                     if (group != null && group.Users != null)
                     {
-                        foreach (IUserIdentity userIdentity in group.Users)
+                        foreach (IUserIdentity userIdentity in group.Users.Select(name => AccountUtils.GetUserIdentity(name)))
                         {
                             User foundUser = GetUser(userIdentity);
                             if (foundUser != null && !String.IsNullOrEmpty(foundUser.Email) && group.Identity != null && !String.IsNullOrEmpty(group.Identity.Name))
                             {
-                                GroupWithUsersBulkMailing groupWithUserMailing = new GroupWithUsersBulkMailing(group.Identity.Name);
+                                GroupWithUsersBulkMailing groupWithUserMailing = new GroupWithUsersBulkMailing(group.Identity.Name, null);
                                 try
                                 {
                                     groupWithUserMailing.AddUser(new UserBulkMailing(foundUser.Identity.Name, foundUser.Email));

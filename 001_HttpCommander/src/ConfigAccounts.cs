@@ -9,7 +9,7 @@ namespace HttpCommander
     using Newtonsoft.Json;
 
     [JsonObject(MemberSerialization.OptIn)]
-    public class User : IEquatable<User>
+    public class User : IEquatable<User>, IComparable<User>
     {
         [JsonProperty("name")]
         public String Name;
@@ -53,6 +53,21 @@ namespace HttpCommander
         public User(String name)
             : this(name, null, null, null)
         { }
+
+        public User(IUserIdentity identity)
+            : this(identity.Name)
+        { }
+
+        [System.Xml.Serialization.XmlIgnore]
+        public IUserIdentity Identity
+        {
+            get { return AccountUtils.GetUserIdentity(Name); }
+        }
+
+        public int CompareTo(User other)
+        {
+            return String.Compare(Name, other.Name, StringComparison.OrdinalIgnoreCase);
+        }
 
         public void NormalizePassword()
         {
@@ -150,7 +165,7 @@ namespace HttpCommander
     }
 
     [JsonObject(MemberSerialization.OptIn)]
-    public class Group : IEquatable<Group>
+    public class Group : IEquatable<Group>, IComparable<Group>
     {
         [JsonProperty("name")]
         public String Name;
@@ -174,6 +189,30 @@ namespace HttpCommander
         public Group(String name)
         {
             Name = name;
+        }
+
+        public Group(IGroupIdentity identity)
+            : this(identity.Name)
+        { }
+
+        public Group(IGroupIdentity identity, IEnumerable<IUserIdentity> users)
+            : this(identity.Name, users.Select(user => user.Name).ToList())
+        { }
+
+        [System.Xml.Serialization.XmlIgnore]
+        public IGroupIdentity Identity
+        {
+            get { return AccountUtils.GetGroupIdentity(Name); }
+        }
+
+        public void AddMember(IUserIdentity user)
+        {
+            AddMember(user.Name);
+        }
+
+        public int CompareTo(Group other)
+        {
+            return String.Compare(Name, other.Name, StringComparison.OrdinalIgnoreCase);
         }
 
         public void AddMember(String userName)

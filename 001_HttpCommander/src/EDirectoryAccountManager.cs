@@ -25,7 +25,7 @@ namespace HttpCommander
 		{
 			try
 			{
-				if (Utils.UserSettings.UI.BulkMailSendSettings.Value == BulkMailSendSettings.OneByOne)
+				if (Utils.UserSettings.UI.BulkMailSendSettings.Value == BulkMailListView.Disabled)
 				{
 					List<string> users;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Web.UI;
 using System.Text;
-using HttpCommander.ActiveDirManagement;
 
 namespace HttpCommander
 {

@@ -18,7 +18,7 @@ namespace HttpCommander
             {
                 return new IGroupIdentity[0];
             }
-            return this.accounts.Groups.Where(x => x.Users.Contains(userIdentity)).Select(x => x.Identity).ToArray();
+            return this.accounts.Groups.Where(x => x.Users.Contains(userIdentity.Name, StringComparer.OrdinalIgnoreCase)).Select(x => x.Identity).ToArray();
         }
         
         public virtual List<User> GetUsers()
@@ -115,7 +115,7 @@ namespace HttpCommander
         public virtual GroupWithUsersBulkMailingCollection GetMailingList()
         {
             GroupWithUsersBulkMailingCollection result = new GroupWithUsersBulkMailingCollection();
-            if (Utils.UserSettings.UI.BulkMailSendSettings.Value == ListOption.None || this.accounts.Groups == null)
+            if (Utils.UserSettings.UI.BulkMailSendSettings.Value == BulkMailListView.Disabled || this.accounts.Groups == null)
             {
                 return result;
             }
@@ -127,7 +127,7 @@ namespace HttpCommander
                 {
                     continue;
                 }
-                foreach (IUserIdentity userIdentity in group.Users)
+                foreach (IUserIdentity userIdentity in group.Users.Select(name => AccountUtils.GetUserIdentity(name)))
                 {
                     user = this.GetUser((GenericUserIdentity)userIdentity);
                     if (user == null || String.IsNullOrEmpty(user.Email) || group.Identity == null || String.IsNullOrEmpty(group.Identity.Name))

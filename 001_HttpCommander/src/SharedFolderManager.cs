@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using HttpCommander.SharedFolder;
 
 namespace HttpCommander
 {
@@ -54,6 +53,21 @@ namespace HttpCommander
         }
 
         public void DeleteFolder(string folderName)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public List<Folder> GetFolders(string userName, List<string> groups)
+        {
+            return GetFolders(AccountUtils.GetUserIdentity(userName), groups.Select(g => AccountUtils.GetGroupIdentity(g)));
+        }
+
+        public void AddFolder(string data)
+        {
+            throw new System.NotImplementedException();
+        }
+
+        public void UpdateFolder(string data)
         {
             throw new System.NotImplementedException();
         }

@@ -4,10 +4,9 @@ using System.Linq;
 
 namespace HttpCommander
 {
-    public class ShibbolethAccountManager : IAccountManager
+    public class ShibbolethAccountManager : CommonAccountManager, IAccountManager
     {
         private static readonly ShibbolethAccountManager instance = new ShibbolethAccountManager();
-        Accounts accounts = new Accounts();
 
         private ShibbolethAccountManager()
         {
@@ -46,7 +45,7 @@ namespace HttpCommander
 
             foreach (var group in accounts.Groups)
             {
-                if (group.Users.Contains(userIdentity))
+                if (group.Users.Contains(userIdentity.Name, StringComparer.OrdinalIgnoreCase))
                 {
                     userGroupIdentities.Add(group.Identity);
                 }
@@ -168,7 +167,7 @@ namespace HttpCommander
             if (existsGroup != null)
             {
                 if (group.Users == null)
-                    group.Users = new List<IUserIdentity>();
+                    group.Users = new List<string>();
 
                 foreach (var userIdentity in group.Users)
                 {
@@ -202,7 +201,7 @@ namespace HttpCommander
         public GroupWithUsersBulkMailingCollection GetMailingList()
         {
             var retVal = new GroupWithUsersBulkMailingCollection();
-            if (Utils.UserSettings.UI.BulkMailSendSettings.Value != BulkMailSendSettings.Off && accounts.Groups != null)
+            if (Utils.UserSettings.UI.BulkMailSendSettings.Value != BulkMailListView.Disabled && accounts.Groups != null)
             {
                 foreach (var gr in accounts.Groups)
                 {
@@ -210,10 +209,10 @@ namespace HttpCommander
                     {
                         foreach (var u in gr.Users)
                         {
-                            var user = this.GetUser((GenericUserIdentity)u);
+                            var user = this.GetUser((GenericUserIdentity)AccountUtils.GetUserIdentity(u));
                             if (user != null && !String.IsNullOrEmpty(user.Email) && gr.Identity != null && !String.IsNullOrEmpty(gr.Identity.Name))
                             {
-                                var group = new GroupWithUsersBulkMailing(gr.Identity.Name);
+                                var group = new GroupWithUsersBulkMailing(gr.Identity.Name, null);
                                 try
                                 {
                                     group.AddUser(new UserBulkMailing(user.Identity.Name, user.Email));

@@ -187,6 +187,12 @@ namespace HttpCommander
             }
         }
 
+        /// <summary>Checks a Windows account's password with a logon of the account.</summary>
+        public static ValidateUserResult ValidateUserStatic(IUserIdentity identity, string password)
+        {
+            return ADAccountManager.ValidateUser(identity.Name, password) ? ValidateUserResult.Success : ValidateUserResult.Failure;
+        }
+
         public ValidateUserResult ValidateUser(string name, string password)
         {
             try

@@ -283,7 +283,7 @@ namespace HttpCommander
                 {
                     if (group.Users.Contains(user.Name, StringComparer.OrdinalIgnoreCase))
                     {
-                        group.Users.Remove(userName); // remove from groups
+                        group.Users.RemoveAll(name => User.EqualUserNames(name, userName)); // remove from groups
                     }
                 }
             }
@@ -324,6 +324,8 @@ namespace HttpCommander
 		        if (User.EqualUserNames(accounts.Users[i].Name, oldUserName))
 		        {
 			        accounts.Users[i].Name = newUserName;
+			        foreach (Group group in accounts.Groups)
+				        group.Users = group.Users.Select(name => User.EqualUserNames(name, oldUserName) ? newUserName : name).ToList();
 					if(!Utils.UserSettings.HashUserPasswords)
 						accounts.Users[i].DigestHash = Utils.CalculateDigestHash(newUserName,accounts.Users[i].Password);
 		        }
@@ -402,7 +404,7 @@ namespace HttpCommander
         public void RenameGroup(string oldGroupName, string newGroupName)
         {
             for (int i = 0; i < accounts.Groups.Count; i++)
-                if(accounts.Groups[i].Name == oldGroupName)
+                if(Group.EqualGroupNames(accounts.Groups[i].Name, oldGroupName))
                     accounts.Groups[i].Name = newGroupName;
             
             SaveToXml();

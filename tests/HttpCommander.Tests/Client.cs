@@ -58,6 +58,18 @@ namespace HttpCommander.Tests
             return answer["result"];
         }
 
+        /// <summary>Clicks a button of a WebForms page: posts the page's hidden state with the given fields.</summary>
+        public string Postback(string page, string button, Dictionary<string, string> fields)
+        {
+            string html = GetString(page);
+            var form = new Dictionary<string, string>(fields);
+            form[button] = System.Text.RegularExpressions.Regex.Match(html, "name=\"" + button + "\" value=\"([^\"]*)\"").Groups[1].Value;
+            foreach (System.Text.RegularExpressions.Match hidden in System.Text.RegularExpressions.Regex.Matches(html,
+                "<input type=\"hidden\" name=\"(__[A-Z]+)\" id=\"[^\"]*\" value=\"([^\"]*)\""))
+                form[hidden.Groups[1].Value] = System.Net.WebUtility.HtmlDecode(hidden.Groups[2].Value);
+            return http.PostAsync(page, new FormUrlEncodedContent(form)).Result.Content.ReadAsStringAsync().Result;
+        }
+
         public void Dispose()
         {
             http.Dispose();

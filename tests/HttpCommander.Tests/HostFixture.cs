@@ -4,7 +4,9 @@ using System.IO;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Linq;
 using System.Threading;
+using System.Xml.Linq;
 using Xunit;
 
 namespace HttpCommander.Tests
@@ -13,17 +15,24 @@ namespace HttpCommander.Tests
     /// Starts the back end as ./run serves it (fastcgi-mono-server4 behind nginx) on a free loopback port, on a copy of
     /// web/ whose data folder the tests fill themselves.
     /// </summary>
-    public sealed class HostFixture : IDisposable
+    public class HostFixture : IDisposable
     {
-        private readonly Process run;
+        private readonly Process run, smtp;
 
         public string Root { get; private set; }
         public string WebDir { get; private set; }
         public string DataDir { get; private set; }
         public string FilesDir { get; private set; }
         public Uri BaseUri { get; private set; }
+        /// <summary>The Maildir of the SMTP sink that web.config's mail settings point at.</summary>
+        public string MailDir { get; private set; }
 
-        public HostFixture()
+        public HostFixture() : this("allowedFoldersPaths=%APPROOT%/Data", "listAllowedFoldersPaths=1")
+        {
+        }
+
+        /// <summary>Starts the host; appSettings overrides keys of web.config's appSettings.</summary>
+        protected HostFixture(params string[] appSettings)
         {
             Root = FindRoot();
             WebDir = Path.Combine(Path.GetTempPath(), "hc-tests-" + Guid.NewGuid().ToString("N"));
@@ -31,6 +40,12 @@ namespace HttpCommander.Tests
             DataDir = Path.Combine(WebDir, "Data");
             FilesDir = Path.Combine(DataDir, "Documents");
             PrepareData();
+
+            int smtpPort = FreePort();
+            MailDir = Path.Combine(WebDir, "Mail");
+            smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3",
+                string.Format("-m aiosmtpd -n -l 127.0.0.1:{0} -c aiosmtpd.handlers.Mailbox \"{1}\"", smtpPort, MailDir)) { UseShellExecute = false });
+            Configure(smtpPort, appSettings ?? new string[0]);
 
             int port = FreePort(), fcgiPort = FreePort();
             BaseUri = new Uri(string.Format("http://127.0.0.1:{0}/", port));
@@ -82,6 +97,29 @@ namespace HttpCommander.Tests
                 WriteFile(Path.Combine(FilesDir, "Archive", string.Format("scan-{0:00}.pdf", i)), 1, new DateTime(2024, 1, 1));
         }
 
+        /// <summary>Sets the SMTP port and the given appSettings ("key=value") in the copy of web.config.</summary>
+        private void Configure(int smtpPort, string[] appSettings)
+        {
+            string path = Path.Combine(WebDir, "web.config");
+            var config = XDocument.Load(path);
+            config.Descendants("network").Single().SetAttributeValue("port", smtpPort);
+            var settings = config.Root.Element("appSettings");
+            foreach (string setting in appSettings)
+            {
+                string key = setting.Substring(0, setting.IndexOf('=')), value = setting.Substring(key.Length + 1);
+                settings.Elements("add").Where(e => (string)e.Attribute("key") == key).Remove();
+                settings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
+            }
+            config.Save(path);
+        }
+
+        /// <summary>The e-mails the SMTP sink received.</summary>
+        public string[] Mails()
+        {
+            string dir = Path.Combine(MailDir, "new");
+            return Directory.Exists(dir) ? Directory.GetFiles(dir).Select(File.ReadAllText).ToArray() : new string[0];
+        }
+
         public static void WriteFile(string path, int size, DateTime modified)
         {
             File.WriteAllBytes(path, new byte[size]);
@@ -124,6 +162,8 @@ namespace HttpCommander.Tests
             }
             finally
             {
+                if (!smtp.HasExited)
+                    smtp.Kill();
                 try { Directory.Delete(WebDir, true); } catch (IOException) { }
             }
         }
@@ -158,8 +198,21 @@ namespace HttpCommander.Tests
         }
     }
 
+    /// <summary>The host in demo mode.</summary>
+    public sealed class DemoHostFixture : HostFixture
+    {
+        public DemoHostFixture() : base("isDemoMode=true")
+        {
+        }
+    }
+
     [CollectionDefinition("host")]
     public class HostCollection : ICollectionFixture<HostFixture>
+    {
+    }
+
+    [CollectionDefinition("demo host")]
+    public class DemoHostCollection : ICollectionFixture<DemoHostFixture>
     {
     }
 }

@@ -1,0 +1,1 @@
+<%@ Page Language="C#" Inherits="HttpCommander.Captcha" %><head id="Head1" runat="server" visible="false"></head><form id="formCaptcha" runat="server" visible="false"></form>
