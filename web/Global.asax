@@ -7,6 +7,7 @@
 
     void Session_End(object sender, EventArgs e)
     {
+        HttpCommander.EmailNotifs.Send(Session);
         HttpCommander.GlobalCache.Instance.OnSessionEnd(Session);
     }
 

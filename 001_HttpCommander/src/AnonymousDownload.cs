@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Web;
-using Sphorium.WebDAV.Server.Logic;
 using Sphorium.WebDAV.Server.Framework;
 
 namespace HttpCommander
@@ -39,7 +38,7 @@ namespace HttpCommander
                             case "edit":
                                 if (anonymFile.UserPermission.Download && anonymFile.UserPermission.Modify)
                                 {
-                                    contentType = MimeType.GetMimeType(Path.GetExtension(anonymFile.FilePath));
+                                    contentType = Sphorium.WebDAV.Server.Framework.MimeType.GetMimeType(Path.GetExtension(anonymFile.FilePath));
                                     Download.DownloadFile(context, anonymFile.FilePath, contentType);
                                 }
                                 else
@@ -94,7 +93,7 @@ namespace HttpCommander
                                 FileStream outputStream = null;
                                 try
                                 {
-                                    outputStream = fi.OpenWrite();
+                                    outputStream = fi.Create();
                                     int chunkSize = 1024000;
                                     int readed = 0;
                                     byte[] buffer = new byte[chunkSize];
@@ -233,7 +232,7 @@ namespace HttpCommander
                                 FileStream outputStream = null;
                                 try
                                 {
-                                    outputStream = fi.OpenWrite();
+                                    outputStream = fi.Create();
                                     int chunkSize = 1024000;
                                     int readed = 0;
                                     byte[] buffer = new byte[chunkSize];

@@ -150,7 +150,7 @@ namespace HttpCommander
 
         public override AnonymousLinkTypes LinkType { get { return AnonymousLinkTypes.PublicFolder; } }
 
-        [XmlAttribute("acl", DataType = "int")]
+        [XmlAttribute("acl")]
         public AnonymousPermission ACL { get { return acl; } set { acl = value; } }
 
         [XmlAttribute("ow.up")]

@@ -20,6 +20,7 @@ namespace HttpCommander
             Utils.FoldersManager = Utils.CreateFoldersManager();
 
             GlobalCache.Instance.ToString();
+            AnonymousLinks.Instance.ToString();
             TemporaryFiles.Instance.ToString();
         }
 

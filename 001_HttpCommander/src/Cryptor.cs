@@ -71,6 +71,12 @@ namespace HttpCommander
             return GetTextString(res);
         }
 
+        /// <summary>A secret kept encrypted with the default key, as Base64.</summary>
+        public static string ProtectString(string str)
+        {
+            return Convert.ToBase64String(new Cryptor().EncryptString(str));
+        }
+
         public byte[] Encrypt(byte[] data)
         {
             return Encrypt(data, key, iv);

@@ -280,7 +280,7 @@ namespace HttpCommander
                             SetDefaultErrorResponse(416 /*Requested Range Not Satisfiable*/, optionalHeaders);
                             return false;
                         }
-                        else if (parseResult == RangeHeader.Result.Success)
+                        else if (parseResult == RangeHeader.Result.Ok)
                         {
                             context.Response.StatusCode = 206; //Partial Content
                             byteRangesResponse = new ByteRangesResponse(context, optionalHeaders, stream, rangeHeader.Ranges, contentType, fileLength, packSize);

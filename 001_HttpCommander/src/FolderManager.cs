@@ -5,7 +5,7 @@ using System.Web.Hosting;
 
 namespace HttpCommander
 {
-    public enum AnonymServices { GoogleView, ZohoView, ZohoEdit, MSOEdit, OOOEdit, PixlrEdit }
+    public enum AnonymServices { GoogleView, ZohoView, ZohoEdit, MSOEdit, OOOEdit, PixlrEdit, Share, PublicFolder }
 
     public enum SendEmailMode { Disable, LinksOnly, Any }
 

@@ -203,6 +203,7 @@ namespace HttpCommander
 
                 if (name.EndsWith(@"\..")) name = name.Substring(0, name.Length - 2) + "pp";
                 if (name.StartsWith(@"..\")) name = "pp" + name.Substring(2, name.Length - 2);
+                if (name == "..") name = "pp";
             }
 
             return name;

@@ -15,13 +15,13 @@ namespace HttpCommander
 		{
 			if (!Utils.UserSettings.ShowImagesThumbnail)
 			{
-				Utils.AbortResponse(context, 403, Utils.LocalizationsManager.GetString("ServerPermissionDenied"));
+				HttpContextHelper.AbortResponse(context, 403, Utils.LocalizationsManager.GetString("ServerPermissionDenied"));
 				return;	
 			}
 			
 			if (String.IsNullOrEmpty(context.Request.QueryString["file"]))
 			{
-				Utils.AbortResponse(context, 400, null);
+				HttpContextHelper.AbortResponse(context, 400, null);
 				return;
 			}
 			string fileName = context.Request.QueryString["file"];
@@ -32,13 +32,13 @@ namespace HttpCommander
 			}
 			catch(Exception ex) 
 			{ 
-				Utils.AbortResponse(context, 403, ex.Message);
+				HttpContextHelper.AbortResponse(context, 403, ex.Message);
 				return;
 			}
 	
 			if (!File.Exists(absPath))
 			{
-				Utils.AbortResponse(context, 404, null);
+				HttpContextHelper.AbortResponse(context, 404, null);
 				return;
 			}
 			
@@ -47,13 +47,13 @@ namespace HttpCommander
 			if (!perm.Download && !perm.ListFiles && 
 				!Utils.IsExtensionAllowed(perm, Path.GetExtension(absPath), false))
 			{
-				Utils.AbortResponse(context, 403, Utils.LocalizationsManager.GetString("ServerPermissionDenied"));
+				HttpContextHelper.AbortResponse(context, 403, Utils.LocalizationsManager.GetString("ServerPermissionDenied"));
 				return;
 			}
-			string imageContentType = Utils.GetImageContentType(absPath);
+			string imageContentType = ThumbnailsHelper.GetImageContentType(absPath);
 			if (String.IsNullOrEmpty(imageContentType))
 			{
-				Utils.AbortResponse(context, 403, Utils.LocalizationsManager.GetString("ServerIncorrectImageContentType"));
+				HttpContextHelper.AbortResponse(context, 403, Utils.LocalizationsManager.GetString("ServerIncorrectImageContentType"));
 				return;
 			}
 			
@@ -93,6 +93,7 @@ namespace HttpCommander
 			try
 			{			
 				img = Image.FromFile(absPath);
+				bool alpha = Image.IsAlphaPixelFormat(img.PixelFormat);
 
 				bool transferFile = false;
 				if (img.PropertyIdList.Contains(0x501B)) // PropertyTagThumbnailData
@@ -108,12 +109,11 @@ namespace HttpCommander
 						ms.Close();
 					}
 				}
-				if (thumb == null) thumb = Utils.GenerateThumbImage(img, this.maxWidth, this.maxHeight, out transferFile);
-				if (Utils.RotateImageFromEXIF(ref img, ref thumb)) transferFile = false;
+				if (thumb == null) thumb = ThumbnailsHelper.GenerateThumbImage(img, this.maxWidth, this.maxHeight, out transferFile);
 
 				string ext;
-				System.Drawing.Imaging.ImageFormat fmt = Utils.GetImageFormat(absPath, out imageContentType, out ext);
-				if (Image.IsAlphaPixelFormat(img.PixelFormat))
+				System.Drawing.Imaging.ImageFormat fmt = ThumbnailsHelper.GetImageFormat(absPath, out imageContentType, out ext);
+				if (alpha)
 				{
 					if (ext == "ico" || ext == "jpg")
 					{
@@ -148,11 +148,11 @@ namespace HttpCommander
 							context.Response.TransmitFile(absPath);							
 						}
 					}
-					catch (Exception ex2){ Utils.AbortResponse(context, 403, ex2.Message); }
+					catch (Exception ex2){ HttpContextHelper.AbortResponse(context, 403, ex2.Message); }
 				}
-				else Utils.AbortResponse(context, 403, ex.Message);
+				else HttpContextHelper.AbortResponse(context, 403, ex.Message);
 			}
-			catch (Exception ex){ Utils.AbortResponse(context, 403, ex.Message); }
+			catch (Exception ex){ HttpContextHelper.AbortResponse(context, 403, ex.Message); }
 			finally
 			{
 				if(msTum != null) msTum.Close();

@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.IOSimpleExtension;
 using System.Linq;
 using Sphorium.WebDAV.Server.Framework;
 
@@ -36,7 +35,7 @@ namespace HttpCommander
             if (string.IsNullOrEmpty(filePath))
                 return null;
 
-            string mimeType = MimeType.GetMimeType(Path.GetExtension(filePath));
+            string mimeType = Sphorium.WebDAV.Server.Framework.MimeType.GetMimeType(Path.GetExtension(filePath));
             if (string.IsNullOrEmpty(mimeType) || !mimeType.StartsWith("image", StringComparison.OrdinalIgnoreCase))
             {
                 return null;
@@ -121,17 +120,17 @@ namespace HttpCommander
             switch (orientation)
             {
                 case 2:
-                    return RotateFlipType.Rotate180FlipX;
+                    return RotateFlipType.RotateNoneFlipX;
                 case 3:
                     return RotateFlipType.Rotate180FlipNone;
                 case 4:
-                    return RotateFlipType.RotateNoneFlipX;
+                    return RotateFlipType.Rotate180FlipX;
                 case 5:
-                    return RotateFlipType.Rotate270FlipX;
+                    return RotateFlipType.Rotate90FlipX;
                 case 6:
                     return RotateFlipType.Rotate90FlipNone;
                 case 7:
-                    return RotateFlipType.Rotate90FlipX;
+                    return RotateFlipType.Rotate270FlipX;
                 case 8:
                     return RotateFlipType.Rotate270FlipNone;
                 default:

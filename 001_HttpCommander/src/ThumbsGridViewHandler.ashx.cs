@@ -52,7 +52,7 @@ namespace HttpCommander
                     }
 
                 }
-                context.Response.ContentType = MimeType.GetMimeType(Ext);
+                context.Response.ContentType = Sphorium.WebDAV.Server.Framework.MimeType.GetMimeType(Ext);
                 context.Response.TransmitFile(FileTypeImagePath);
             }
             catch (Exception)
@@ -67,7 +67,7 @@ namespace HttpCommander
 
             if (string.IsNullOrEmpty(context.Request.QueryString["file"]))
             {
-                Utils.AbortResponse(context, (int)System.Net.HttpStatusCode.BadRequest, null);
+                HttpContextHelper.AbortResponse(context, (int)System.Net.HttpStatusCode.BadRequest, null);
                 return;
             }
 
@@ -80,7 +80,7 @@ namespace HttpCommander
             }
             catch (Exception ex)
             {
-                Utils.AbortResponse(context, (int)System.Net.HttpStatusCode.Forbidden, ex.Message);
+                HttpContextHelper.AbortResponse(context, (int)System.Net.HttpStatusCode.Forbidden, ex.Message);
                 return;
             }
             string thumbsTempFolderName = "";
@@ -92,7 +92,7 @@ namespace HttpCommander
 
             if (!File.Exists(filename))
             {
-                Utils.AbortResponse(context, (int)System.Net.HttpStatusCode.NotFound, null);
+                HttpContextHelper.AbortResponse(context, (int)System.Net.HttpStatusCode.NotFound, null);
                 return;
             }
 
@@ -100,7 +100,7 @@ namespace HttpCommander
             if (!p.Download && !p.ListFiles && !Utils.IsExtensionAllowed(p, ext, false)) // no access, view as file
                 sendFileType = true;
 
-            if (string.IsNullOrEmpty(Utils.GetImageContentType(filename)))
+            if (string.IsNullOrEmpty(ThumbnailsHelper.GetImageContentType(filename)))
             {
                 sendFileType = true;
             }
@@ -115,17 +115,17 @@ namespace HttpCommander
 
             string cacheFullPath = null;
             bool fromCache = false;
-            ImageFormat imageFormat = Utils.GetImageFormat(filename, out mimeType, out extension);
+            ImageFormat imageFormat = ThumbnailsHelper.GetImageFormat(filename, out mimeType, out extension);
             if (string.IsNullOrEmpty(thumbsTempFolderName))
             {
                 try
                 {
-                    thumbsTempFolderName = Path.GetTempPath().TrimEnd('\\') + "\\";
+                    thumbsTempFolderName = Path.GetTempPath().TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                 }
                 catch (Exception ex)
                 {
                     thumbsTempFolderName = null;
-                    Utils.NoAccessWriteToThumbnailsTempFolder = true;
+                    ThumbnailsHelper.NoAccessWriteToThumbnailsTempFolder = true;
                     Utils.LogError(ex);
                 }
             }
@@ -140,7 +140,7 @@ namespace HttpCommander
                     catch (Exception ex)
                     {
                         thumbsTempFolderName = null;
-                        Utils.NoAccessWriteToThumbnailsTempFolder = true;
+                        ThumbnailsHelper.NoAccessWriteToThumbnailsTempFolder = true;
                         Utils.LogError(ex);
                     }
                 }
@@ -215,9 +215,7 @@ namespace HttpCommander
                 try
                 {
                     image = Image.FromFile(filename);
-                    newImage = Utils.GenerateThumbImage(image, maxWidth, maxHeight, out rotated);
-                    if (Utils.RotateImageFromEXIF(ref image, ref newImage))
-                        rotated = false; // it already will be rotated
+                    newImage = ThumbnailsHelper.GenerateThumbImage(image, maxWidth, maxHeight, out rotated);
 
                     if (extension == "ico" && Image.IsAlphaPixelFormat(image.PixelFormat))
                     {
@@ -229,7 +227,7 @@ namespace HttpCommander
 
                     context.Response.ContentType = mimeType;
 
-                    if (!Utils.NoAccessWriteToThumbnailsTempFolder)
+                    if (!ThumbnailsHelper.NoAccessWriteToThumbnailsTempFolder)
                     {  // check write access
                         string testFilename = Path.Combine(thumbsTempFolderName, Guid.NewGuid().ToString() + ".test");
                         FileStream fs = null;
@@ -242,7 +240,7 @@ namespace HttpCommander
                         catch (Exception ex)
                         {
                             thumbsTempFolderName = null;
-                            Utils.NoAccessWriteToThumbnailsTempFolder = true;
+                            ThumbnailsHelper.NoAccessWriteToThumbnailsTempFolder = true;
                             Utils.LogError(ex);
                         }
                         finally
@@ -262,7 +260,7 @@ namespace HttpCommander
                     }
 
                     bool save = false;
-                    if (!Utils.NoAccessWriteToThumbnailsTempFolder)
+                    if (!ThumbnailsHelper.NoAccessWriteToThumbnailsTempFolder)
                     {
                         md5Hash = Utils.CalculateMD5Hash(path.ToLower() + File.GetLastWriteTime(filename).ToString("o")) + "." + extension;
                         cacheFullPath = Path.Combine(thumbsTempFolderName, md5Hash);

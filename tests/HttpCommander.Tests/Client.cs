@@ -35,6 +35,21 @@ namespace HttpCommander.Tests
             return Get(path).Content.ReadAsStringAsync().Result;
         }
 
+        public HttpResponseMessage Send(HttpRequestMessage request)
+        {
+            return http.SendAsync(request).Result;
+        }
+
+        public string PostForm(string path, HttpContent form)
+        {
+            return http.PostAsync(path, form).Result.Content.ReadAsStringAsync().Result;
+        }
+
+        public string PostBody(string path, string body)
+        {
+            return http.PostAsync(path, new StringContent(body)).Result.Content.ReadAsStringAsync().Result;
+        }
+
         public JToken Post(string path, string body)
         {
             var response = http.PostAsync(path, new StringContent(body, Encoding.UTF8, "application/json")).Result;

@@ -66,11 +66,11 @@ namespace HttpCommander.Tests
             using (var demo = SignedIn("demo"))
             {
                 var adminRoot = admin.Result("TreeHandler.ashx", "Tree", "Load", "root", "root");
-                Assert.Equal(new[] { "Documents", "Private", "Pictures" }, adminRoot.Select(n => (string)n["text"]).ToArray());
+                Assert.Equal(new[] { "Documents", "Private", "Pictures", "Uploads", "Shared" }, adminRoot.Select(n => (string)n["text"]).ToArray());
                 Assert.True((bool)JObject.Parse((string)adminRoot[0]["permissions"])["upload"]);
 
                 var demoRoot = demo.Result("TreeHandler.ashx", "Tree", "Load", "root", "root");
-                Assert.Equal(new[] { "Documents", "Pictures" }, demoRoot.Select(n => (string)n["text"]).ToArray());
+                Assert.Equal(new[] { "Documents", "Pictures", "Uploads", "Shared" }, demoRoot.Select(n => (string)n["text"]).ToArray());
 
                 var sub = admin.Result("TreeHandler.ashx", "Tree", "Load", "x", "Documents");
                 Assert.Equal(new[] { "Documents/Archive", "Documents/Reports" }, sub.Select(n => (string)n["path"]).ToArray());
@@ -104,7 +104,7 @@ namespace HttpCommander.Tests
                 Assert.Equal(new[] { "a-budget.xls", "Welcome.txt", "b-notes.txt", "c-photo.png" }, Files("type", "DESC"));
 
                 var root = client.Result("GridHandler.ashx", "Grid", "Load", "name", "ASC", "root");
-                Assert.Equal(new[] { "Documents", "Private", "Pictures" }, Names(root));
+                Assert.Equal(new[] { "Documents", "Private", "Pictures", "Uploads", "Shared" }, Names(root));
             }
         }
 

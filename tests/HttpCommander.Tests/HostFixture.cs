@@ -80,7 +80,15 @@ namespace HttpCommander.Tests
   <Folder><Name>Pictures</Name><Location>%APPROOT%/Data/Pictures</Location>
     <GroupPermissions><Permission><IdentityName>Users</IdentityName>
       <ListRestriction><Type>Allow</Type><Extensions><string>png</string></Extensions></ListRestriction></Permission></GroupPermissions></Folder>
+  <Folder><Name>Uploads</Name><Location>%APPROOT%/Data/Uploads</Location>
+    <GroupPermissions><Permission><IdentityName>Users</IdentityName>
+      <CreateRestriction><Type>Deny</Type><Extensions><string>exe</string></Extensions></CreateRestriction></Permission></GroupPermissions></Folder>
+  <Folder><Name>Shared</Name><Location>%APPROOT%/Data/Shared</Location>
+    <GroupPermissions><Permission><IdentityName>Users</IdentityName><Upload>false</Upload><Download>false</Download></Permission></GroupPermissions></Folder>
 </Folders>");
+            Directory.CreateDirectory(Path.Combine(DataDir, "Uploads"));
+            Directory.CreateDirectory(Path.Combine(DataDir, "Shared"));
+            WriteFile(Path.Combine(DataDir, "Shared", "secret.txt"), 10, DateTime.Now);
             Directory.CreateDirectory(Path.Combine(DataDir, "Private"));
             Directory.CreateDirectory(Path.Combine(DataDir, "Pictures"));
             WriteFile(Path.Combine(DataDir, "Pictures", "cat.png"), 10, DateTime.Now);
@@ -103,6 +111,9 @@ namespace HttpCommander.Tests
             string path = Path.Combine(WebDir, "web.config");
             var config = XDocument.Load(path);
             config.Descendants("network").Single().SetAttributeValue("port", smtpPort);
+            config.Root.Element("HttpCommanderSettings").Add(XElement.Parse(@"<EmailNotification><group>
+                <Emails value=""boss@localhost"" /><Events value=""Upload,Download"" /><When value=""Immediate"" />
+                <Paths><path path=""Uploads\Notified\"" /></Paths></group></EmailNotification>"));
             var settings = config.Root.Element("appSettings");
             foreach (string setting in appSettings)
             {

@@ -454,7 +454,7 @@ namespace HttpCommander.cfg
 			while (virtPath.IndexOf("..\\") >= 0 || virtPath.IndexOf("\\..") >= 0)
 				virtPath = virtPath.Replace("..\\", string.Empty).Replace("\\..", string.Empty);
 
-			return virtPath.TrimEnd('\\') + "\\";
+			return virtPath.TrimEnd('\\', Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
 		}
 	}
 

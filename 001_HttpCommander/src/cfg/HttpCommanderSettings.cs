@@ -552,6 +552,20 @@ namespace HttpCommander.cfg
         {
             get { return (EMailFromNameProps)this["EMailFromName"]; }
         }
+
+        [System.Configuration.ConfigurationProperty("MaxWidthThumbnailInGrid",
+            IsRequired = false)]
+        public MaxWidthThumbnailInGridProp MaxWidthThumbnailInGrid
+        {
+            get { return (MaxWidthThumbnailInGridProp)this["MaxWidthThumbnailInGrid"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("MaxHeightThumbnailInGrid",
+            IsRequired = false)]
+        public MaxHeightThumbnailInGridProp MaxHeightThumbnailInGrid
+        {
+            get { return (MaxHeightThumbnailInGridProp)this["MaxHeightThumbnailInGrid"]; }
+        }
     }
 
     public class UploadDownloadSect : ConfigElementDeepCopy
