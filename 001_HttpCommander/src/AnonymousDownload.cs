@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Web;
+using Sphorium.WebDAV.Server.Logic;
 using Sphorium.WebDAV.Server.Framework;
 
 namespace HttpCommander

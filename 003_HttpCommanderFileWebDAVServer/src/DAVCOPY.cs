@@ -69,7 +69,7 @@ namespace HttpCommander.FileWebDAVServer
                 return;
             }
 
-            if (_physicalDestinationPath == "/" || !_physicalDestinationPath.Contains("\\"))
+            if (_physicalDestinationPath == "/" || !_physicalDestinationPath.Contains(Path.DirectorySeparatorChar.ToString()))
             {
                 //copy to root(drive) not allowed
                 base.AbortRequest(WebDAVStatusCode.MethodNotAllowed);
@@ -203,10 +203,10 @@ namespace HttpCommander.FileWebDAVServer
                         Directory.CreateDirectory(destination);
                     FileInfo[] fileInfos = _sourceDirectory.GetFiles();
                     foreach (FileInfo fileInfo in fileInfos)
-                        CopyFile(fileInfo, destination + "\\" + fileInfo.Name);
+                        CopyFile(fileInfo, Path.Combine(destination, fileInfo.Name));
                     DirectoryInfo[] dirInfos = _sourceDirectory.GetDirectories();
                     foreach (DirectoryInfo dirInfo in dirInfos)
-                        CloneDirectory(dirInfo, destination + "\\" + dirInfo.Name);
+                        CloneDirectory(dirInfo, Path.Combine(destination, dirInfo.Name));
                 }
                 catch
                 {

@@ -59,9 +59,9 @@ namespace HttpCommander.FileWebDAVServer
             
             try
             {
-                base.HttpApplication.Response.TransmitFile(_physicalPath);
                 base.HttpApplication.Response.ContentType = base.ContentType;
                 base.HttpApplication.Response.AddHeader("Content-Length", fi.Length.ToString());
+                base.HttpApplication.Response.TransmitFile(_physicalPath);
                 Log.OnDownload(_virtualPath + (checkPermissions ? FileWebDavUtils.AdditionalCommentToLog : FileWebDavUtils.AdditionalAnonymCommentToLog));
             }
             catch

@@ -67,7 +67,7 @@ namespace HttpCommander.FileWebDAVServer
 
             // Rebuild destination folder and name
             // Check path
-            if (destPath == "/" || (!destPath.Contains(@"\")))
+            if (destPath == "/" || (!destPath.Contains(Path.DirectorySeparatorChar.ToString())))
             {
                 // Virtual folders
                 this.AbortRequest(WebDAVStatusCode.MethodNotAllowed);

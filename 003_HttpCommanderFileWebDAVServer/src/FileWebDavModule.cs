@@ -71,7 +71,7 @@ namespace HttpCommander.FileWebDAVServer
 
             if (webfolder)
                 HttpCommander.FileWebDAVServer.FileWebDavUtils.SupportedWebDAVMethods = (WebDAVHttpMethods.Options | WebDAVHttpMethods.Put | WebDAVHttpMethods.Delete |
-                WebDAVHttpMethods.Mkcol | WebDAVHttpMethods.Move | WebDAVHttpMethods.Lock | WebDAVHttpMethods.Unlock |
+                WebDAVHttpMethods.Mkcol | WebDAVHttpMethods.Copy | WebDAVHttpMethods.Move | WebDAVHttpMethods.Lock | WebDAVHttpMethods.Unlock |
                 WebDAVHttpMethods.Propfind | WebDAVHttpMethods.Proppatch | WebDAVHttpMethods.Get | WebDAVHttpMethods.Head);
             else if (editInOffice)
                 HttpCommander.FileWebDAVServer.FileWebDavUtils.SupportedWebDAVMethods = (WebDAVHttpMethods.Options | WebDAVHttpMethods.Put |
@@ -251,7 +251,7 @@ namespace HttpCommander.FileWebDAVServer
                         {
                             //each part is separated by commas. Leading and trailing
                             //' ' and '"' characters are trimmed from the key and the value.
-                            twoPart = keyAndValue.Split('=');
+                            twoPart = keyAndValue.Split(new[] { '=' }, 2);
                             key = twoPart[0].Trim(charTrim);
                             value = twoPart[1].Trim(charTrim);
                             headerData[key] = value;
@@ -284,7 +284,7 @@ namespace HttpCommander.FileWebDAVServer
 
                         string a1 = user.Password != null ? Utils.CalculateDigestHash(username, user.Password) : (user.DigestHash ?? string.Empty);
                         string a2 = string.Format("{0}:{1}", httpApp.Request.HttpMethod, headerData["uri"]);
-                        string ha2 = Utils.GetMD5HashBinHex(a2);
+                        string ha2 = Utils.CalculateMD5Hash(a2);
                         string dataHash = null;
 
                         if (headerData.ContainsKey("qop"))
@@ -294,7 +294,7 @@ namespace HttpCommander.FileWebDAVServer
                         else
                             dataHash = string.Format("{0}:{1}:{2}", a1, headerData["nonce"], ha2);
 
-                        string hashData = Utils.GetMD5HashBinHex(dataHash);
+                        string hashData = Utils.CalculateMD5Hash(dataHash);
 
                         bool isStaleNonce = !FileWebDavUtils.IsValidNonce(headerData["nonce"]);
 

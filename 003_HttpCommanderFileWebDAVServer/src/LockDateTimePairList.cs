@@ -5,7 +5,7 @@ namespace HttpCommander.FileWebDAVServer
 {
     [Serializable]
     public sealed class LockDateTimePairList :
-        List<Sphorium.WebDAV.Server.Framework.Classes.LockDateTimePair>
+        List<LockDateTimePair>
     {
         public LockDateTimePairList() { }
     }
