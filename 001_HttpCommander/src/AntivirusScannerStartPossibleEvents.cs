@@ -5,6 +5,7 @@ namespace HttpCommander
     [Flags]
     public enum AntivirusScannerStartPossibleEvents
     {
+        None = 0,
         Upload = 1,
         Modify = 2,
     }

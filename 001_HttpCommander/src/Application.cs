@@ -1,6 +1,7 @@
 using System;
 using System.Web;
 using System.Web.Routing;
+using Sphorium.WebDAV.Server.Framework;
 using System.Timers;
 using HttpCommander;
 

@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Reflection;
-using Utils;
+using static HttpCommander.Utils;
 
 namespace HttpCommander
 {
@@ -150,7 +150,7 @@ namespace HttpCommander
             object quotaManagerObj;
             string physicalPath;
 
-            if (!Utils.Utils.VerifyAbsolutePhysicalPath(dirPath))
+            if (!Utils.VerifyAbsolutePhysicalPath(dirPath))
                 throw new ArgumentException(String.Format(LocalizationsManager.GetString("ServerInvalidPath"), dirPath));
 
             dirPath = System.IO.Path.GetFullPath(dirPath);
@@ -164,7 +164,7 @@ namespace HttpCommander
             object quotaManagerObj;
             string physicalPath;
 
-            if (!Utils.Utils.VerifyAbsolutePhysicalPath(dirPath))
+            if (!Utils.VerifyAbsolutePhysicalPath(dirPath))
                 throw new ArgumentException(String.Format(LocalizationsManager.GetString("ServerInvalidPath"), dirPath));
 
             dirPath = System.IO.Path.GetFullPath(dirPath);

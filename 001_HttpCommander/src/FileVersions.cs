@@ -130,9 +130,9 @@ namespace HttpCommander
                 {
                     state |= FileVersionStates.CheckedOut;
                     if (CheckOutVersionInfo.User.Equals(AccountUtils.CurrentUserNameUserFriendly, System.StringComparison.OrdinalIgnoreCase))
-                        state |= FileVersionStates.CheckedOutByCurrentUser;
+                        state |= FileVersionStates.AllowCheckIn;
                     else if (!Utils.UserSettings.UI.AllowFullVersionControlOnlyForAdmins.Value || AccountUtils.IsAdministrator)
-                       state |= FileVersionStates.CheckedOutByCurrentUser;
+                       state |= FileVersionStates.AllowCheckIn;
                 }
 
                 return state;

@@ -254,7 +254,7 @@ namespace HttpCommander
             Match m = fileNameCopyWithIndexPattern.Match(originName);
             if(m.Success)
             {
-                Group g = m.Groups["index"];
+                var g = m.Groups["index"];
                 // rewrite.
                 name = originName.Substring(0, g.Index);
                 ext = originName.Substring(g.Index + g.Value.Length);

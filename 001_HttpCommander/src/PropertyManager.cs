@@ -88,6 +88,17 @@ namespace HttpCommander
 		public string Icon;
 		public List<string> Extensions = new List<string>();
 
+		/// <summary>The small icon, under Images/ext/.</summary>
+		public string getIcon()
+		{
+			return Icon;
+		}
+
+		/// <summary>The icon of the icon set (settings UI.IconSetPath, UI.IconSetExt), under Images/ext/.</summary>
+		public string getNormalIcon()
+		{
+			return Utils.UserSettings.UI.IconSetPath.Value + System.IO.Path.GetFileNameWithoutExtension(Icon) + Utils.UserSettings.UI.IconSetExt.Value;
+		}
 	}
 	public class MimeType
 	{

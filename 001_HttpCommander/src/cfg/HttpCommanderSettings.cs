@@ -539,6 +539,27 @@ namespace HttpCommander.cfg
             get { return (IconSetExtProp)this["IconSetExt"]; }
         }
 
+        [System.Configuration.ConfigurationProperty("SearchCriterionsOfFiles",
+            IsRequired = false)]
+        public SearchCriterionsOfFilesProp SearchCriterionsOfFiles
+        {
+            get { return (SearchCriterionsOfFilesProp)this["SearchCriterionsOfFiles"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("WriteFileModificationsMetadata",
+            IsRequired = false)]
+        public WriteFileModificationsMetadataProps WriteFileModificationsMetadata
+        {
+            get { return (WriteFileModificationsMetadataProps)this["WriteFileModificationsMetadata"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("AllowFullVersionControlOnlyForAdmins",
+            IsRequired = false)]
+        public AllowFullVersionControlOnlyForAdminsProp AllowFullVersionControlOnlyForAdmins
+        {
+            get { return (AllowFullVersionControlOnlyForAdminsProp)this["AllowFullVersionControlOnlyForAdmins"]; }
+        }
+
         [System.Configuration.ConfigurationProperty("BulkMailSendSettings",
             IsRequired = false)]
         public BulkMailSendSettingsProps BulkMailSendSettings
