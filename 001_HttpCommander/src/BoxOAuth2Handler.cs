@@ -45,8 +45,8 @@ try {{window.close();}} catch(e) {{}}
             if (!string.IsNullOrEmpty(error) || !string.IsNullOrEmpty(errorDesc))
             {
                 error = string.Format(errorTemplate,
-                    string.IsNullOrEmpty(error) ? nullString : "\"" + Utils.PrepareLiteralString(error.Replace('+', ' ') + "\""),
-                    string.IsNullOrEmpty(errorDesc) ? nullString : "\"" + Utils.PrepareLiteralString(errorDesc.Replace('+', ' ') + "\""));
+                    string.IsNullOrEmpty(error) ? nullString : "\"" + Utils.PrepareLiteralString(error.Replace('+', ' ')) + "\"",
+                    string.IsNullOrEmpty(errorDesc) ? nullString : "\"" + Utils.PrepareLiteralString(errorDesc.Replace('+', ' ')) + "\"");
             } 
             else 
             {

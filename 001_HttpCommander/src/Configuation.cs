@@ -99,6 +99,9 @@ namespace HttpCommander
       public int DropboxAPIVersionNumber { get; set; }
       public string DropboxAPIBaseUrl { get; set; }
       public string DropboxAPIContentUrl { get; set; }
+      public string GoogleDocsMetadataUrl { get; set; }
+      public string GoogleDriveApiUrl { get; set; }
+      public string GoogleDriveUploadUrl { get; set; }
       public DoubleClickActions DoubleClickAction { get; set; }
       public bool ShowWelcomeWindow { get; set; }
       public int EnableSendEmail { get; set; }

@@ -127,6 +127,9 @@ namespace HttpCommander
             this.DropboxAPIVersionNumber = 0;
          this.DropboxAPIBaseUrl = ReadString("dropboxAPIBaseUrl", "https://www.dropbox.com/").TrimEnd(new char[] { '/', ' ' }) + "/";
          this.DropboxAPIContentUrl = ReadString("dropboxAPIContentUrl", "https://api-content.dropbox.com/").TrimEnd(new char[] { '/', ' ' }) + "/";
+         this.GoogleDocsMetadataUrl = ReadString("googleDocsMetadataUrl", "https://docs.google.com/feeds/metadata/default");
+         this.GoogleDriveApiUrl = ReadString("googleDriveApiUrl", "https://www.googleapis.com/drive/v2/files");
+         this.GoogleDriveUploadUrl = ReadString("googleDriveUploadUrl", "https://www.googleapis.com/upload/drive/v2/files?uploadType=resumable");
 
          this.DoubleClickAction = GetDoubleClickAction();
          this.ShowWelcomeWindow = ReadBool("showWelcomeWindow", false);

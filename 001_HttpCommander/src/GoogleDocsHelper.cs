@@ -165,7 +165,7 @@ namespace HttpCommander
                     DocumentsService service = new DocumentsService(authFactory.ApplicationName);
                     service.RequestFactory = authFactory;
 
-                    quotaStream = service.Query(new Uri("https://docs.google.com/feeds/metadata/default"));
+                    quotaStream = service.Query(new Uri(Utils.UserSettings.GoogleDocsMetadataUrl));
                     Dictionary<String, String> formats = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
                     Boolean upload_any = false;
                     Dictionary<String, Int64> freeSpaces = new Dictionary<string, Int64>(StringComparer.OrdinalIgnoreCase);

@@ -131,9 +131,8 @@ namespace HttpCommander
                     request.Headers.Add(slugHeader, fileName);
                 }
 
-                var metaDataResponse = request.GetResponse();
-                var session = new Uri(metaDataResponse.Headers[HttpResponseHeader.Location]);
-                return session;
+                using (var metaDataResponse = request.GetResponse())
+                    return new Uri(metaDataResponse.Headers[HttpResponseHeader.Location]);
             }
 
             private System.Net.HttpWebResponse UploadStreamPart(int partIndex, Uri sessionUri, System.IO.Stream fileStream, string mediaType)
@@ -191,7 +190,7 @@ namespace HttpCommander
                     }
                     finally
                     {
-                        partResponse = null;
+                        if (partResponse != null) partResponse.Close();
                     }
                 } while (success == false);
 
@@ -284,8 +283,8 @@ namespace HttpCommander
         private const string pdfIF = "application/pdf";
         private const string anyFiles = "*";
 
-        private const string driveApiUrl = "https://www.googleapis.com/drive/v2/files";
-        private const string resumableUrl = "https://www.googleapis.com/upload/drive/v2/files?uploadType=resumable";
+        private static string driveApiUrl { get { return Utils.UserSettings.GoogleDriveApiUrl; } }
+        private static string resumableUrl { get { return Utils.UserSettings.GoogleDriveUploadUrl; } }
 
         private const string oauth2TokenTemplate = "Bearer {0}";
         private const string jsonContentType = "application/json; charset=UTF-8";

@@ -26,6 +26,9 @@ namespace HttpCommander.Tests
         public Uri BaseUri { get; private set; }
         /// <summary>The Maildir of the SMTP sink that web.config's mail settings point at.</summary>
         public string MailDir { get; private set; }
+        /// <summary>The stand-in of the cloud services (stubs/cloud) and the folder that keeps its files.</summary>
+        public Uri CloudUri { get; private set; }
+        public string CloudDir { get; private set; }
 
         public HostFixture() : this("allowedFoldersPaths=%APPROOT%/Data", "listAllowedFoldersPaths=1")
         {
@@ -45,7 +48,10 @@ namespace HttpCommander.Tests
             MailDir = Path.Combine(WebDir, "Mail");
             smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3",
                 string.Format("-m aiosmtpd -n -l 127.0.0.1:{0} -c aiosmtpd.handlers.Mailbox \"{1}\"", smtpPort, MailDir)) { UseShellExecute = false });
-            Configure(smtpPort, appSettings ?? new string[0]);
+            int cloudPort = FreePort();
+            CloudUri = new Uri(string.Format("http://127.0.0.1:{0}/", cloudPort));
+            CloudDir = Path.Combine(WebDir, "Cloud");
+            Configure(smtpPort, cloudPort, appSettings ?? new string[0]);
 
             int port = FreePort(), fcgiPort = FreePort();
             BaseUri = new Uri(string.Format("http://127.0.0.1:{0}/", port));
@@ -58,6 +64,8 @@ namespace HttpCommander.Tests
             start.EnvironmentVariables["PORT"] = port.ToString();
             start.EnvironmentVariables["FCGI_PORT"] = fcgiPort.ToString();
             start.EnvironmentVariables["WEB_DIR"] = WebDir;
+            start.EnvironmentVariables["CLOUD_PORT"] = cloudPort.ToString();
+            start.EnvironmentVariables["CLOUD_DIR"] = CloudDir;
             run = Process.Start(start);
             run.BeginErrorReadLine();
             run.BeginOutputReadLine();
@@ -105,8 +113,8 @@ namespace HttpCommander.Tests
                 WriteFile(Path.Combine(FilesDir, "Archive", string.Format("scan-{0:00}.pdf", i)), 1, new DateTime(2024, 1, 1));
         }
 
-        /// <summary>Sets the SMTP port and the given appSettings ("key=value") in the copy of web.config.</summary>
-        private void Configure(int smtpPort, string[] appSettings)
+        /// <summary>Sets the SMTP and cloud ports and the given appSettings ("key=value") in the copy of web.config.</summary>
+        private void Configure(int smtpPort, int cloudPort, string[] appSettings)
         {
             string path = Path.Combine(WebDir, "web.config");
             var config = XDocument.Load(path);
@@ -115,6 +123,8 @@ namespace HttpCommander.Tests
                 <Emails value=""boss@localhost"" /><Events value=""Upload,Download"" /><When value=""Immediate"" />
                 <Paths><path path=""Uploads\Notified\"" /></Paths></group></EmailNotification>"));
             var settings = config.Root.Element("appSettings");
+            foreach (XAttribute value in settings.Elements("add").Attributes("value"))
+                value.Value = value.Value.Replace("127.0.0.1:10080", "127.0.0.1:" + cloudPort);
             foreach (string setting in appSettings)
             {
                 string key = setting.Substring(0, setting.IndexOf('=')), value = setting.Substring(key.Length + 1);

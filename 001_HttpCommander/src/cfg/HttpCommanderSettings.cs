@@ -560,6 +560,13 @@ namespace HttpCommander.cfg
             get { return (AllowFullVersionControlOnlyForAdminsProp)this["AllowFullVersionControlOnlyForAdmins"]; }
         }
 
+        [System.Configuration.ConfigurationProperty("ShowVersionsFolderForAdmins",
+            IsRequired = false)]
+        public ShowVersionsFolderForAdminsProps ShowVersionsFolderForAdmins
+        {
+            get { return (ShowVersionsFolderForAdminsProps)this["ShowVersionsFolderForAdmins"]; }
+        }
+
         [System.Configuration.ConfigurationProperty("BulkMailSendSettings",
             IsRequired = false)]
         public BulkMailSendSettingsProps BulkMailSendSettings
@@ -661,6 +668,20 @@ namespace HttpCommander.cfg
             get { return (BoolDefaultTrueProp)this["EnableDownloadToGoogle"]; }
         }
 
+        [System.Configuration.ConfigurationProperty("EnableDownloadToBox",
+            IsRequired = false)]
+        public BoolDefaultTrueProp EnableDownloadToBox
+        {
+            get { return (BoolDefaultTrueProp)this["EnableDownloadToBox"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("EnableUploadFromBox",
+            IsRequired = false)]
+        public BoolDefaultTrueProp EnableUploadFromBox
+        {
+            get { return (BoolDefaultTrueProp)this["EnableUploadFromBox"]; }
+        }
+
         [System.Configuration.ConfigurationProperty("EnableUploadFromGoogle",
             IsRequired = true)]
         public BoolDefaultTrueProp EnableUploadFromGoogle
@@ -672,6 +693,20 @@ namespace HttpCommander.cfg
 
     public class OfficeSect : ConfigElementDeepCopy
     {
+        [System.Configuration.ConfigurationProperty("BoxClientId",
+            IsRequired = false)]
+        public StringProp BoxClientId
+        {
+            get { return (StringProp)this["BoxClientId"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("BoxClientSecret",
+            IsRequired = false)]
+        public StringProp BoxClientSecret
+        {
+            get { return (StringProp)this["BoxClientSecret"]; }
+        }
+
         [System.Configuration.ConfigurationProperty("EnableGoogleDocumentsViewer",
             IsRequired = true)]
         public BoolDefaultTrueProp EnableGoogleDocumentsViewer
