@@ -31,6 +31,7 @@ namespace HttpCommander
 		public string DownloadListPlain = null;
 		public Configuation UserConfig = null;
 		public string AndroidBasicAuth = null;
+		public SkyDriveUserConnectionInfo SkyDriveUserInfo = null;
 
 		public IUserIdentity UserIdentity
 		{

@@ -22,7 +22,6 @@ using IOFile = System.IO.File;
 using SysDebugger = System.Diagnostics.Debugger;
 using HttpUtility = System.Web.HttpUtility;
 using HtmlEncode = System.Web.HttpUtility;
-using Config = HttpCommander.cfg.Switcher;
 using ICSharpCode.SharpZipLib.Zip;
 using System.Xml.XPath;
 using GalriTor.Office365Sdk.Models;
@@ -94,7 +93,7 @@ namespace HttpCommander
                     if (permission == null || !permission.Download)
                         return jResult(Utils.LocalizationsManager.GetString("ServerPermissionDenied"), connect);
 
-                    string personalUrl = string.IsNullOrWhiteSpace(folderUrl) ? null : folderUrl.Remove(folderUrl.IndexOf("_api/"));
+                    string personalUrl = string.IsNullOrWhiteSpace(folderUrl) || folderUrl.IndexOf("_api/") < 0 ? folderUrl : folderUrl.Remove(folderUrl.IndexOf("_api/"));
                     if (string.IsNullOrWhiteSpace(personalUrl))
                         personalUrl = OneDriveForBusinessOAuthHandler.GetPersonalUrl(token);
                     Office365FileClient o365Client = new Office365FileClient(personalUrl, token);
@@ -255,7 +254,7 @@ namespace HttpCommander
                     if (string.IsNullOrWhiteSpace(personalUrl))
                         personalUrl = OneDriveForBusinessOAuthHandler.GetPersonalUrl(token);
 
-                    personalUrl = personalUrl.Remove(personalUrl.IndexOf("_api/"));
+                    if (personalUrl.IndexOf("_api/") >= 0) personalUrl = personalUrl.Remove(personalUrl.IndexOf("_api/"));
 #pragma warning disable 618
                     Office365FileClient o365Client = new Office365FileClient(personalUrl, token);
 #pragma warning restore 618

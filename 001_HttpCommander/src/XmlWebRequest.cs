@@ -1,5 +1,3 @@
-using System.IOSimpleExtension;
-
 namespace HttpCommander
 {
     public class XmlWebRequest

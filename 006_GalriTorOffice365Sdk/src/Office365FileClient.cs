@@ -126,7 +126,7 @@ namespace GalriTor.Office365Sdk
                 return str;
             }
 
-            string result = HttpUtility.UrlEncode(str).ToUpper();
+            string result = HttpUtility.UrlEncode(str);
             result        = result.Replace("+","%20")
                                   .Replace("%21","!")
                                   .Replace("%27","'")

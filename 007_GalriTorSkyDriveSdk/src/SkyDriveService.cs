@@ -160,6 +160,11 @@ namespace GalriTor.SkyDriveSdk
           throw;
       }
       finally { response?.Close(); }
+      if (exists) {
+        using (var list = (HttpWebResponse)this.CreateGETRequest(url + filesPartUrl).GetResponse())
+          foreach (var child in Newtonsoft.Json.Linq.JObject.Parse(new StreamReader(list.GetResponseStream()).ReadToEnd())["data"].ToObject<SkyDriveItem[]>())
+            if (child.IsFolder && string.Equals(child.Name, folderName, StringComparison.OrdinalIgnoreCase)) return child;
+      }
       if (exists) return new SkyDriveItem { Name = folderName, UploadLocation = url + filesPartUrl };
       return null;
     }

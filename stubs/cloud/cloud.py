@@ -1,11 +1,13 @@
 #!/usr/bin/env python3
-"""Stand-in for the cloud services of HTTP Commander (Box, Dropbox API v0, Google AuthSub/Documents List/Drive v2),
-which can't be reached from here: one HTTP server on 127.0.0.1 that signs users in with tokens of its own, keeps the
+"""Stand-in for the cloud services of HTTP Commander (Box, Dropbox API v0, Google AuthSub/Documents List/Drive v2,
+OneDrive (Live Connect v5), OneDrive for Business (SharePoint _api/files with Azure AD tokens)), which can't be reached
+from here: one HTTP server on 127.0.0.1 that signs users in with tokens of its own, keeps the
 files it receives in a folder (one subfolder a service) and answers the calls of the back end with the fields it reads.
 
     python3 cloud.py --port 10080 --store /tmp/cloud
 """
 import argparse
+import base64
 import email.parser
 import email.policy
 import itertools
@@ -66,6 +68,21 @@ class Store:
     def used(self):
         return sum(self.size(i) for i in self.items)
 
+    def relative(self, item_id):
+        return os.path.relpath(self.path(item_id), self.root).replace(os.sep, "/")
+
+    def by_path(self, path):
+        item = self.items[self.root_id]
+        for name in filter(None, path.split("/")):
+            item = self.find(item["id"], name)
+            if item is None:
+                return None
+        return item
+
+    def free_name(self, parent, name):
+        stem, ext = os.path.splitext(name)
+        return next(n for n in itertools.chain([name], ("%s (%d)%s" % (stem, i, ext) for i in itertools.count(2))) if not self.find(parent, n))
+
 
 class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
@@ -116,7 +133,7 @@ class Handler(BaseHTTPRequestHandler):
 
     def bearer(self, service):
         auth = self.headers.get("Authorization", "")
-        token = auth[7:] if auth.startswith("Bearer ") else None
+        token = auth[7:] if auth.lower().startswith("bearer ") else None
         return Handler.tokens.get(token) == (service, "access")
 
     def handle_any(self):
@@ -145,8 +162,12 @@ class Handler(BaseHTTPRequestHandler):
         given = form.get("code") if grant == "code" else form.get("refresh_token")
         if not grant or not form.get("client_id") or Handler.tokens.pop(given, None) != (service, grant):
             return self.send(400, {"error": "invalid_grant", "error_description": "Invalid grant"})
-        self.send(200, {"access_token": self.issue(service, "access"), "refresh_token": self.issue(service, "refresh"),
-                        "expires_in": 3600, "token_type": "bearer"})
+        answer = {"access_token": self.issue(service, "access"), "refresh_token": self.issue(service, "refresh"),
+                  "expires_in": 3600, "token_type": "bearer"}
+        if service == "aad":
+            claims = base64.urlsafe_b64encode(json.dumps({"upn": USER, "unique_name": USER}).encode()).decode().rstrip("=")
+            answer.update(id_token="eyJ0eXAiOiJKV1QiLCJhbGciOiJub25lIn0." + claims + ".", resource=form.get("resource"))
+        self.send(200, answer)
 
     def revoke(self, query, service):
         Handler.tokens.pop(self.form(self.body()).get("token"), None)
@@ -344,6 +365,79 @@ class Handler(BaseHTTPRequestHandler):
         item = DRIVE.add(upload["parent"], title, upload["data"], mime=upload["mime"])
         self.send(200, self.drive_file(item, self.headers["Host"]))
 
+    # --- OneDrive: Live Connect v5 ---
+    def live_item(self, item):
+        answer = {"id": item["id"], "name": item["name"] or "SkyDrive", "type": "folder" if item["folder"] else "file", "size": LIVE.size(item["id"])}
+        base = "http://%s/live/v5.0/%s" % (self.headers["Host"], item["id"])
+        answer.update({"upload_location": base + "/files/"} if item["folder"] else {"source": base + "/content"})
+        return answer
+
+    def live(self, query, item_id, part=None, name=None):
+        if not self.bearer("live"):
+            return self.send(401, {"error": {"code": "request_token_invalid", "message": "The access token isn't valid."}})
+        item = LIVE.items.get("folder.root" if item_id == "me/skydrive" else item_id)
+        if item is None:
+            return self.send(404, {"error": {"code": "resource_not_found", "message": "The resource could not be found."}})
+        if part == "/content":
+            return self.send(200, LIVE.read(item["id"]), "application/octet-stream")
+        if part == "/files" and self.command == "GET":
+            return self.send(200, {"data": [self.live_item(i) for i in LIVE.children(item["id"])]})
+        if part == "/files/":
+            name = urllib.parse.unquote_plus(urllib.parse.urlsplit(self.path).path.rsplit("/", 1)[1])  # the SDK sends "+" for spaces
+            return self.send(201, self.live_item(LIVE.add(item["id"], LIVE.free_name(item["id"], name), self.body())))
+        if self.command == "POST":
+            name = json.loads(self.body())["name"]
+            if LIVE.find(item["id"], name):
+                return self.send(400, {"error": {"code": "resource_already_exists", "message": "The resource couldn't be created because it already exists."}})
+            return self.send(201, self.live_item(LIVE.add(item["id"], name)))
+        self.send(200, self.live_item(item))
+
+    # --- OneDrive for Business: SharePoint _api/files ---
+    def o4b_item(self, item, personal):
+        path = O4B.relative(item["id"])
+        uri = "%s_api/Files('%s')" % (personal, urllib.parse.quote(path))
+        answer = {"__metadata": {"id": uri, "uri": uri, "type": "MS.FileServices.Folder" if item["folder"] else "MS.FileServices.File"},
+                  "Id": path, "Name": item["name"], "Size": O4B.size(item["id"]), "Url": personal + "Documents/" + path,
+                  "ETag": '"%s"' % item["id"], "TimeCreated": "2026-01-01T00:00:00Z", "TimeLastModified": "2026-01-01T00:00:00Z"}
+        if item["folder"]:
+            answer.update(ChildrenCount=len(O4B.children(item["id"])), Children={"__deferred": {"uri": uri + "/Children"}})
+        return answer
+
+    def o4b(self, query, user, call):
+        if not self.bearer("aad"):
+            return self.send(401, {"error": {"code": "-2147024891, System.UnauthorizedAccessException", "message": {"value": "Access denied."}}})
+        personal = "http://%s/o4b/personal/%s/" % (self.headers["Host"], user)
+        match = re.fullmatch(r"files(?:\('(.*)'\)(/children|/download)|/add\(name='(.*)',overwrite='(\w+)'\))?", call)
+        if match is None:
+            return self.send(404, {"error": {"code": "-1, Microsoft.SharePoint.Client.InvalidClientQueryException", "message": {"value": "Unknown call"}}})
+        item_id, what, add_name, overwrite = match.groups()
+        if add_name is not None:
+            parent_path, _, name = add_name.rpartition("/")
+            parent = O4B.by_path(parent_path)
+            if parent is None:
+                return self.send(404, {"error": {"code": "-2147024893", "message": {"value": "Folder not found: " + parent_path}}})
+            existing = O4B.find(parent["id"], name)
+            if existing and overwrite.lower() != "true":
+                return self.send(409, {"error": {"code": "-2130575257", "message": {"value": "A file with the name %s already exists." % add_name}}})
+            if existing:
+                O4B.write(existing["id"], self.body())
+            else:
+                existing = O4B.add(parent["id"], name, self.body())
+            return self.send(200, {"d": self.o4b_item(existing, personal)})
+        if self.command == "POST":
+            parent_path, _, name = json.loads(self.body())["Name"].rpartition("/")
+            parent = O4B.by_path(parent_path)
+            if parent is None:
+                return self.send(404, {"error": {"code": "-2147024893", "message": {"value": "Folder not found: " + parent_path}}})
+            folder = O4B.find(parent["id"], name) or O4B.add(parent["id"], name)
+            return self.send(201, {"d": self.o4b_item(folder, personal)})
+        item = O4B.by_path(item_id or "")
+        if item is None or (what == "/download") == item["folder"]:
+            return self.send(404, {"error": {"code": "-2147024894", "message": {"value": "File Not Found."}}})
+        if what == "/download":
+            return self.send(200, O4B.read(item["id"]), "application/octet-stream")
+        self.send(200, {"d": {"results": [self.o4b_item(i, personal) for i in O4B.children(item["id"])]}})
+
 
 def escape(text):
     return text.replace("&", "&amp;").replace("<", "&lt;").replace(">", "&gt;").replace('"', "&quot;")
@@ -354,8 +448,10 @@ IMPORT_FORMATS = [("text/plain", "document"), ("text/html", "document"), ("appli
                   ("application/vnd.ms-powerpoint", "presentation")]
 UPLOADS = {}
 ROUTES = [
-    (r"GET /(box|drive)/oauth2/authorize", Handler.authorize),
-    (r"POST /(box|drive)/oauth2/token", Handler.token),
+    (r"GET /(box|drive|live)/oauth2/authorize", Handler.authorize),
+    (r"POST /(box|drive|live)/oauth2/token", Handler.token),
+    (r"GET /(aad)/common/oauth2/authorize", Handler.authorize),
+    (r"POST /(aad)/common/oauth2/token", Handler.token),
     (r"POST /(box)/oauth2/revoke", Handler.revoke),
     (r"GET /box/2\.0/(users)/me", Handler.box),
     (r"POST /box/2\.0/(folders)", Handler.box),
@@ -372,7 +468,12 @@ ROUTES = [
     (r"(?:GET|POST) /google/drive/v2/files", Handler.drive),
     (r"GET /google/drive/v2/files/([^/]+)", Handler.drive),
     (r"(?:POST|PUT) /google/upload/drive/v2/files", Handler.drive_upload),
+    (r"GET /live/v5\.0/(me/skydrive)", Handler.live),
+    (r"(?:GET|POST) /live/v5\.0/([^/]+)(/files|/content)?/?", Handler.live),
+    (r"PUT /live/v5\.0/([^/]+)(/files/)(.+)", Handler.live),
+    (r"(?:GET|POST) /o4b/personal/([^/]+)/+_api/(.+)", Handler.o4b),
 ]
+USER = "demo@localhost"
 
 if __name__ == "__main__":
     parser = argparse.ArgumentParser(description=__doc__.splitlines()[0])
@@ -383,4 +484,6 @@ if __name__ == "__main__":
     DROPBOX = Store(os.path.join(args.store, "dropbox"), "root")
     DOCS = Store(os.path.join(args.store, "docs"), "root")
     DRIVE = Store(os.path.join(args.store, "drive"), "root")
+    LIVE = Store(os.path.join(args.store, "onedrive"), "folder.root")
+    O4B = Store(os.path.join(args.store, "onedrive-business"), "")
     ThreadingHTTPServer(("127.0.0.1", args.port), Handler).serve_forever()

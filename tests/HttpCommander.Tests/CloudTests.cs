@@ -169,11 +169,7 @@ namespace HttpCommander.Tests
             File.WriteAllBytes(Uploads("ToDrive", "big.bin"), big);
             File.WriteAllText(Uploads("ToDrive", "small.txt"), "small");
             File.WriteAllText(Uploads("ToDrive", "Sub", "inner.txt"), "inner");
-            string code = Query(Authorize("drive/oauth2/authorize?redirect_uri=" + Uri.EscapeDataString(host.BaseUri.ToString())), "code");
-            string token;
-            using (var http = new HttpClient())
-                token = (string)JObject.Parse(http.PostAsync(new Uri(host.CloudUri, "drive/oauth2/token"), new FormUrlEncodedContent(new Dictionary<string, string> {
-                    { "grant_type", "authorization_code" }, { "code", code }, { "client_id", "httpcommander" } })).Result.Content.ReadAsStringAsync().Result)["access_token"];
+            string token = CloudToken("drive");
             using (var client = SignedIn())
             {
                 JToken Drive(string method, object data) => client.Result("GoogleDriveHandler.ashx", "GoogleDrive", method, JObject.FromObject(data));
@@ -197,6 +193,93 @@ namespace HttpCommander.Tests
                 var refused = Drive("UploadDocs", new { token = "wrong", path = "Uploads", gdocs = new[] { new { name = "x.txt", link } } });
                 Assert.True((bool)refused["needAuth"]);
                 Assert.False(File.Exists(Uploads("x.txt")));
+            }
+        }
+
+        private string CloudToken(string service)
+        {
+            string code = Query(Authorize(service + "/oauth2/authorize?redirect_uri=" + Uri.EscapeDataString(host.BaseUri.ToString())), "code");
+            using (var http = new HttpClient())
+                return (string)JObject.Parse(http.PostAsync(new Uri(host.CloudUri, service + "/oauth2/token"), new FormUrlEncodedContent(new Dictionary<string, string> {
+                    { "grant_type", "authorization_code" }, { "code", code }, { "client_id", "httpcommander" } })).Result.Content.ReadAsStringAsync().Result)["access_token"];
+        }
+
+        [Fact]
+        public void OneDrive_SendsATreeTwiceIntoTheSameFolders_BringsFilesBack_AndRefusesAnInvalidToken()
+        {
+            Directory.CreateDirectory(Uploads("ToLive", "Album"));
+            File.WriteAllText(Uploads("ToLive", "Album", "my photo.txt"), "photo");
+            string token = CloudToken("live");
+            string root = new Uri(host.CloudUri, "live/v5.0/folder.root/files/").ToString();
+            using (var client = SignedIn())
+            {
+                JToken Live(string method, object data) => client.Result("SkyDriveHandler.ashx", "SkyDrive", method, JObject.FromObject(data));
+                var wat = new { expires_in = "3600", access_token = token, authentication_token = "" };
+                var send = new { wat, folderUrl = root, selections = new { path = "Uploads/ToLive", files = new string[0], folders = new[] { "Album" } } };
+                var first = Live("Download", send);
+                Assert.Equal(1, (int)first["foldersCreated"]);
+                var second = Live("Download", send);
+                Assert.Equal(1, (int)second["downloaded"]);
+                Assert.Contains("my photo (2).txt", (string)second["newTitle"]);
+                Assert.Equal(new[] { "my photo (2).txt", "my photo.txt" }, Directory.GetFiles(Cloud("onedrive", "Album")).Select(Path.GetFileName).OrderBy(n => n));
+
+                string source;
+                using (var http = new HttpClient())
+                {
+                    http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("bearer", token);
+                    string album = (string)JObject.Parse(http.GetStringAsync(root.TrimEnd('/')).Result)["data"].Single()["id"];
+                    source = (string)JObject.Parse(http.GetStringAsync(new Uri(host.CloudUri, "live/v5.0/" + album + "/files")).Result)["data"].First()["source"];
+                }
+                var brought = Live("Upload", new { wat, path = "Uploads", ignorePaths = false, folders = new[] { new { name = "Empty", path = "FromLive" } },
+                    files = new[] { new { name = "photo.txt", path = "FromLive", url = source }, new { name = "photo.txt", path = "FromLive", url = source } } });
+                Assert.Equal(2, (int)brought["filesSaved"]);
+                Assert.True(Directory.Exists(Uploads("FromLive", "Empty")));
+                Assert.Equal("photo", File.ReadAllText(Uploads("FromLive", "photo (2).txt")));
+
+                Assert.True((bool)Live("GetFoldersInfo", new { })["success"]);
+                Assert.True((bool)client.Result("SkyDriveHandler.ashx", "SkyDrive", "RemoveConnection")["success"]);
+                var refused = Live("Download", new { wat = new { expires_in = "3600", access_token = "wrong", authentication_token = "" }, folderUrl = root,
+                    selections = new { path = "Uploads/ToLive/Album", files = new[] { "my photo.txt" }, folders = new string[0] } });
+                Assert.False((bool)refused["connect"]);
+            }
+        }
+
+        [Fact]
+        public void OneDriveForBusiness_SignsIn_SendsListsBringsBack_AndRefreshesTheToken()
+        {
+            Directory.CreateDirectory(Uploads("ToO4B", "Team"));
+            File.WriteAllText(Uploads("ToO4B", "Plan B.txt"), "plan");
+            File.WriteAllText(Uploads("ToO4B", "Team", "Notes.txt"), "notes");
+            string handler = new Uri(host.BaseUri, "Handlers/OneDriveForBusinessOAuthHandler.ashx").ToString();
+            using (var client = SignedIn())
+            {
+                Uri back = Authorize("aad/common/oauth2/authorize?redirect_uri=" + Uri.EscapeDataString(handler) + "&state=" + Uri.EscapeDataString("main=" + handler));
+                string page = client.GetString(back.PathAndQuery.TrimStart('/'));
+                Match call = Regex.Match(page, @"FileManagers\['main'\]\.onOneDriveForBusinessAccessToken\((\{.*\}),null,""([^""]*)""\)");
+                var wat = JObject.Parse(call.Groups[1].Value);
+                Assert.Equal("demo@localhost", (string)wat["UserInfo"]["UserId"]);
+                string personal = call.Groups[2].Value.Replace("Documents/", "");
+                JToken O4B(string method, object data) => client.Result("OneDriveForBusinessHandler.ashx", "OneDriveForBusiness", method, JObject.FromObject(data));
+
+                var sent = O4B("Download", new { wat, folderUrl = personal, selections = new { path = "Uploads/ToO4B", files = new[] { "Plan B.txt" }, folders = new[] { "Team" } } });
+                Assert.Equal(2, (int)sent["downloaded"]);
+                Assert.Equal("notes", File.ReadAllText(Cloud("onedrive-business", "Team", "Notes.txt")));
+                Assert.Equal(new[] { "Plan B.txt", "Team" }, O4B("GetItems", new { tokenInfo = wat, onlyFolders = false })["data"].Select(i => (string)i["Name"]).OrderBy(n => n));
+                var team = O4B("GetItems", new { tokenInfo = wat, id = "Team", onlyFolders = false })["data"].Single();
+                Assert.Equal("Team/Notes.txt", (string)team["Id"]);
+
+                var brought = O4B("Upload", new { wat, path = "Uploads", ignorePaths = false, folders = new object[0],
+                    files = new[] { new { name = "Notes.txt", path = "FromO4B", url = (string)team["__metadata"]["uri"], id = (string)team["Id"] } } });
+                Assert.Equal(1, (int)brought["filesSaved"]);
+                Assert.Equal("notes", File.ReadAllText(Uploads("FromO4B", "Notes.txt")));
+                Assert.Equal(1, (int)O4B("Upload", new { wat, path = "Uploads", ignorePaths = false, folders = new[] { new { name = "Only", path = "" } }, files = new object[0] })["foldersCreated"]);
+
+                var refreshed = O4B("RefreshToken", new { tokenInfo = wat });
+                Assert.True((bool)refreshed["success"]);
+                Assert.False((bool)O4B("RefreshToken", new { tokenInfo = wat })["success"]);
+                Assert.True((bool)O4B("GetItems", new { tokenInfo = refreshed["tokenInfo"], onlyFolders = true })["success"]);
+                wat["AccessToken"] = "wrong";
+                Assert.False((bool)O4B("GetItems", new { tokenInfo = wat, onlyFolders = true })["connect"]);
             }
         }
 

@@ -123,7 +123,7 @@ namespace HttpCommander.Tests
                 <Emails value=""boss@localhost"" /><Events value=""Upload,Download"" /><When value=""Immediate"" />
                 <Paths><path path=""Uploads\Notified\"" /></Paths></group></EmailNotification>"));
             var settings = config.Root.Element("appSettings");
-            foreach (XAttribute value in settings.Elements("add").Attributes("value"))
+            foreach (XAttribute value in config.Descendants().Attributes())
                 value.Value = value.Value.Replace("127.0.0.1:10080", "127.0.0.1:" + cloudPort);
             foreach (string setting in appSettings)
             {

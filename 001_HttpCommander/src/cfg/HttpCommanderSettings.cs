@@ -682,6 +682,20 @@ namespace HttpCommander.cfg
             get { return (BoolDefaultTrueProp)this["EnableUploadFromBox"]; }
         }
 
+        [System.Configuration.ConfigurationProperty("EnableDownloadToSkyDrive",
+            IsRequired = false)]
+        public BoolDefaultTrueProp EnableDownloadToSkyDrive
+        {
+            get { return (BoolDefaultTrueProp)this["EnableDownloadToSkyDrive"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("EnableUploadFromSkyDrive",
+            IsRequired = false)]
+        public BoolDefaultTrueProp EnableUploadFromSkyDrive
+        {
+            get { return (BoolDefaultTrueProp)this["EnableUploadFromSkyDrive"]; }
+        }
+
         [System.Configuration.ConfigurationProperty("EnableUploadFromGoogle",
             IsRequired = true)]
         public BoolDefaultTrueProp EnableUploadFromGoogle
@@ -705,6 +719,69 @@ namespace HttpCommander.cfg
         public StringProp BoxClientSecret
         {
             get { return (StringProp)this["BoxClientSecret"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("UseNewSkyDriveAPI",
+            IsRequired = false)]
+        public BoolDefaultTrueProp UseNewSkyDriveAPI
+        {
+            get { return (BoolDefaultTrueProp)this["UseNewSkyDriveAPI"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("SkyDocsServiceUrl",
+            IsRequired = false)]
+        public StringProp SkyDocsServiceUrl
+        {
+            get { return (StringProp)this["SkyDocsServiceUrl"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("SkyDriveWebDAVRootUrl",
+            IsRequired = false)]
+        public StringProp SkyDriveWebDAVRootUrl
+        {
+            get { return (StringProp)this["SkyDriveWebDAVRootUrl"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("OneDriveForBusinessAppClientID",
+            IsRequired = false)]
+        public StringProp OneDriveForBusinessAppClientID
+        {
+            get { return (StringProp)this["OneDriveForBusinessAppClientID"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("OneDriveForBusinessAppKey",
+            IsRequired = false)]
+        public StringProp OneDriveForBusinessAppKey
+        {
+            get { return (StringProp)this["OneDriveForBusinessAppKey"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("OneDriveForBusinessRootUrl",
+            IsRequired = false)]
+        public StringProp OneDriveForBusinessRootUrl
+        {
+            get { return (StringProp)this["OneDriveForBusinessRootUrl"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("OneDriveForBusinessOAuth2Endpoint",
+            IsRequired = false)]
+        public OneDriveForBusinessOAuth2EndpointProp OneDriveForBusinessOAuth2Endpoint
+        {
+            get { return (OneDriveForBusinessOAuth2EndpointProp)this["OneDriveForBusinessOAuth2Endpoint"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("GoogleAPIKey",
+            IsRequired = false)]
+        public StringProp GoogleAPIKey
+        {
+            get { return (StringProp)this["GoogleAPIKey"]; }
+        }
+
+        [System.Configuration.ConfigurationProperty("GoogleURLShortenerUrl",
+            IsRequired = false)]
+        public StringProp GoogleURLShortenerUrl
+        {
+            get { return (StringProp)this["GoogleURLShortenerUrl"]; }
         }
 
         [System.Configuration.ConfigurationProperty("EnableGoogleDocumentsViewer",
