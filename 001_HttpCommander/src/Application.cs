@@ -23,6 +23,7 @@ namespace HttpCommander
             GlobalCache.Instance.ToString();
             AnonymousLinks.Instance.ToString();
             TemporaryFiles.Instance.ToString();
+            GPOLDrivesHelper.LoadDrives();
         }
 
     }

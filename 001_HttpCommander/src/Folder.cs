@@ -25,6 +25,10 @@ namespace HttpCommander
         [JsonProperty("groupPerms")]
         public List<Permission> GroupPermissions = new List<Permission>();
 
+        /// <summary>A user/group filter (the query of a group-policy drive); only the users it passes get the folder.</summary>
+        [JsonProperty("filter")]
+        public string Filter;
+
         public Folder()
         {
 

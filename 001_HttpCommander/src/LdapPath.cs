@@ -39,7 +39,7 @@ namespace HttpCommander
             if (ldapPath == null)
                 return false;
 
-            if (!ldapPath.StartsWith("LDAP://"))
+            if (!ldapPath.StartsWith("LDAP://", StringComparison.OrdinalIgnoreCase))
                 return false;
 
             int pos = "LDAP://".Length;

@@ -44,6 +44,12 @@ namespace HttpCommander
 		public void SaveToXml()
 		{			
 			if (dataFile == null) return;
+			// Permissions of the newer folder API (UserPermissions, GroupPermissions) are kept in this file as Permission.
+			foreach (Folder f in this.folders)
+			{
+				f.UserPermissions = f.UserPermissions.ConvertAll(p => p.GetType() == typeof(Permission) ? p : JsonConvert.DeserializeObject<Permission>(JsonConvert.SerializeObject(p)));
+				f.GroupPermissions = f.GroupPermissions.ConvertAll(p => p.GetType() == typeof(Permission) ? p : JsonConvert.DeserializeObject<Permission>(JsonConvert.SerializeObject(p)));
+			}
 			using (MemoryStream ms = new MemoryStream())
 			{
 				XmlSerializerNamespaces ns = new XmlSerializerNamespaces();

@@ -29,6 +29,8 @@ namespace HttpCommander.Tests
         /// <summary>The stand-in of the cloud services (stubs/cloud) and the folder that keeps its files.</summary>
         public Uri CloudUri { get; private set; }
         public string CloudDir { get; private set; }
+        /// <summary>The stand-in of eDirectory (stubs/ldap), where slapd is installed.</summary>
+        public int LdapPort { get; private set; }
 
         public HostFixture() : this("allowedFoldersPaths=%APPROOT%/Data", "listAllowedFoldersPaths=1")
         {
@@ -49,6 +51,7 @@ namespace HttpCommander.Tests
             smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3",
                 string.Format("-m aiosmtpd -n -l 127.0.0.1:{0} -c aiosmtpd.handlers.Mailbox \"{1}\"", smtpPort, MailDir)) { UseShellExecute = false });
             int cloudPort = FreePort();
+            LdapPort = FreePort();
             CloudUri = new Uri(string.Format("http://127.0.0.1:{0}/", cloudPort));
             CloudDir = Path.Combine(WebDir, "Cloud");
             Configure(smtpPort, cloudPort, appSettings ?? new string[0]);
@@ -66,6 +69,7 @@ namespace HttpCommander.Tests
             start.EnvironmentVariables["WEB_DIR"] = WebDir;
             start.EnvironmentVariables["CLOUD_PORT"] = cloudPort.ToString();
             start.EnvironmentVariables["CLOUD_DIR"] = CloudDir;
+            start.EnvironmentVariables["LDAP_PORT"] = LdapPort.ToString();
             run = Process.Start(start);
             run.BeginErrorReadLine();
             run.BeginOutputReadLine();
@@ -131,7 +135,13 @@ namespace HttpCommander.Tests
                 settings.Elements("add").Where(e => (string)e.Attribute("key") == key).Remove();
                 settings.Add(new XElement("add", new XAttribute("key", key), new XAttribute("value", value)));
             }
+            Customize(config);
             config.Save(path);
+        }
+
+        /// <summary>The settings and data of another mode (the sign-in of a directory or of single sign-on).</summary>
+        protected virtual void Customize(XDocument config)
+        {
         }
 
         /// <summary>The e-mails the SMTP sink received.</summary>
@@ -159,7 +169,7 @@ namespace HttpCommander.Tests
                     using (var client = new HttpClient())
                     {
                         var response = client.GetAsync(new Uri(BaseUri, "Login.aspx")).Result;
-                        if (response.StatusCode == HttpStatusCode.OK)
+                        if (response.StatusCode == HttpStatusCode.OK || response.StatusCode == HttpStatusCode.Unauthorized)
                             return;
                     }
                 }
@@ -225,6 +235,50 @@ namespace HttpCommander.Tests
         public DemoHostFixture() : base("isDemoMode=true")
         {
         }
+    }
+
+    /// <summary>eDirectory mode against the slapd stand-in: alice (an administrator, groups staff and managers) and bob (staff).</summary>
+    public sealed class EDirectoryHostFixture : HostFixture
+    {
+        protected override void Customize(XDocument config)
+        {
+            var settings = config.Root.Element("HttpCommanderSettings");
+            settings.Element("Main").Element("Administrators").SetAttributeValue("value", "alice");
+            settings.Add(XElement.Parse(@"<NovellEDirectory><EDirectory value=""true"" /><EDirectoryBindUserDN value=""cn=admin,dc=example,dc=org"" />
+                <EDirectoryBindUserPassword value=""secret"" /></NovellEDirectory>"),
+                XElement.Parse(string.Format(@"<ActiveDirectory><LDAPContainer value=""LDAP://127.0.0.1:{0}"" /></ActiveDirectory>", LdapPort)));
+            File.WriteAllText(Path.Combine(DataDir, "Folders.xml"), @"<Folders>
+  <Folder><Name>Staff</Name><Location>%APPROOT%/Data/Documents</Location>
+    <GroupPermissions><Permission><IdentityName>staff</IdentityName></Permission></GroupPermissions></Folder>
+  <Folder><Name>Board</Name><Location>%APPROOT%/Data/Documents</Location>
+    <GroupPermissions><Permission><IdentityName>managers</IdentityName></Permission></GroupPermissions></Folder>
+  <Folder><Name>Filtered</Name><Location>%APPROOT%/Data/Documents</Location><Filter>(&amp;(group=""sta*"")(!(user=""bob"")))</Filter>
+    <UserPermissions><Permission><IdentityName>regex:^.+$</IdentityName></Permission></UserPermissions></Folder>
+</Folders>");
+        }
+    }
+
+    /// <summary>Shibboleth mode: the identity provider's agent is a request carrying the remote-user and member headers.</summary>
+    public sealed class ShibbolethHostFixture : HostFixture
+    {
+        protected override void Customize(XDocument config)
+        {
+            config.Root.Element("HttpCommanderSettings").Add(XElement.Parse(@"<Shibboleth><EnableShibbolethAuthentication value=""true"" />
+                <ShibbolethGroupAttribute value=""member"" /></Shibboleth>"));
+            config.Descendants("authentication").Single().ReplaceWith(new XElement("authentication", new XAttribute("mode", "None")));
+            File.WriteAllText(Path.Combine(DataDir, "Folders.xml"), @"<Folders><Folder><Name>Research</Name><Location>%APPROOT%/Data/Documents</Location>
+    <GroupPermissions><Permission><IdentityName>researchers</IdentityName></Permission></GroupPermissions></Folder></Folders>");
+        }
+    }
+
+    [CollectionDefinition("edirectory host")]
+    public class EDirectoryHostCollection : ICollectionFixture<EDirectoryHostFixture>
+    {
+    }
+
+    [CollectionDefinition("shibboleth host")]
+    public class ShibbolethHostCollection : ICollectionFixture<ShibbolethHostFixture>
+    {
     }
 
     [CollectionDefinition("host")]
