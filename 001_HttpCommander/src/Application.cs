@@ -23,6 +23,8 @@ namespace HttpCommander
             GlobalCache.Instance.ToString();
             AnonymousLinks.Instance.ToString();
             TemporaryFiles.Instance.ToString();
+            if (settings.Runtime.AntivirusScanningEnabled)
+                AntivirusScanning.Instance.ToString();
             GPOLDrivesHelper.LoadDrives();
         }
 
