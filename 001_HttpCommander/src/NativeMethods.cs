@@ -218,9 +218,6 @@ namespace HttpCommander
         internal static extern bool CloseDesktop(IntPtr desktop);
 
         [DllImport("user32.dll", SetLastError = true)]
-        internal static extern bool GetUserObjectInformation(IntPtr obj, int index, IntPtr info, int length, out int lengthNeeded);
-
-        [DllImport("user32.dll", SetLastError = true)]
         internal static extern bool GetUserObjectSecurity(IntPtr obj, ref uint requested, IntPtr descriptor, uint length, out uint lengthNeeded);
 
         [DllImport("user32.dll", SetLastError = true)]
