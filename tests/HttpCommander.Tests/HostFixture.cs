@@ -9,6 +9,10 @@ using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
+// Each collection starts a host of its own (./run builds, then takes free ports): one at a time, so that they race
+// neither for the build output nor for the ports.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace HttpCommander.Tests
 {
     /// <summary>
