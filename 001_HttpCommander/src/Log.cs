@@ -133,11 +133,11 @@ namespace HttpCommander
             }
         }
 
-        private void Add(LogRecord.RecordType type, string moreInfo)
+        private void Add(LogRecord.RecordType type, string moreInfo, string userName = null)
         {
             if (!Utils.UserSettings.LogEvents.Contains(type.ToString(), StringComparer.OrdinalIgnoreCase))
                 return;
-            var record = new LogRecord { Date = DateTime.Now, UserName = Utils.CurrentUserName, Type = type, MoreInfo = moreInfo };
+            var record = new LogRecord { Date = DateTime.Now, UserName = userName ?? Utils.CurrentUserName, Type = type, MoreInfo = moreInfo };
             lock (this)
             {
                 Load();
@@ -153,7 +153,7 @@ namespace HttpCommander
             }
         }
 
-        public static void OnLogin(string userName) { instance.Add(LogRecord.RecordType.Login, userName); }
+        public static void OnLogin(string userName) { instance.Add(LogRecord.RecordType.Login, userName, userName); }
         public static void OnUpload(string path) { instance.Add(LogRecord.RecordType.Upload, path); }
         public static void OnModify(string path) { instance.Add(LogRecord.RecordType.Modify, path); }
         public static void OnDownload(string path) { instance.Add(LogRecord.RecordType.Download, path); }

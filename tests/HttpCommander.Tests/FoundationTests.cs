@@ -60,6 +60,21 @@ namespace HttpCommander.Tests
         }
 
         [Fact]
+        public void SignIn_OverAnotherUsersSession_BelongsToTheNewUser_AndItsLogRecordNamesThem()
+        {
+            using (var client = SignedIn("admin"))
+            {
+                Assert.Contains("Private", client.Result("TreeHandler.ashx", "Tree", "Load", "root", "root").Select(n => (string)n["text"]));
+                Assert.Equal(HttpStatusCode.Found, client.SignIn("demo", "demo").StatusCode);
+                Assert.DoesNotContain("Private", client.Result("TreeHandler.ashx", "Tree", "Load", "root", "root").Select(n => (string)n["text"]));
+
+                Assert.Equal(HttpStatusCode.Found, client.SignIn("admin", "admin").StatusCode);
+                var logins = client.Result("AdminHandler.ashx", "Admin", "GetLog", 0, 1000, "date", "DESC")["data"].Where(r => (string)r["type"] == "Login");
+                Assert.Equal(new[] { "admin", "demo", "admin" }, logins.Take(3).Select(r => (string)r["user"]));
+            }
+        }
+
+        [Fact]
         public void TreeLoad_RootListsTheFoldersOfTheUser_AndAFolderItsSubfolders()
         {
             using (var admin = SignedIn("admin"))
