@@ -46,6 +46,13 @@ namespace HttpCommander.Tests
                 Assert.Equal(new[] { "alice", "bob" }, groups.Single(g => (string)g["name"] == "staff")["users"].Select(u => (string)u));
                 Assert.Equal(new[] { "alice" }, groups.Single(g => (string)g["name"] == "managers")["users"].Select(u => (string)u));
             }
+            // Mono's LDAP reader thread may throw when a connection is disposed: the server goes on answering.
+            for (int i = 0; i < 50; i++)
+                using (var client = new Client(host))
+                {
+                    Assert.Equal(HttpStatusCode.Found, client.SignIn(i % 2 == 0 ? "bob" : "alice", i % 2 == 0 ? "bob-pw" : "alice-pw").StatusCode);
+                    Assert.Equal(i % 2 == 0 ? 1 : 3, RootFolders(client).Length);
+                }
         }
     }
 
