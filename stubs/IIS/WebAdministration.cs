@@ -185,7 +185,8 @@ namespace Microsoft.Web.Administration
             if (!defaults.TryGetValue(sectionPath, out values))
                 throw new ArgumentException("The configuration section " + sectionPath + " is not declared.");
             ConfigurationSection section;
-            string key = sectionPath + "|" + string.Join("/", new[] { location, locationPath }.Where(p => !string.IsNullOrEmpty(p)));
+            // As IIS, "Site/" and "Site" are one location.
+            string key = sectionPath + "|" + string.Join("/", new[] { location, locationPath }.Select(p => (p ?? string.Empty).Trim('/')).Where(p => p.Length > 0));
             if (!sections.TryGetValue(key, out section))
                 sections[key] = section = new ConfigurationSection(values);
             return section;

@@ -216,6 +216,9 @@ namespace HttpCommander.Tests
             var pool = iis.GetAppPool("HttpCommanderPool");
             Assert.Equal(new object[] { "v4.0", true, "ApplicationPoolIdentity", 2L }, new object[] { pool.NetVersion, pool.IntegratedMode, pool.IdentityType, pool.MaxProcesses });
 
+            Assert.Equal(IISAuth.Anonymous, iis.GetWebVirtualDir(id, "/").Auth);
+            iis.SetBasicAuth(id, "/");
+            Assert.Equal(IISAuth.Basic, iis.GetWebVirtualDir(id, "/").Auth);
             iis.SetBasicAuth(id, "files");
             Assert.Equal(IISAuth.Basic, iis.GetWebVirtualDir(id, "files", "").Auth);
             iis.SetAnonymousAuthentication(id, "files", null);
