@@ -100,7 +100,7 @@ namespace HttpCommander
 
 					        dofa_oAuthTimeRet = OAuthUtils.GenerateTimeStamp();
 					        dofa_noceRet = OAuthUtils.GenerateNonce();
-                            dofa_signatureRet = OAuthUtils.EncodingPerRFC3986(OAuthUtils.GenerateSignature(oAuthRequest.RequestUri, Utils.UserSettings.DropboxConsumerKey, Utils.UserSettings.DropboxConsumerSecret, null, null, oAuthRequest.Method, dofa_oAuthTimeRet, dofa_noceRet));
+                            dofa_signatureRet = OAuthUtils.EncodingPerRFC3986(OAuthUtils.GenerateSignature(oAuthRequest.RequestUri, Utils.UserSettings.DropboxConsumerKey, Utils.UserSettings.DropboxConsumerSecret, null, null, oAuthRequest.Method, dofa_oAuthTimeRet, dofa_noceRet, null));
 
 					        byte[] xxBuffer = System.Text.Encoding.UTF8.GetBytes(string.Format("oauth_consumer_key={0}&oauth_signature_method=HMAC-SHA1&oauth_timestamp={1}&oauth_nonce={2}&oauth_signature={3}", Utils.UserSettings.DropboxConsumerKey, dofa_oAuthTimeRet, dofa_noceRet, dofa_signatureRet));
 					        HttpWebResponse googleResponse = null;
@@ -135,6 +135,8 @@ namespace HttpCommander
 								
 								        responseStream.Close();
 							        }
+							        // The request token's secret signs the access-token request.
+							        Utils.SetDropboxOAuthTokenSecret(sessionID, dofa_secret);
 						        }
 						        googleResponse.Close();
 					        }
@@ -199,7 +201,7 @@ namespace HttpCommander
 
 					        dofa_oAuthTimeRet = OAuthUtils.GenerateTimeStamp();
 					        dofa_noceRet = OAuthUtils.GenerateNonce();
-                            dofa_signatureRet = OAuthUtils.EncodingPerRFC3986(OAuthUtils.GenerateSignature(oAuthAccessRequest.RequestUri, Utils.UserSettings.DropboxConsumerKey, Utils.UserSettings.DropboxConsumerSecret, token, null, oAuthAccessRequest.Method, dofa_oAuthTimeRet, dofa_noceRet));
+                            dofa_signatureRet = OAuthUtils.EncodingPerRFC3986(OAuthUtils.GenerateSignature(oAuthAccessRequest.RequestUri, Utils.UserSettings.DropboxConsumerKey, Utils.UserSettings.DropboxConsumerSecret, token, dofa_token_secret, oAuthAccessRequest.Method, dofa_oAuthTimeRet, dofa_noceRet, null));
 
 					        byte[] xxBuffer2 = System.Text.Encoding.UTF8.GetBytes(string.Format("oauth_consumer_key={0}&oauth_token={1}&oauth_signature_method=HMAC-SHA1&oauth_timestamp={2}&oauth_nonce={3}&oauth_signature={4}", Utils.UserSettings.DropboxConsumerKey, token, dofa_oAuthTimeRet, dofa_noceRet, dofa_signatureRet));
 					        HttpWebResponse googleAccessResponse = null;

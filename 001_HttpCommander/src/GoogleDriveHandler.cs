@@ -728,6 +728,7 @@ namespace HttpCommander
                             freeSpace = 0;
                         }
                     }
+                    results.FreeSpace = freeSpace;
                     GoogleDriveResumableUploader resumableUploader = new GoogleDriveResumableUploader(GoogleDriveHandler.resumableUrl, token, googleDriveId);
 
                     bool checkAttr = Utils.UserSettings.Runtime.IsHideFileWithAttributes;

@@ -10,6 +10,8 @@ import argparse
 import base64
 import email.parser
 import email.policy
+import hashlib
+import hmac
 import itertools
 import json
 import os
@@ -20,6 +22,7 @@ import urllib.parse
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 QUOTA = 10 * 1024 ** 3
+CONSUMERS = {"httpcommander": "httpcommander-secret"}  # the OAuth 1 registrations: consumer key -> secret
 LOCK = threading.Lock()
 IDS = itertools.count(1000)
 
@@ -88,21 +91,27 @@ class Handler(BaseHTTPRequestHandler):
     protocol_version = "HTTP/1.1"
     disable_nagle_algorithm = True
     tokens = {}  # token -> (service, kind)
+    token_secrets = {}  # OAuth 1 token -> its secret
 
     def log_message(self, *args):
         pass
 
     # --- plumbing ---
     def body(self):
+        """The request's body, read once: handle_any reads it before any answer, so that a kept-alive connection's
+        next request starts where this one ends."""
+        if self.data is not None:
+            return self.data
         if self.headers.get("Transfer-Encoding", "").lower() == "chunked":
-            data = b""
+            self.data = b""
             while True:
                 size = int(self.rfile.readline().split(b";")[0], 16)
                 chunk = self.rfile.read(size + 2)[:size]
                 if size == 0:
-                    return data
-                data += chunk
-        return self.rfile.read(int(self.headers.get("Content-Length") or 0))
+                    return self.data
+                self.data += chunk
+        self.data = self.rfile.read(int(self.headers.get("Content-Length") or 0))
+        return self.data
 
     def send(self, status, body=b"", content_type="application/json", headers=None):
         if isinstance(body, (dict, list)):
@@ -137,6 +146,8 @@ class Handler(BaseHTTPRequestHandler):
         return Handler.tokens.get(token) == (service, "access")
 
     def handle_any(self):
+        self.data = None
+        self.body()
         url = urllib.parse.urlsplit(self.path)
         query = {k: v[0] for k, v in urllib.parse.parse_qs(url.query).items()}
         path = urllib.parse.unquote(url.path)
@@ -225,6 +236,19 @@ class Handler(BaseHTTPRequestHandler):
         self.send(201, {"total_count": 1, "entries": [self.box_item(item)]})
 
     # --- Dropbox API v0 with OAuth 1 ---
+    def signed(self, fields):
+        """OAuth 1 HMAC-SHA1: the signature of the method, the URL and the parameters sent (the query's and the given
+        ones but the signature and realm), keyed with the consumer's secret and the secret of the token."""
+        url = urllib.parse.urlsplit(self.path)
+        params = {k: v for k, v in fields.items() if k not in ("oauth_signature", "realm")}
+        encode = lambda text: urllib.parse.quote(text, safe="~")
+        pairs = sorted((encode(k), encode(v)) for k, v in urllib.parse.parse_qsl(url.query, keep_blank_values=True) + list(params.items()))
+        base = "&".join([self.command, encode("http://" + self.headers["Host"].lower() + url.path), encode("&".join(k + "=" + v for k, v in pairs))])
+        consumer = CONSUMERS.get(params.get("oauth_consumer_key"))
+        key = encode(consumer or "") + "&" + encode(Handler.token_secrets.get(params.get("oauth_token"), ""))
+        expected = base64.b64encode(hmac.new(key.encode(), base.encode(), hashlib.sha1).digest()).decode()
+        return consumer is not None and hmac.compare_digest(expected, fields.get("oauth_signature", ""))
+
     def dropbox_oauth(self, query, step):
         if step == "authorize":
             token = query.get("oauth_token")
@@ -236,19 +260,23 @@ class Handler(BaseHTTPRequestHandler):
         form = self.form(self.body())
         if not form.get("oauth_consumer_key") or not form.get("oauth_signature"):
             return self.send(400, "Missing OAuth parameters", "text/plain")
+        if not self.signed(form):
+            return self.send(401, "Invalid signature", "text/plain")
         if step == "request_token":
             kind = "request"
         elif Handler.tokens.pop(form.get("oauth_token"), None) == ("dropbox", "authorized"):
             kind = "access"
         else:
             return self.send(401, "The request token is not authorized", "text/plain")
-        self.send(200, "oauth_token=%s&oauth_token_secret=%s" % (self.issue("dropbox", kind), secrets.token_hex(8)), "text/plain")
+        token = self.issue("dropbox", kind)
+        Handler.token_secrets[token] = secrets.token_hex(8)
+        self.send(200, "oauth_token=%s&oauth_token_secret=%s" % (token, Handler.token_secrets[token]), "text/plain")
 
     def dropbox_authorized(self, fields):
-        return Handler.tokens.get(fields.get("oauth_token")) == ("dropbox", "access")
+        return Handler.tokens.get(fields.get("oauth_token")) == ("dropbox", "access") and self.signed(fields)
 
     def dropbox_metadata(self, query, name):
-        header = dict(re.findall(r'(\w+)="([^"]*)"', self.headers.get("Authorization", "")))
+        header = {k: urllib.parse.unquote(v) for k, v in re.findall(r'(\w+)="([^"]*)"', self.headers.get("Authorization", ""))}
         if not self.dropbox_authorized(header):
             return self.send(401, {"error": "Unauthorized"})
         item = DROPBOX.find(DROPBOX.root_id, name)

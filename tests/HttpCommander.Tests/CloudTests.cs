@@ -179,6 +179,9 @@ namespace HttpCommander.Tests
                 Assert.Equal(1, (int)sent["downloaded"]["folders"]);
                 Assert.Equal(big, File.ReadAllBytes(Cloud("drive", "big.bin")));
                 Assert.Equal("inner", File.ReadAllText(Cloud("drive", "Sub", "inner.txt")));
+                var full = Drive("DownloadDocs", new { token, quotaBytesTotal = "100", quotaBytesUsed = "98", selections = new { path = "Uploads/ToDrive", files = new[] { "small.txt" }, folders = new string[0] } });
+                Assert.Equal(1, (int)full["notDownloaded"]["files"]);
+                Assert.Contains("The free space 2 bytes is less than the file size 5 bytes", (string)full["errors"]);
 
                 string link = new Uri(host.CloudUri, "google/drive/v2/files").ToString();
                 using (var http = new HttpClient())
