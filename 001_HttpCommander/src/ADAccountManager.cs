@@ -217,7 +217,7 @@ namespace HttpCommander
 			{
 
 				var tokenGroupNames1 = WindowsIdentity.GetCurrent().Groups.Translate(typeof(System.Security.Principal.NTAccount));
-				for (int i = 0; i < tokenGroupNames1.Count - 1; i++)
+				for (int i = 0; i < tokenGroupNames1.Count; i++)
 				{
 					String name = ParseGroupName(tokenGroupNames1[i].Value);
 					if (!groups.Contains(name))
