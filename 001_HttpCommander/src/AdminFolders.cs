@@ -108,6 +108,11 @@ namespace HttpCommander
                 {
                     Identity = AccountUtils.ReadXmlGroupIdentity(reader);
                 }
+                while (reader.NodeType != XmlNodeType.EndElement && !reader.EOF)
+                {
+                    reader.Skip();
+                }
+                reader.ReadEndElement();
             }
             else
             {
