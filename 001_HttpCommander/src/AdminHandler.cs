@@ -428,8 +428,9 @@ namespace HttpCommander
             }
             catch (System.Reflection.TargetInvocationException ex)
             {
+                Utils.LogError(ex);
                 response.Add(new JProperty("status", "error"));
-                response.Add(new JProperty("message", ex.InnerException.ToString()));
+                response.Add(new JProperty("message", (ex.InnerException ?? ex).Message));
             }
             catch (Exception exc)
             {
