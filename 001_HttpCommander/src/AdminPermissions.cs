@@ -244,8 +244,8 @@ namespace HttpCommander
 
                 if (reader.NodeType == XmlNodeType.EndElement)
                 {
-                    reader.Skip();
-                    continue;
+                    reader.ReadEndElement();
+                    break;
                 }
 
                 switch (reader.Name)
@@ -279,6 +279,9 @@ namespace HttpCommander
                                             ErrorLog.Add(ex);
                                         }
                                     }
+
+                                    subreader.Close();
+                                    reader.ReadEndElement();
                                 }
                                 catch (Exception ex)
                                 {
