@@ -69,6 +69,7 @@ namespace HttpCommander
             catch (Exception ex)
             {
                 ErrorLog.Add(ex);
+                throw;
             }
         }
 
