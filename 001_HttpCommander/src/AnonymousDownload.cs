@@ -83,7 +83,10 @@ namespace HttpCommander
                                 FileInfo fi = null;
                                 try
                                 {
-                                    fi = new FileInfo(Path.Combine(path, formTitle + "." + formType));
+                                    string fileName = formTitle + "." + formType;
+                                    if (Path.GetFileName(fileName) != fileName)
+                                        throw new ArgumentException();
+                                    fi = new FileInfo(Path.Combine(path, fileName));
                                 }
                                 catch
                                 {
