@@ -27,7 +27,10 @@ namespace HttpCommander
             readonly IEnumerator<KeyValuePair<string, AnonymousLink>> it;
             public GenericEnumerator(Dictionary<string, AnonymousLink> collection)
             {
-                it = collection.GetEnumerator();
+                lock (collection)
+                {
+                    it = new Dictionary<string, AnonymousLink>(collection).GetEnumerator();
+                }
             }
             #region IEnumerator<AnonymousLink> Members
 
