@@ -22,6 +22,7 @@ namespace HttpCommander
         private readonly System.Timers.Timer aTimer;
         private bool dirty;
         private bool domainUnloaded;
+        private bool loadFailed;
 
         private AnonymousLinks()
         {
@@ -203,6 +204,7 @@ namespace HttpCommander
             }
             catch (Exception e)
             {
+                loadFailed = true;
                 ErrorLog.Add(e);
             }
         }
@@ -213,7 +215,7 @@ namespace HttpCommander
         }
         private void Save(bool force)
         {
-            if (!force && !dirty)
+            if (loadFailed || (!force && !dirty))
             {
                 return;
             }
