@@ -52,15 +52,27 @@ namespace HttpCommander
                     {
                         if (VConstIsOpen)
                         {
-                            if (line.IndexOf("\"") >= 0 && line.IndexOf("\"") != line.IndexOf("\"\""))
+                            int quote = line.IndexOf("\"");
+                            if (quote >= 0 && quote != line.IndexOf("\"\""))
                             {
-                                value = value.Substring(0, value.Length - 1);
+                                value += "\r\n" + line.Substring(0, quote);
                                 VConstIsOpen = false;                                    
                                 values.Add(value);
+                                line = line.Substring(quote + 1);
+                                if (line.Length == 0)
+                                {
+                                    items.Add(values);
+                                    values = new List<String>();
+                                    continue;
+                                }
+                                if (line[0] == separator)
+                                {
+                                    line = line.Substring(1);
+                                }
                             }
                             else if (line.IndexOf(separator) < 0)
                             {
-                                value += "\r\n";
+                                value += "\r\n" + line;
                                 continue;
                             }
                         }
