@@ -145,7 +145,8 @@ namespace HttpCommander
 
         public static byte[] GetHash(byte[] b)
         {
-            return sha256.ComputeHash(b);
+            lock (sha256)
+                return sha256.ComputeHash(b);
         }
 
         static byte[] GetTextBytes(string str)
