@@ -197,10 +197,12 @@ namespace HttpCommander
                 bodyLength = 0; //Content-Length of body, we fill it up later
                 
                 //Determine content vulnerability
+                string mediaType = (contentType ?? string.Empty).Split(';')[0].Trim();
+                bool vulnerableContent = forbiddenContentTypes.Contains(mediaType, StringComparer.OrdinalIgnoreCase);
                 if (inlineAttachmentMode == InlineAttachmentMode.PreferInline)
-                    inlineAttachmentMode = (contentType == "application/octet-stream" ? InlineAttachmentMode.Attachment : InlineAttachmentMode.Inline);
+                    inlineAttachmentMode = (contentType == "application/octet-stream" || vulnerableContent ? InlineAttachmentMode.Attachment : InlineAttachmentMode.Inline);
 
-                if (inlineAttachmentMode == InlineAttachmentMode.Inline && forbiddenContentTypes.Contains(contentType, StringComparer.OrdinalIgnoreCase))
+                if (inlineAttachmentMode == InlineAttachmentMode.Inline && vulnerableContent)
                 {
                     SetDefaultErrorResponse(403, optionalHeaders);
                     return false;
