@@ -80,7 +80,7 @@ namespace HttpCommander
 				string fileName = (string)data["namenew"];
 				if (string.IsNullOrEmpty(fileName)) fileName = (string)data["name"];
 
-				string filePath = Path.Combine(absPath, (string)data["name"] );
+				string filePath = Path.Combine(absPath, Path.GetFileName((string)data["name"]) );
 				FileInfo sf = null;
 				try { sf = new FileInfo(filePath); }
 				catch { }
@@ -101,7 +101,7 @@ namespace HttpCommander
 					string url;
 					if (!overwrite)
 					{
-						url = Utils.UserSettings.DropboxAPIBaseUrl + Utils.UserSettings.DropboxAPIVersionNumber.ToString() + "/metadata/dropbox/" + fileName;
+						url = Utils.UserSettings.DropboxAPIBaseUrl + Utils.UserSettings.DropboxAPIVersionNumber.ToString() + "/metadata/dropbox/" + Uri.EscapeDataString(fileName);
 
 						keys["oauth_consumer_key"] = Utils.UserSettings.DropboxConsumerKey;
 						keys["oauth_token"] = token;
@@ -203,7 +203,7 @@ namespace HttpCommander
 						}
 					}
 
-					url = Utils.UserSettings.DropboxAPIContentUrl + Utils.UserSettings.DropboxAPIVersionNumber.ToString() + "/files/dropbox/?file=" + fileName;
+					url = Utils.UserSettings.DropboxAPIContentUrl + Utils.UserSettings.DropboxAPIVersionNumber.ToString() + "/files/dropbox/?file=" + Uri.EscapeDataString(fileName);
 
 					request = (HttpWebRequest)WebRequest.Create(url);
 					request.Method = "POST";
