@@ -109,7 +109,7 @@ namespace HttpCommander
 				{
 					searcher.Filter = "(objectClass=Person)";
 
-					SearchResultCollection people = searcher.FindAll();
+					using (SearchResultCollection people = searcher.FindAll())
 					foreach (SearchResult person in people)
 					{
 						var dn = LdapPath.GetDNByADsPath(person.Path);
@@ -133,7 +133,7 @@ namespace HttpCommander
 				{
 					searcher.Filter = "(objectClass=Person)";
 
-					SearchResultCollection people = searcher.FindAll();
+					using (SearchResultCollection people = searcher.FindAll())
 					foreach (SearchResult person in people)
 					{
 						var dn = LdapPath.GetDNByADsPath(person.Path);
@@ -187,7 +187,7 @@ namespace HttpCommander
 					searcher.Filter = "(objectClass=groupOfNames)";
 					searcher.PropertiesToLoad.Add("cn");
 
-					SearchResultCollection people = searcher.FindAll();
+					using (SearchResultCollection people = searcher.FindAll())
 					foreach (SearchResult person in people)
 					{
 						var dn = LdapPath.GetDNByADsPath(person.Path);
@@ -223,7 +223,7 @@ namespace HttpCommander
 				{
 					searcher.Filter = string.Format("(&(objectClass=groupOfNames)(member={0}))", LdapPath.EscapeFilter(userDN));
 
-                    SearchResultCollection groups = searcher.FindAll();
+                    using (SearchResultCollection groups = searcher.FindAll())
                     foreach (SearchResult group in groups)
 					{
                         var dn = LdapPath.GetDNByADsPath(group.Path);
