@@ -83,9 +83,9 @@ namespace HttpCommander
                     return offset + indInChunk;
                 }
                 // copy needle_arr.Length - 1 bytes to the beginning of chunk
-                this.copy_tail(chunkend - this.needle_arrs_max_len + 1, chunkend);
-                copylen = this.needle_arrs_max_len - 1;
-                offset += ((chunkend - this.needle_arrs_max_len + 1));
+                copylen = Math.Min(chunkend, this.needle_arrs_max_len - 1);
+                this.copy_tail(chunkend - copylen, chunkend);
+                offset += ((chunkend - copylen));
             }
             return -1;
         }
