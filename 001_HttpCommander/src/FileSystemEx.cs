@@ -66,7 +66,7 @@ namespace HttpCommander
                     if ((findData.cFileName != ".") && (findData.cFileName != ".."))
                         yield return findData;
                 }
-                while (NativeMethods.FindNextFile(findHandle, findData));
+                while (NativeMethods.FindNextFile(findHandle, findData = new NativeMethods.WIN32_FIND_DATA()));
             }
         }
     }
