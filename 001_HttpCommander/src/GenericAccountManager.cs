@@ -18,7 +18,7 @@ namespace HttpCommander
             {
                 return new IGroupIdentity[0];
             }
-            return this.accounts.Groups.Where(x => x.Users.Contains(userIdentity.Name, StringComparer.OrdinalIgnoreCase)).Select(x => x.Identity).ToArray();
+            return this.accounts.Groups.Where(x => x != null && x.Users != null && x.Users.Contains(userIdentity.Name, StringComparer.OrdinalIgnoreCase)).Select(x => x.Identity).ToArray();
         }
         
         public virtual List<User> GetUsers()
