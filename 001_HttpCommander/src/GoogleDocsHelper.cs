@@ -173,8 +173,10 @@ namespace HttpCommander
                     using (XmlReader reader = XmlReader.Create(quotaStream))
                     {
                         reader.MoveToContent();
-                        while (reader.Read())
+                        Boolean advanced = false;
+                        while (advanced || reader.Read())
                         {
+                            advanced = false;
                             if (reader.NodeType != XmlNodeType.Element)
                                 continue;
                             switch (reader.Name)
@@ -184,15 +186,19 @@ namespace HttpCommander
                                     break;
                                 case "gd:quotaBytesTotal":
                                     totalFreeSpace += reader.ReadElementContentAsLong();
+                                    advanced = true;
                                     break;
                                 case "gd:quotaBytesUsed":
                                     totalFreeSpace -= reader.ReadElementContentAsLong();
+                                    advanced = true;
                                     break;
                                 case "docs:featureName":
-                                    upload_any = reader.ReadElementContentAsString().Equals("upload_any", StringComparison.InvariantCultureIgnoreCase);
+                                    upload_any |= reader.ReadElementContentAsString().Equals("upload_any", StringComparison.InvariantCultureIgnoreCase);
+                                    advanced = true;
                                     break;
                                 case "docs:maxUploadSize":
                                     freeSpaces[reader.GetAttribute("kind")] = reader.ReadElementContentAsLong(); 
+                                    advanced = true;
                                     break;
                             }
                         }
