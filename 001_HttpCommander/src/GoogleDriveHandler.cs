@@ -347,6 +347,10 @@ namespace HttpCommander
 
             for (int i = 0; i < dirNames.Length; i++)
             {
+                if (dirNames[i].Trim().Trim('.').Trim().Length == 0)
+                {
+                    throw new ArgumentException("Invalid folder name: " + dirNames[i]);
+                }
                 physicalFolderName = physicalFolderName + Path.DirectorySeparatorChar + dirNames[i];
                 if (!Directory.Exists(physicalFolderName))
                 {
