@@ -46,6 +46,7 @@ namespace HttpCommander
             {
                 throw new ArgumentNullException("userInfo");
             }
+            this.passports = new Dictionary<string, string>();
             this.connectionInfo = userInfo;
         }
 
@@ -413,7 +414,7 @@ namespace HttpCommander
 
         public HttpWebResponse UploadDavFile(string davFolderUrl, string fileName)
         {
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(davFolderUrl + "/" + System.Web.HttpUtility.UrlEncode(Path.GetFileName(fileName)));
+            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(davFolderUrl + "/" + Uri.EscapeDataString(Path.GetFileName(fileName)));
             request.Method = "PUT";
             request.KeepAlive = true;
             request.AllowAutoRedirect = false;
