@@ -108,7 +108,7 @@ namespace HttpCommander
 
         public void DeepCopy(cfg.IDeepCopy other)
         {
-            if (GetType() != other.GetType()) return;
+            if (!other.GetType().IsAssignableFrom(GetType())) return;
 
             var dst = other as HttpCommanderSettings;
             if (dst == null) return;
