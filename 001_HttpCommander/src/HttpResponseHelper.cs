@@ -21,7 +21,7 @@ namespace HttpCommander
                 response.Output.WriteLine("<html><head><title></title></head><body><div>");
                 response.Output.WriteLine(HttpUtility.HtmlEncode(badRequestMsg));
                 response.Output.WriteLine("</div></body></html>");
-                response.StatusCode = 404;
+                response.StatusCode = 400;
                 response.End();
             }
         }
