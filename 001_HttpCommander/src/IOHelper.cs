@@ -103,7 +103,7 @@ namespace HttpCommander
             if(result.StartsWith(sharePrefix1) || result.StartsWith(sharePrefix2))
                 return result;
 
-            return result.TrimStart(TrimPathChars);
+            return result;
         }
 
         /// <summary>
@@ -384,17 +384,17 @@ namespace HttpCommander
                         }
                         catch(Exception e)
                         {
+                            // clear destination for retry (if requested once more)
+                            if(File.Exists(pathDest.FullPath))
+                            {
+                                try { File.Delete(pathDest.FullPath); } catch { }
+                            }
+
                             // move the temporary file back
                             if(File.Exists(destPath))
                             {
                                 try { File.Move(destPath, pathSource.FullPath); }
                                 catch { }
-                            }
-
-                            // clear destination for retry (if requested once more)
-                            if(File.Exists(pathDest.FullPath))
-                            {
-                                try { File.Delete(pathDest.FullPath); } catch { }
                             }
 
                             throw new Exception(e.Message.Replace(destPath, pathDest.FullPath), e);
@@ -494,7 +494,7 @@ namespace HttpCommander
                     throw new ArgumentException(string.Format(Utils.LocalizationsManager?.GetString("ServerInvalidAbsolutePath") ?? "Invalid absolute path \"{0}\"", path));
 
                 Utils.VerifyFileNameWithException(oldName);
-                Utils.VerifyAbsolutePhysicalPath(newName);
+                Utils.VerifyFileNameWithException(newName);
             }
 
             return FileMove(Path.Combine(path, oldName), Path.Combine(path, newName));
@@ -540,7 +540,7 @@ namespace HttpCommander
                     throw new ArgumentException(string.Format(Utils.LocalizationsManager?.GetString("ServerInvalidAbsolutePath") ?? "Invalid absolute path \"{0}\"", path));
 
                 Utils.VerifyFileNameWithException(oldName);
-                Utils.VerifyAbsolutePhysicalPath(newName);
+                Utils.VerifyFileNameWithException(newName);
             }
 
             string source = Path.Combine(path, oldName);
