@@ -963,7 +963,7 @@ namespace HttpCommander {
 
                     coll[idx].Email = group.Email;
 
-                    foreach (var usr in group) {
+                    foreach (var usr in group.ToList()) {
                         coll[idx].AddUser(usr);
                     }
 
