@@ -12,6 +12,7 @@ namespace HttpCommander
         private static readonly JavaScriptIncludes instance = new JavaScriptIncludes();
 
         private volatile string[] mainJsIncludeFiles;
+        private volatile string[] mobileMainJsIncludeFiles;
         private volatile string[] adminJsIncludeFiles;
 
         private object syncRoot = new object();
@@ -55,7 +56,7 @@ namespace HttpCommander
             if (debug)
             {
                 LoadIncludesMainJsScript(isMobile);
-                foreach (string file in mainJsIncludeFiles)
+                foreach (string file in isMobile ? mobileMainJsIncludeFiles : mainJsIncludeFiles)
                     sb.AppendFormat("<script type=\"text/javascript\" src=\"{0}Scripts/Lib/{1}\"></script>\r\n", encodedUrl, file);
             }
             sb.AppendFormat("<script type=\"text/javascript\" src=\"{0}Scripts/{2}Main{1}.js\"></script>\r\n", encodedUrl, debug ? Utils.DebugSuffix : "", isMobile ? Utils.MobileFolder : "");
@@ -100,16 +101,20 @@ namespace HttpCommander
 
         private void LoadIncludesMainJsScript(bool isMobile)
         {
-            if (mainJsIncludeFiles != null)
+            if ((isMobile ? mobileMainJsIncludeFiles : mainJsIncludeFiles) != null)
                 return;
 
             lock (syncRoot)
             {
-                if (mainJsIncludeFiles != null)
+                if ((isMobile ? mobileMainJsIncludeFiles : mainJsIncludeFiles) != null)
                     return;
 
                 string path = Path.Combine(Utils.PhysicalASPPath, string.Format("Scripts\\{0}Main-debug.js", isMobile ? Utils.MobileFolder : ""));
-                mainJsIncludeFiles = ReadIncludes(path).ToArray();
+                string[] files = ReadIncludes(path).ToArray();
+                if (isMobile)
+                    mobileMainJsIncludeFiles = files;
+                else
+                    mainJsIncludeFiles = files;
             }
         }
 
