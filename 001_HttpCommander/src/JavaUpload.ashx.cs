@@ -81,7 +81,7 @@ namespace HttpCommander
                         }
                         else
                         {
-                            if (File.Exists(Path.Combine(savePath, saveName)) == true)
+                            if (File.Exists(Path.Combine(savePath, Path.Combine(GetSaveSubDir(subDirList), saveName))) == true)
                             {
                                 if (permission.Modify == false)
                                 {
@@ -209,6 +209,14 @@ namespace HttpCommander
             return name;
         }
 
+        private string GetSaveSubDir(String clientRelativePath)
+        {
+            string saveSubDir = clientRelativePath.Replace("/", @"\");
+            if (saveSubDir.IndexOf(@"\") != -1)
+                saveSubDir = saveSubDir.Substring(0, saveSubDir.LastIndexOf(@"\"));
+            return GetWinSafePath(saveSubDir).TrimStart('\\');
+        }
+
         private void SaveToFolder(HttpPostedFile myFile, String saveFolder, String saveName, String clientRelativePath, string virtualPath)
         {
             //Remove file name only
@@ -220,7 +228,7 @@ namespace HttpCommander
             if (saveSubDir.StartsWith(@"\"))
                 saveSubDir = saveSubDir.Substring(1, saveSubDir.Length - 1);
 
-            string subDir = GetWinSafePath(saveSubDir);
+            string subDir = GetWinSafePath(saveSubDir).TrimStart('\\');
 
             if (!String.IsNullOrEmpty(saveName))
             {
