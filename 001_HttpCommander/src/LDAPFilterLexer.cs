@@ -200,20 +200,20 @@ namespace HttpCommander
 				case 1:
 					// LDAPFilter.g:106:12: ( 'u' | 'U' ) ( 's' | 'S' ) ( 'e' | 'E' ) ( 'r' | 'R' )
 					{
-					input.Consume();
-					input.Consume();
-					input.Consume();
-					input.Consume();
+					MatchEitherCase('u', 'U');
+					MatchEitherCase('s', 'S');
+					MatchEitherCase('e', 'E');
+					MatchEitherCase('r', 'R');
 					}
 					break;
 				case 2:
 					// LDAPFilter.g:107:12: ( 'g' | 'G' ) ( 'r' | 'R' ) ( 'o' | 'O' ) ( 'u' | 'U' ) ( 'p' | 'P' )
 					{
-					input.Consume();
-					input.Consume();
-					input.Consume();
-					input.Consume();
-					input.Consume();
+					MatchEitherCase('g', 'G');
+					MatchEitherCase('r', 'R');
+					MatchEitherCase('o', 'O');
+					MatchEitherCase('u', 'U');
+					MatchEitherCase('p', 'P');
 					}
 					break;
 
@@ -226,6 +226,16 @@ namespace HttpCommander
 			}
 		}
 		// $ANTLR end "UserGroup"
+
+		private void MatchEitherCase(int lower, int upper)
+		{
+			if (input.LA(1) == lower || input.LA(1) == upper)
+			{
+				input.Consume();
+				return;
+			}
+			throw new MismatchedSetException(null, input);
+		}
 
 		[Antlr.Runtime.GrammarRuleAttribute("String")]
 		private void mString()
