@@ -117,6 +117,11 @@ namespace HttpCommander
                         {
                             throw;
                         }
+                        catch (AuthError)
+                        {
+                            connect = false;
+                            throw;
+                        }
                         catch (Exception iex)
                         {
                             if (iex is WebException && (iex as WebException).Response != null)
@@ -146,6 +151,11 @@ namespace HttpCommander
                             }
                             catch (FreeSpaceError)
                             {
+                                throw;
+                            }
+                            catch (AuthError)
+                            {
+                                connect = false;
                                 throw;
                             }
                             catch (Exception iiex)
@@ -619,6 +629,8 @@ namespace HttpCommander
                 for (var i = 0; i < cloudFolders.Length; i++)
                 {
                     folder = folder + IOPath.DirectorySeparatorChar + cloudFolders[i];
+                    if (!IOPath.GetFullPath(folder).StartsWith(IOPath.GetFullPath(baseFolder).TrimEnd(Utils.PhysicalPathSeparatorChars) + IOPath.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                        throw new UnauthorizedAccessException(Utils.LocalizationsManager.GetString("ServerPermissionDenied"));
                     if (!Directory.Exists(folder))
                     {
                         Directory.CreateDirectory(folder);
