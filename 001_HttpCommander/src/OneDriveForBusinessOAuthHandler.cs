@@ -65,7 +65,7 @@ try {{window.close();}} catch(e) {{}}
 
         public void ProcessSignOutResponse(HttpContext context, string hcuid)
         {
-            string funcName = String.Format(logoutFuncNameTemplate, hcuid);
+            string funcName = String.Format(logoutFuncNameTemplate, HttpUtility.JavaScriptStringEncode(hcuid));
             string closeWindowStr = HttpUtility.HtmlEncode(Utils.LocalizationsManager.GetString("LogoutCloseWindow") ?? "Close the window");
             context.Response.Clear();
             context.Response.Write(String.Format(responseLogOutTemplate, funcName, closeWindowStr));
@@ -173,7 +173,7 @@ try {{window.close();}} catch(e) {{}}
                 }
             }
 
-            string funcName = String.Format(funcNameTemplate, hcuid);
+            string funcName = String.Format(funcNameTemplate, HttpUtility.JavaScriptStringEncode(hcuid));
             string openCallback = String.Format(Utils.LocalizationsManager.GetString("CloudAuthenticateLink"), "OneDrive for Business");
             string authMessageStr = HttpUtility.HtmlEncode(String.Format(Utils.LocalizationsManager.GetString("CloudAuthWarningMessage"), openCallback));
             string closeWindowStr = HttpUtility.HtmlEncode(Utils.LocalizationsManager.GetString("LogoutCloseWindow") ?? "Close the window");
