@@ -166,6 +166,7 @@ namespace HttpCommander
 					}
 
 					token = tempUserTokenSafeHandle.DangerousGetHandle();
+					tempUserTokenSafeHandle.SetHandleAsInvalid();
 				}
 			}
         }
