@@ -616,18 +616,9 @@ namespace HttpCommander
             }
             try
             {
-                bool result = true;
-                if (this.dateFrom != null)
-                {
-                    result = fsInfo.CreationTimeUtc >= this.dateFrom || fsInfo.LastWriteTimeUtc >= this.dateFrom;
-                }
-                if (this.dateTo != null)
-                {
-                    if (result)
-                    {
-                        result = fsInfo.CreationTimeUtc <= this.dateTo || fsInfo.LastWriteTimeUtc <= this.dateTo;
-                    }
-                }
+                bool creationInRange = (this.dateFrom == null || fsInfo.CreationTimeUtc >= this.dateFrom) && (this.dateTo == null || fsInfo.CreationTimeUtc <= this.dateTo);
+                bool writeInRange = (this.dateFrom == null || fsInfo.LastWriteTimeUtc >= this.dateFrom) && (this.dateTo == null || fsInfo.LastWriteTimeUtc <= this.dateTo);
+                bool result = creationInRange || writeInRange;
                 return result;
             }
             catch (Exception)
