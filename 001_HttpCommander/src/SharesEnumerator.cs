@@ -84,6 +84,8 @@ namespace HttpCommander
                 throw new Win32Exception(result);
             try
             {
+                if (!withPath)
+                    return new NetShare { Server = server, Name = Marshal.PtrToStringUni(Marshal.ReadIntPtr(buffer)), Path = null };
                 var info = (NativeMethods.SHARE_INFO_2)Marshal.PtrToStructure(buffer, typeof(NativeMethods.SHARE_INFO_2));
                 return new NetShare { Server = server, Name = info.NetName, Path = withPath ? info.Path : null };
             }
