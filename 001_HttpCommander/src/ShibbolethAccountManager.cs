@@ -45,7 +45,7 @@ namespace HttpCommander
 
             foreach (var group in accounts.Groups)
             {
-                if (group.Users.Contains(userIdentity.Name, StringComparer.OrdinalIgnoreCase))
+                if (group.Users != null && group.Users.Contains(userIdentity.Name, StringComparer.OrdinalIgnoreCase))
                 {
                     userGroupIdentities.Add(group.Identity);
                 }
