@@ -100,10 +100,10 @@ namespace HttpCommander
             }
             else
             {
-                userAttr = this.GetAttributeNameWithotSeparators(userAttr);
-                if (req.Headers.AllKeys.Contains(userAttr, StringComparer.OrdinalIgnoreCase))
+                var attrNoSep = this.GetAttributeNameWithotSeparators(userAttr);
+                if (req.Headers.AllKeys.Contains(attrNoSep, StringComparer.OrdinalIgnoreCase))
                 {
-                    username = req.Headers[userAttr];
+                    username = req.Headers[attrNoSep];
                 }
             }
 
