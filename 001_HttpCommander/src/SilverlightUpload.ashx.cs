@@ -42,6 +42,7 @@ namespace HttpCommander
             }
 
             bool useFastStorage;
+            lock (uploadFilesIds)
             if (!uploadFilesIds.TryGetValue(fileId, out useFastStorage))
             {
                 uploadFilesIds[fileId] = false;
@@ -59,7 +60,7 @@ namespace HttpCommander
                         tempFs = File.Open(tempPath, FileMode.Append);
                         tempFs.WriteByte(0x32);
                         tempFs.Close();
-                        uploadFilesIds[fileId] = true;
+                        uploadFilesIds[fileId] = useFastStorage = true;
                         File.Delete(tempPath);
                     }
                     finally
@@ -71,7 +72,7 @@ namespace HttpCommander
             }
 
             String finalUploadDirectory = Utils.GetFullPath(path);
-            String dstDirectory = uploadFilesIds[fileId] ? tempDirectory : finalUploadDirectory;
+            String dstDirectory = useFastStorage ? tempDirectory : finalUploadDirectory;
             String dstPath = Path.Combine(dstDirectory, fileId + fileName);
             String finalPath = Path.Combine(finalUploadDirectory, fileName);
             if (!IsWithinDirectory(dstDirectory, dstPath) || !IsWithinDirectory(finalUploadDirectory, finalPath))
@@ -148,7 +149,8 @@ namespace HttpCommander
 
                 if (complete)
                 {
-                    uploadFilesIds.Remove(fileId);
+                    lock (uploadFilesIds)
+                        uploadFilesIds.Remove(fileId);
                     context.Response.Clear();
                     context.Response.Write(Utils.LocalizationsManager.GetString("ServerUploadFileUploaded"));
                     if (!success)
