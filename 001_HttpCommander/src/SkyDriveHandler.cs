@@ -694,7 +694,7 @@ namespace HttpCommander
                             if (!string.IsNullOrEmpty(oldName))
                             {
                                 badFiles++;
-                                msg += string.Format(HttpUtility.HtmlEncode(name), HttpUtility.HtmlEncode(oldName));
+                                msg += string.Format(singleFileErrorTemplate, HttpUtility.HtmlEncode(name), HttpUtility.HtmlEncode(oldName));
                                 continue;
                             }
                         }
