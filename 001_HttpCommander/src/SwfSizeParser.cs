@@ -27,7 +27,7 @@ namespace HttpCommander
         private Size GetSize(Stream stream)
         {
             Stream _stream = null;
-            byte[] byteArray = new byte[8];
+            byte[] byteArray = new byte[17];
             //start reading first 64 bits of file
             byte[] bFileData = new byte[8];
             stream.Read(bFileData, 0, 8);
@@ -41,7 +41,7 @@ namespace HttpCommander
             {
                 _stream = stream;
             }
-            _stream.Read(byteArray, 0, 8);
+            _stream.Read(byteArray, 0, byteArray.Length);
             //read the first 5 bits of the RECT data, byteNbits becomes the size of each piece of data
             Int32 byteNbits = (byteArray[0] >> 3);
             byteArray[0] = (byte)(byteArray[0] & 0x7);
