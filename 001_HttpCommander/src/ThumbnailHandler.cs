@@ -44,7 +44,7 @@ namespace HttpCommander
 			
 			var perm = Utils.GetCurrentPermission(absPath);
 			
-			if (!perm.Download && !perm.ListFiles && 
+			if ((!perm.Download && !perm.ListFiles) || 
 				!Utils.IsExtensionAllowed(perm, Path.GetExtension(absPath), false))
 			{
 				HttpContextHelper.AbortResponse(context, 403, Utils.LocalizationsManager.GetString("ServerPermissionDenied"));
