@@ -52,7 +52,7 @@ namespace HttpCommander
                     }
 
                 }
-                context.Response.ContentType = Sphorium.WebDAV.Server.Framework.MimeType.GetMimeType(Ext);
+                context.Response.ContentType = Sphorium.WebDAV.Server.Framework.MimeType.GetMimeType(Path.GetExtension(FileTypeImagePath));
                 context.Response.TransmitFile(FileTypeImagePath);
             }
             catch (Exception)
