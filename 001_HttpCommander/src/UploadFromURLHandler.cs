@@ -138,6 +138,7 @@ namespace HttpCommander
                     }
                 }
 
+                name = Path.GetFileName(name);
                 if (string.IsNullOrEmpty(name))
                     return jResult(Utils.LocalizationsManager.GetString("UploadFromUrlEmptyFileName"));
 
