@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json.Linq;
 using System.Text;
+using System.Globalization;
 
 namespace HttpCommander
 {
@@ -229,6 +230,10 @@ namespace HttpCommander
             Album = "";
             Year = "";
             Track = "";
+            lock (this)
+            {
+                builder.Length = 0;
+            }
 
             // Get video info.
             ExecuteCommand(videoFilePath);
@@ -392,10 +397,10 @@ namespace HttpCommander
             var format = (JObject)jObject["format"];
             FormatName = (string)format["format_name"];
             bitrate = 0;
-            Double.TryParse((string)format["bit_rate"], out bitrate);
+            Double.TryParse((string)format["bit_rate"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out bitrate);
             Bitrate = bitrate/1000; // ffprobe returns bits per second, but user need kilobits per second.
             duration = 0;
-            Double.TryParse((string)format["duration"], out duration);
+            Double.TryParse((string)format["duration"], NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out duration);
             Duration = duration;
             if (format["tags"] != null)
             {
