@@ -75,7 +75,7 @@ namespace HttpCommander
                         object obj1 = Activator.CreateInstance(myType);
                         object[] prm = new object[] { 0, 0, 0 };
                         object retVal1;
-                        if (String.Compare(ldapContainer, "", true) == 0)
+                        if (String.IsNullOrEmpty(ldapContainer))
                         {
                             prm[0] = 6;
                             prm[1] = Utils.CurrentUserDomain;
@@ -130,7 +130,7 @@ namespace HttpCommander
                         object[] prm = new object[] { 0, 0, 0 };
 
                         object retVal1;
-                        if (String.Compare(ldapContainer, "", true) == 0)
+                        if (String.IsNullOrEmpty(ldapContainer))
                         {
                             prm[0] = 3;
                             prm[1] = Utils.CurrentUserDomain;
@@ -329,7 +329,7 @@ namespace HttpCommander
                     DirectorySecurity dirSecurity = dirInfo.GetAccessControl(AccessControlSections.Access);
 
 
-                    if (sidGroupList != null)
+                    if (sidGroupList != null && sidGroupList.Count > 0)
                     {
                         foreach (FileSystemAccessRule r in dirSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)))
                         {
@@ -398,7 +398,7 @@ namespace HttpCommander
 
                     DirectorySecurity dirSecurity = dirInfo.GetAccessControl(AccessControlSections.Access);
 
-                    if (sidUserList != null)
+                    if (sidUserList != null && sidUserList.Count > 0)
                     {
                         foreach (FileSystemAccessRule r in dirSecurity.GetAccessRules(true, true, typeof(SecurityIdentifier)))
                         {
