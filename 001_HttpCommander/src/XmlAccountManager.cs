@@ -51,6 +51,7 @@ namespace HttpCommander
             catch(Exception ex)
             {
                 Utils.LogError(ex);
+                dataFile = null;
             }
         }
         
