@@ -38,6 +38,8 @@ namespace HttpCommander
 			catch (Exception ex)
 			{
 			    Utils.LogError(ex);
+			    // The stored file could not be read; keep it as it is and do not write over it.
+			    this.dataFile = null;
 			}
 		}
 
