@@ -202,8 +202,10 @@ namespace HttpCommander.FileWebDAVServer
                     if (!Directory.Exists(destination))
                         Directory.CreateDirectory(destination);
                     FileInfo[] fileInfos = _sourceDirectory.GetFiles();
+                    Permission dirPermission = Utils.GetCurrentPermission(destination);
                     foreach (FileInfo fileInfo in fileInfos)
-                        CopyFile(fileInfo, Path.Combine(destination, fileInfo.Name));
+                        if (Utils.IsExtensionAllowed(dirPermission, Path.GetExtension(fileInfo.Name), true))
+                            CopyFile(fileInfo, Path.Combine(destination, fileInfo.Name));
                     DirectoryInfo[] dirInfos = _sourceDirectory.GetDirectories();
                     foreach (DirectoryInfo dirInfo in dirInfos)
                         CloneDirectory(dirInfo, Path.Combine(destination, dirInfo.Name));
