@@ -141,7 +141,7 @@ namespace HttpCommander.FileWebDAVServer
                 DirectoryInfo sourceInfo = info as DirectoryInfo;
 
                 // Check if source folder doesn't contains any locked files
-                foreach (FileInfo finfo in sourceInfo.GetFiles())
+                foreach (FileInfo finfo in sourceInfo.GetFiles("*", SearchOption.AllDirectories))
                 {
                     DavLockPropertyCollection locksInfo = FileWebDavUtils.GetLocksInfo(finfo.FullName);
                     if (locksInfo != null && locksInfo.Count > 0)
@@ -161,7 +161,7 @@ namespace HttpCommander.FileWebDAVServer
                     DirectoryInfo destInfo = new DirectoryInfo(destPath.EndsWith(":") ? destPath + "\\" : destPath);
 
                     // Check if destination folder doesn't contains any locked files
-                    foreach (FileInfo finfo in destInfo.GetFiles())
+                    foreach (FileInfo finfo in destInfo.GetFiles("*", SearchOption.AllDirectories))
                     {
                         DavLockPropertyCollection locksInfo = FileWebDavUtils.GetLocksInfo(finfo.FullName);
                         if (locksInfo != null && locksInfo.Count > 0)
