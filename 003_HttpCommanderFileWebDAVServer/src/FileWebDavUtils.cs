@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
+using System.Security.Cryptography;
 using System.Xml;
 using System.Xml.Serialization;
 using Sphorium.WebDAV.Server.Framework.Collections;
@@ -22,6 +23,22 @@ namespace HttpCommander.FileWebDAVServer
 
         private static WebDAVHttpMethods supportedWebDAVMethods;
 
+        private static readonly byte[] nonceSecret = CreateNonceSecret();
+
+        private static byte[] CreateNonceSecret()
+        {
+            byte[] key = new byte[32];
+            using (var rng = RandomNumberGenerator.Create())
+                rng.GetBytes(key);
+            return key;
+        }
+
+        private static string SignNonce(string s)
+        {
+            using (var hmac = new HMACSHA256(nonceSecret))
+                return BitConverter.ToString(hmac.ComputeHash(System.Text.Encoding.ASCII.GetBytes(s))).Replace("-", "");
+        }
+
         /// <summary>
         /// Gives or sets all the supported methods.
         /// </summary>
@@ -35,6 +52,7 @@ namespace HttpCommander.FileWebDAVServer
         {
             var expirationDate = DateTime.Now + TimeSpan.FromMinutes(1);
             string s = expirationDate.ToString("G");
+            s = s + "|" + SignNonce(s);
             byte[] bytes = System.Text.Encoding.ASCII.GetBytes(s);
             string c = Convert.ToBase64String(bytes);
             c = c.TrimEnd('=');
@@ -51,7 +69,14 @@ namespace HttpCommander.FileWebDAVServer
             try
             {
                 var bytes = Convert.FromBase64String(encodedText);
-                date = DateTime.Parse(System.Text.Encoding.ASCII.GetString(bytes));
+                string text = System.Text.Encoding.ASCII.GetString(bytes);
+                int sep = text.LastIndexOf('|');
+                if (sep < 0)
+                    return false;
+                string datePart = text.Substring(0, sep);
+                if (!string.Equals(SignNonce(datePart), text.Substring(sep + 1), StringComparison.Ordinal))
+                    return false;
+                date = DateTime.Parse(datePart);
             }
             catch (FormatException)
             {
