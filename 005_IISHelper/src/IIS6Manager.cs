@@ -393,7 +393,11 @@ namespace IISHelper
                 using (DirectoryEntry dir = GetVDEntry(siteId, virtualPath, null))
                 {
                     object[] scriptMaps = null;
-                    try { scriptMaps = (object[])dir.Properties[scriptMapsProp].Value; }
+                    try
+                    {
+                        object scriptMapsValue = dir.Properties[scriptMapsProp].Value;
+                        scriptMaps = scriptMapsValue is string ? new object[] { scriptMapsValue } : (object[])scriptMapsValue;
+                    }
                     catch { }
 
                     string value = string.Format(CultureInfo.InvariantCulture, wildcardTemplate, aspNetIsapiPath);
