@@ -126,7 +126,7 @@ namespace GalriTor.Office365Sdk
                 return str;
             }
 
-            string result = HttpUtility.UrlEncode(str);
+            string result = HttpUtility.UrlEncode(str.Replace("'","''"));
             result        = result.Replace("+","%20")
                                   .Replace("%21","!")
                                   .Replace("%27","'")

@@ -439,6 +439,7 @@ class Handler(BaseHTTPRequestHandler):
         if match is None:
             return self.send(404, {"error": {"code": "-1, Microsoft.SharePoint.Client.InvalidClientQueryException", "message": {"value": "Unknown call"}}})
         item_id, what, add_name, overwrite = match.groups()
+        item_id, add_name = (s and s.replace("''", "'") for s in (item_id, add_name))  # OData doubles a literal's apostrophes
         if add_name is not None:
             parent_path, _, name = add_name.rpartition("/")
             parent = O4B.by_path(parent_path)
