@@ -184,7 +184,7 @@ namespace GalriTor.SkyDriveSdk
         SkyDriveItem uploadedFile=null;
 
         if (!url.EndsWith(@"/", StringComparison.OrdinalIgnoreCase)) url += @"/";
-        HttpWebRequest req = this.CreatePUTRequest(url + HttpUtility.UrlEncode(fileName) + overwriteQuery);
+        HttpWebRequest req = this.CreatePUTRequest(url + Uri.EscapeDataString(fileName) + overwriteQuery);
         req.AllowAutoRedirect = false;
         req.AllowWriteStreamBuffering = false;
 

@@ -411,7 +411,6 @@ class Handler(BaseHTTPRequestHandler):
         if part == "/files" and self.command == "GET":
             return self.send(200, {"data": [self.live_item(i) for i in LIVE.children(item["id"])]})
         if part == "/files/":
-            name = urllib.parse.unquote_plus(urllib.parse.urlsplit(self.path).path.rsplit("/", 1)[1])  # the SDK sends "+" for spaces
             return self.send(201, self.live_item(LIVE.add(item["id"], LIVE.free_name(item["id"], name), self.body())))
         if self.command == "POST":
             name = json.loads(self.body())["name"]
