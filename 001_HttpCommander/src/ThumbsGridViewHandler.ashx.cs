@@ -97,7 +97,7 @@ namespace HttpCommander
             }
 
             Permission p = Utils.GetCurrentPermission(filename);
-            if (!p.Download && !p.ListFiles && !Utils.IsExtensionAllowed(p, ext, false)) // no access, view as file
+            if ((!p.Download && !p.ListFiles) || !Utils.IsExtensionAllowed(p, ext, false)) // no access, view as file
                 sendFileType = true;
 
             if (string.IsNullOrEmpty(ThumbnailsHelper.GetImageContentType(filename)))
