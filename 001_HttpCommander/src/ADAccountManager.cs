@@ -150,7 +150,7 @@ namespace HttpCommander
 					var de = new DirectoryEntry("LDAP://" + domainName);
 					DirectorySearcher ds = new DirectorySearcher(de);
 					ds.Filter = "(&(objectCategory=person)(objectClass=user))";
-					SearchResultCollection src = ds.FindAll();
+					using (SearchResultCollection src = ds.FindAll())
 					foreach (var sr in src)
 					{
 						SearchResult searchRes = (SearchResult)sr;
@@ -187,7 +187,7 @@ namespace HttpCommander
 				var de = new DirectoryEntry(ldapContainer);
 				DirectorySearcher ds = new DirectorySearcher(de);
 				ds.Filter = "(&(objectCategory=person)(objectClass=user))";
-				SearchResultCollection src = ds.FindAll();
+				using (SearchResultCollection src = ds.FindAll())
 				foreach (var sr in src)
 				{
 					SearchResult searchRes = (SearchResult)sr;
@@ -297,7 +297,7 @@ namespace HttpCommander
 					var de = new DirectoryEntry("LDAP://" + domainName);
 					DirectorySearcher ds = new DirectorySearcher(de);
 					ds.Filter = "(&(objectCategory=group)(objectClass=group))";
-					SearchResultCollection src = ds.FindAll();
+					using (SearchResultCollection src = ds.FindAll())
 					foreach (var sr in src)
 					{
 						SearchResult searchRes = (SearchResult)sr;
@@ -334,7 +334,7 @@ namespace HttpCommander
 				var de = new DirectoryEntry(ldapContainer);
 				DirectorySearcher ds = new DirectorySearcher(de);
 				ds.Filter = "(&(objectCategory=group)(objectClass=group))";
-				SearchResultCollection src = ds.FindAll();
+				using (SearchResultCollection src = ds.FindAll())
 				foreach (var sr in src)
 				{
 					SearchResult searchRes = (SearchResult)sr;

@@ -468,7 +468,8 @@ namespace ADManagement
                 userSearcher.Asynchronous = Asynchronous;
                 ADAccountsProcessLoadEventArgs e = null;
 
-                foreach (SearchResult user in userSearcher.FindAll())
+                using (SearchResultCollection users = userSearcher.FindAll())
+                foreach (SearchResult user in users)
                 {
                     if (e == null)
                     {
@@ -789,7 +790,8 @@ namespace ADManagement
                 groupSearcher.Asynchronous = Asynchronous;
                 ADAccountsProcessLoadEventArgs e = null;
 
-                foreach (SearchResult group in groupSearcher.FindAll())
+                using (SearchResultCollection groups = groupSearcher.FindAll())
+                foreach (SearchResult group in groups)
                 {
                     if (e == null)
                     {
