@@ -110,6 +110,7 @@ namespace HttpCommander.Tests
         public void Dropbox_OAuthRoundTrip_ThenSendsAFile_AndSaysWhenItExists()
         {
             File.WriteAllText(Uploads("dropbox.txt"), "to dropbox");
+            File.WriteAllText(Uploads("Q&A #1.txt"), "questions");
             using (var client = SignedIn())
             {
                 string form = client.GetString("Handlers/DropboxOAuthHandler.ashx?method=oauth/request_token");
@@ -126,6 +127,9 @@ namespace HttpCommander.Tests
                 Assert.Equal("The file \"dropbox.txt\" already exists in Dropbox.", (string)exists["message"]);
                 Assert.True((bool)Send(new { path = "Uploads", name = "dropbox.txt", namenew = "copy.txt" })["success"]);
                 Assert.True(File.Exists(Cloud("dropbox", "copy.txt")));
+                Assert.True((bool)Send(new { path = "Uploads", name = "Q&A #1.txt" })["success"]);
+                Assert.Equal("questions", File.ReadAllText(Cloud("dropbox", "Q&A #1.txt")));
+                Assert.True((bool)Send(new { path = "Uploads", name = "Q&A #1.txt" })["fileexists"]);
             }
         }
 
@@ -283,6 +287,9 @@ namespace HttpCommander.Tests
                 Assert.True((bool)O4B("GetItems", new { tokenInfo = refreshed["tokenInfo"], onlyFolders = true })["success"]);
                 wat["AccessToken"] = "wrong";
                 Assert.False((bool)O4B("GetItems", new { tokenInfo = wat, onlyFolders = true })["connect"]);
+                var refused = O4B("Download", new { wat, folderUrl = personal, selections = new { path = "Uploads/ToO4B", files = new[] { "Plan B.txt" }, folders = new string[0] } });
+                Assert.False((bool)refused["connect"]);
+                Assert.Equal(1, (int)refused["rejected"]);
             }
         }
 

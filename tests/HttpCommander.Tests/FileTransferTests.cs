@@ -210,6 +210,11 @@ namespace HttpCommander.Tests
 
                 Assert.Equal(HttpStatusCode.NotFound, client.Get("Handlers/ThumbnailHandler.ashx?file=Documents/none.png").StatusCode);
                 Assert.Equal(HttpStatusCode.Forbidden, client.Get("Handlers/ThumbnailHandler.ashx?file=Documents/b-notes.txt").StatusCode);
+
+                using (var bitmap = new Bitmap(40, 30))
+                    bitmap.Save(Path.Combine(host.DataDir, "Pictures", "photo.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
+                Assert.Equal(HttpStatusCode.Forbidden, client.Get("Handlers/ThumbnailHandler.ashx?file=Pictures/photo.jpg").StatusCode);
+                Assert.NotEqual("image/jpeg", client.Get("Handlers/ThumbsGridViewHandler.ashx?file=Pictures/photo.jpg").Content.Headers.ContentType?.MediaType);
             }
         }
 

@@ -181,6 +181,7 @@ namespace HttpCommander.Tests
             string dir = Dir("DavCopy");
             Directory.CreateDirectory(Path.Combine(dir, "src", "deep"));
             File.WriteAllText(Path.Combine(dir, "src", "deep", "d.txt"), "deep");
+            File.WriteAllText(Path.Combine(dir, "src", "deep", "tool.exe"), "MZ");
             File.WriteAllText(Path.Combine(dir, "one.txt"), "one");
             File.WriteAllText(Path.Combine(dir, "two.txt"), "two");
 
@@ -194,6 +195,7 @@ namespace HttpCommander.Tests
 
             Assert.Equal(HttpStatusCode.Created, Dav("COPY", "Uploads/DavCopy/src/", headers: new[] { "Destination", Url("Uploads/DavCopy/tree") }).StatusCode);
             Assert.Equal("deep", File.ReadAllText(Path.Combine(dir, "tree", "deep", "d.txt")));
+            Assert.False(File.Exists(Path.Combine(dir, "tree", "deep", "tool.exe")));
             Assert.Equal(HttpStatusCode.Created, Dav("COPY", "Uploads/DavCopy/src/", headers: new[] { "Destination", Url("Uploads/DavCopy/flat"), "Depth", "0" }).StatusCode);
             Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(dir, "flat")));
 
