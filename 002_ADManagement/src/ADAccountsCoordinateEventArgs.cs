@@ -1,10 +1,28 @@
+#region Using directives
+using System;
+#endregion Using directives
+
+
 namespace ADManagement
-{    
-    /// <summary>
-    /// Occurs every time the coordinate of a user and his groups has to be loaded 
-    /// from directory services.
-    /// </summary>
-    /// <param name="sender">Caller of this event.</param>
-    /// <param name="e">Arguments of this event.</param>
-    public delegate void ADAccountsCoordinateEventHandler(object sender, ADAccountsCoordinateEventArgs e);
+{
+  #region class ADAccountsCoordinateEventArgs
+
+public sealed class ADAccountsCoordinateEventArgs : EventArgs
+{
+  #region Constructors
+
+  public ADAccountsCoordinateEventArgs() : base()
+  {}
+
+  #endregion Constructors
+
+  #region Properties & Indexers
+
+  public int ViewedAccounts { get; set; }
+
+  public int CoordinatedAccounts { get; set; }
+
+  #endregion Properties
+}
+  #endregion class ADAccountsCoordinateEventArgs
 }
