@@ -134,7 +134,7 @@ namespace HttpCommander.FileWebDAVServer
                 if (destinationExists)
                 {
                     DirectoryInfo directoryDest = new DirectoryInfo(_physicalDestinationPath.EndsWith(":") ? _physicalDestinationPath + "\\" : _physicalDestinationPath);
-                    foreach (FileInfo fileInfoDest in directoryDest.GetFiles())
+                    foreach (FileInfo fileInfoDest in directoryDest.GetFiles("*", SearchOption.AllDirectories))
                     {
                         DavLockPropertyCollection lockedInfo = FileWebDavUtils.GetLocksInfo(fileInfoDest.FullName);
                         if (lockedInfo != null && lockedInfo.Count > 0)

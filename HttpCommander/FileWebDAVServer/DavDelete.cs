@@ -69,7 +69,7 @@ namespace HttpCommander.FileWebDAVServer
             {
                 System.IO.DirectoryInfo di = new System.IO.DirectoryInfo(fileOrFolderName.EndsWith(":") ? fileOrFolderName + "\\" : fileOrFolderName);
 
-                System.IO.FileInfo[] fileentries = di.GetFiles();
+                System.IO.FileInfo[] fileentries = di.GetFiles("*", System.IO.SearchOption.AllDirectories);
                 
                 foreach (System.IO.FileInfo fiSubFile in fileentries)
                 {
