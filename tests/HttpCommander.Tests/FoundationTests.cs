@@ -198,6 +198,12 @@ namespace HttpCommander.Tests
         {
             using (var anonymous = new Client(host))
                 Assert.Equal(HttpStatusCode.Found, anonymous.Get("Default.aspx").StatusCode);
+            // Pages rendered at the same time each carry their own styles and scripts.
+            var clients = Enumerable.Range(0, 16).Select(i => SignedIn("demo")).ToArray();
+            string[] pages = clients.AsParallel().WithDegreeOfParallelism(16).Select(c => c.GetString("Default.aspx")).ToArray();
+            Assert.All(pages, p => Assert.Contains("href=\"/Images/resources_1.5/css/ext-all", p));
+            foreach (var c in clients)
+                c.Dispose();
             using (var client = SignedIn("demo"))
             {
                 string page = client.GetString("Default.aspx");
@@ -205,6 +211,15 @@ namespace HttpCommander.Tests
                 Assert.Contains("src=\"/Handlers/Config.ashx?relPath=%2f\"", page);
                 Assert.Contains("src=\"/Scripts/Main.js\"", page);
                 Assert.Contains("var fileManager = HttpCommander.Main.InitFileManager({", page);
+
+                string jquery = System.IO.Path.Combine(host.WebDir, "Scripts", "mobile", "jquery", "jquery.js");
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(jquery));
+                System.IO.File.WriteAllText(jquery, "");
+                var mobile = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, "Default.aspx");
+                mobile.Headers.UserAgent.ParseAdd("Mozilla/5.0 (Android 14; Mobile) Firefox/120.0");
+                string mobilePage = client.Send(mobile).Content.ReadAsStringAsync().Result;
+                Assert.Contains("jquery.mobile.js", mobilePage);
+                Assert.DoesNotContain("alert(", mobilePage);
             }
         }
 
