@@ -217,7 +217,7 @@ namespace HttpCommander
                     image = Image.FromFile(filename);
                     newImage = ThumbnailsHelper.GenerateThumbImage(image, maxWidth, maxHeight, out rotated);
 
-                    if (extension == "ico" && Image.IsAlphaPixelFormat(image.PixelFormat))
+                    if (extension == "ico" && Image.IsAlphaPixelFormat(newImage.PixelFormat))
                     {
                         mimeType = "image/png";
                         imageFormat = ImageFormat.Png;

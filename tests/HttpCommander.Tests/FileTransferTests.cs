@@ -215,6 +215,20 @@ namespace HttpCommander.Tests
                     bitmap.Save(Path.Combine(host.DataDir, "Pictures", "photo.jpg"), System.Drawing.Imaging.ImageFormat.Jpeg);
                 Assert.Equal(HttpStatusCode.Forbidden, client.Get("Handlers/ThumbnailHandler.ashx?file=Pictures/photo.jpg").StatusCode);
                 Assert.NotEqual("image/jpeg", client.Get("Handlers/ThumbsGridViewHandler.ashx?file=Pictures/photo.jpg").Content.Headers.ContentType?.MediaType);
+
+                // A 96x96 icon of 32 bits (with alpha), larger than the grid view's 80x80: header, entry, bitmap header, pixels, mask.
+                var icon = new MemoryStream();
+                var w = new BinaryWriter(icon);
+                w.Write((short)0); w.Write((short)1); w.Write((short)1);
+                w.Write((byte)96); w.Write((byte)96); w.Write((short)0); w.Write((short)1); w.Write((short)32); w.Write(40 + 96 * 96 * 4 + 96 * 12); w.Write(22);
+                w.Write(40); w.Write(96); w.Write(192); w.Write((short)1); w.Write((short)32); w.Write(new byte[24]);
+                for (int i = 0; i < 96 * 96; i++) w.Write(0x80FF0000);
+                w.Write(new byte[96 * 12]);
+                File.WriteAllBytes(Uploads("logo.ico"), icon.ToArray());
+                var iconThumb = client.Get("Handlers/ThumbsGridViewHandler.ashx?file=Uploads/logo.ico");
+                Assert.Equal("image/png", iconThumb.Content.Headers.ContentType.MediaType);
+                using (var image = new Bitmap(new MemoryStream(iconThumb.Content.ReadAsByteArrayAsync().Result)))
+                    Assert.Equal(new Size(80, 80), image.Size);
             }
         }
 
