@@ -61,7 +61,7 @@ namespace HttpCommander.FileWebDAVServer
 
                 result.SupportsExclusiveLock = true;
                 result.SupportsSharedLock = true;
-                result.ContentLength = (int) fileInfo.Length;
+                result.ContentLength = fileInfo.Length;
 
                 this.Resource = result;
             }

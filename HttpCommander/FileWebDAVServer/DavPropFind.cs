@@ -169,7 +169,7 @@ namespace HttpCommander.FileWebDAVServer
                 }
                 df.SupportsExclusiveLock = true;
                 df.SupportsSharedLock = true;
-                df.ContentLength = (int)pFileInfo.Length;
+                df.ContentLength = pFileInfo.Length;
 
                 this.FileResources.Add(df);
             }
@@ -267,7 +267,7 @@ namespace HttpCommander.FileWebDAVServer
                             df.LastModified = pFileInfo.LastWriteTime.ToUniversalTime();
                             df.SupportsExclusiveLock = true;
                             df.SupportsSharedLock = true;
-                            df.ContentLength = (int)pFileInfo.Length;
+                            df.ContentLength = pFileInfo.Length;
 
                             this.FileResources.Add(df);
                         }

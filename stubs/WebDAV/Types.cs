@@ -119,7 +119,7 @@ namespace Sphorium.WebDAV.Server.Framework.Resources
 
         public DateTime LastModified { get; set; }
 
-        public int ContentLength { get; set; }
+        public long ContentLength { get; set; }
 
         public bool SupportsExclusiveLock { get; set; }
 

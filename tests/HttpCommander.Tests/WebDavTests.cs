@@ -47,8 +47,9 @@ namespace HttpCommander.Tests
                 request.Headers.TryAddWithoutValidation(headers[i], headers[i + 1]);
             if (body != null)
                 request.Content = new StringContent(body, Encoding.UTF8, "text/xml");
-            var response = http.SendAsync(request).Result;
-            response.Content.LoadIntoBufferAsync().Wait();
+            var response = http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead).Result;
+            if (method != "HEAD")
+                response.Content.LoadIntoBufferAsync().Wait();
             return response;
         }
 
@@ -118,6 +119,15 @@ namespace HttpCommander.Tests
             Assert.Equal("5", propstats[0].Descendants(D + "getcontentlength").Single().Value);
             Assert.Equal("HTTP/1.1 404 Not Found", propstats[1].Element(D + "status").Value);
             Assert.NotNull(propstats[1].Descendants((XNamespace)"urn:z" + "color").SingleOrDefault());
+
+            string big = Path.Combine(dir, "inner", "big.iso");
+            using (var stream = File.Create(big))
+                stream.SetLength(3L << 30);
+            string length = (3L << 30).ToString();
+            Assert.Equal(length, Xml(Dav("PROPFIND", "Uploads/DavList/inner/big.iso", headers: new[] { "Depth", "0" })).Descendants(D + "getcontentlength").Single().Value);
+            Assert.Equal(length, Xml(Dav("PROPFIND", "Uploads/DavList/inner/", headers: new[] { "Depth", "1" })).Descendants(D + "getcontentlength").Single().Value);
+            Assert.Equal(3L << 30, Dav("HEAD", "Uploads/DavList/inner/big.iso").Content.Headers.ContentLength);
+            File.Delete(big);
 
             Assert.Equal(HttpStatusCode.NotFound, Dav("PROPFIND", "Uploads/DavList/none.txt").StatusCode);
             Assert.Equal(HttpStatusCode.BadRequest, Dav("PROPFIND", "Uploads/DavList/", "<not-closed>").StatusCode);
