@@ -112,6 +112,8 @@ namespace HttpCommander
 					using (SearchResultCollection people = searcher.FindAll())
 					foreach (SearchResult person in people)
 					{
+						if (!person.Properties.Contains("uid"))
+							continue;
 						var dn = LdapPath.GetDNByADsPath(person.Path);
 						result[dn] = (string)person.Properties["uid"][0];
 					};
@@ -136,6 +138,8 @@ namespace HttpCommander
 					using (SearchResultCollection people = searcher.FindAll())
 					foreach (SearchResult person in people)
 					{
+						if (!person.Properties.Contains("uid"))
+							continue;
 						var dn = LdapPath.GetDNByADsPath(person.Path);
 						string uid = (string)person.Properties["uid"][0];
 						User usr = new User(AccountUtils.GetUserIdentity(uid));
