@@ -167,8 +167,8 @@ namespace ADManagement
                                     {
                                         g.Users.Add(userName);
                                     }
-                                    result.Add((string)group.Properties["name"][0]);
                                 }
+                                result.Add((string)group.Properties["name"][0]);
                             }
                             catch
                             {
