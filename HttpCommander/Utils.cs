@@ -352,7 +352,7 @@ namespace HttpCommander
         public static string GetFullPath(string virtualPath, bool throwIfNotFound)
         {
             string[] parts = (virtualPath ?? string.Empty).Split(new[] { '/', '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            string root = parts.Length > 0 && !parts.Contains("..") ? GetFolderPath(parts[0]) : null;
+            string root = parts.Length > 0 && !parts.Contains("..") && !parts.Any(Path.IsPathRooted) ? GetFolderPath(parts[0]) : null;
             if (root == null)
             {
                 if (throwIfNotFound)
@@ -814,7 +814,7 @@ namespace HttpCommander
         /// <summary>For a control on another site: tells the user when the file manager has not started in time.</summary>
         public static string GetSetTimeOutScript(string id)
         {
-            return string.Format("setTimeout(function(){{ if (typeof {0} == 'undefined' || !{0}) {{ var m = document.getElementById('{0}_loading'); if (m) m.innerHTML = '{1}'; }} }}, 60000);",
+            return string.Format("setTimeout(function(){{ if (typeof {0} == 'undefined' || !{0}) {{ var m = document.getElementById('{0}_loading'); if (m) m.innerHTML = \"{1}\"; }} }}, 60000);",
                 id, PrepareLiteralString(LocalizationsManager.GetString("CommonApplicationNotLoaded") ?? "The application could not be loaded."));
         }
 
@@ -829,7 +829,7 @@ namespace HttpCommander
 
         public static string PrepareLiteralString(string input)
         {
-            return string.IsNullOrEmpty(input) ? input : input.Replace(Environment.NewLine, "\\r\\n").Replace("\\", "\\\\").Replace("\"", "\\\"");
+            return string.IsNullOrEmpty(input) ? input : input.Replace("\\", "\\\\").Replace(Environment.NewLine, "\\r\\n").Replace("\"", "\\\"");
         }
 
         static readonly Regex mobileAgents = new Regex(@"iPhone|iPod|iPad|Android|BlackBerry|Windows Phone|IEMobile|Opera Mini|Mobile", RegexOptions.IgnoreCase);

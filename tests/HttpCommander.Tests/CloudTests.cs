@@ -64,6 +64,8 @@ namespace HttpCommander.Tests
                     Uri.EscapeDataString(new Uri(host.BaseUri, "Handlers/BoxOAuth2Handler.ashx").ToString())), "code");
                 string page = client.GetString("Handlers/BoxOAuth2Handler.ashx?code=" + code + "&hcuid=main");
                 var token = JObject.Parse(Regex.Match(page, @"FileManagers\['main'\]\.onBoxAccessToken\((\{.*?\}),null\)").Groups[1].Value);
+                Assert.Contains(@"onBoxAccessToken(null,{""error"":""access_denied"",""error_description"":""line 1\r\nline 2""})",
+                    client.GetString("Handlers/BoxOAuth2Handler.ashx?error=access_denied&error_description=line+1%0Aline+2&hcuid=main"));
                 JToken Box(string method, params object[] data) => client.Result("BoxHandler.ashx", "Box", method, data);
                 JToken Send() => Box("Download", JObject.FromObject(new { selections = new { path = "Uploads/ToBox", files = new[] { "report.txt" }, folders = new[] { "Many" } }, tokenInfo = token, boxFolder = "/" }));
 
