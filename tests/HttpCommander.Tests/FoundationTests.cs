@@ -1,6 +1,8 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -212,10 +214,10 @@ namespace HttpCommander.Tests
                 Assert.Contains("src=\"/Scripts/Main.js\"", page);
                 Assert.Contains("var fileManager = HttpCommander.Main.InitFileManager({", page);
 
-                string jquery = System.IO.Path.Combine(host.WebDir, "Scripts", "mobile", "jquery", "jquery.js");
-                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(jquery));
-                System.IO.File.WriteAllText(jquery, "");
-                var mobile = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, "Default.aspx");
+                string jquery = Path.Combine(host.WebDir, "Scripts", "mobile", "jquery", "jquery.js");
+                Directory.CreateDirectory(Path.GetDirectoryName(jquery));
+                File.WriteAllText(jquery, "");
+                var mobile = new HttpRequestMessage(HttpMethod.Get, "Default.aspx");
                 mobile.Headers.UserAgent.ParseAdd("Mozilla/5.0 (Android 14; Mobile) Firefox/120.0");
                 string mobilePage = client.Send(mobile).Content.ReadAsStringAsync().Result;
                 Assert.Contains("jquery.mobile.js", mobilePage);
